@@ -1,0 +1,17 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using MakersApp.Models;
+
+namespace MakersApp;
+
+public partial class ProjectAddView : UserControl
+{
+    /// <summary>
+    /// Loads the control tree declared in the paired AXAML file.
+    /// </summary>
+    public ProjectAddView()
+    {
+        InitializeComponent();
+    }
+}

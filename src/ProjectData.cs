@@ -1,0 +1,105 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Xml.Serialization;
+
+namespace MakersApp;
+
+/// <summary>
+/// One priced variant of a project with its own materials, work steps and target price.
+/// DesiredPrice is kept as text as typed.
+/// </summary>
+public class ProjectVariant : ObservableObject
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+    
+    private string _name = "Original";
+    public string Name { get => _name; set { _name = value; OnPropertyChanged(); } }
+    
+    private string _desiredPrice = "0";
+    public string DesiredPrice { get => _desiredPrice; set { _desiredPrice = value; OnPropertyChanged(); } }
+    
+    private bool _includeLaborCosts = true;
+    public bool IncludeLaborCosts { get => _includeLaborCosts; set { _includeLaborCosts = value; OnPropertyChanged(); } }
+    
+    public ObservableCollection<MaterialPosition> Materials { get; set; } = new();
+    public ObservableCollection<WorkStep> WorkSteps { get; set; } = new();
+}
+
+public class ProjectData : ObservableObject
+{
+    private string _projectName = "Unbenannt";
+    public string ProjectName { get => _projectName; set { _projectName = value; OnPropertyChanged(); } }
+
+    private DateTime _createdAt = DateTime.Now;
+    public DateTime CreatedAt { get => _createdAt; set { _createdAt = value; OnPropertyChanged(); } }
+    
+    private bool _useCustomHourlyWage = false;
+    public bool UseCustomHourlyWage { get => _useCustomHourlyWage; set { _useCustomHourlyWage = value; OnPropertyChanged(); } }
+
+    private decimal _customHourlyWage = 30m;
+    public decimal CustomHourlyWage { get => _customHourlyWage; set { _customHourlyWage = value; OnPropertyChanged(); } }
+    
+    private string _notes = "";
+    public string Notes { get => _notes; set { _notes = value; OnPropertyChanged(); } }
+
+    private string _status = "Idee";
+    public string Status 
+    { 
+        get => _status; 
+        set 
+        {
+            // A ComboBoxItem bound to this string arrives as its type name; that value is turned
+            // into the default status, not stored.
+            if (value == "Avalonia.Controls.ComboBoxItem")
+            {
+                _status = "Idee"; // A ComboBoxItem bound into the string falls back to the default status
+            }
+            else
+            {
+                _status = value; 
+            }
+            OnPropertyChanged(); 
+        }
+    }
+    
+    // Verkäufe des Projekts
+    public ObservableCollection<SaleEntry> Sales { get; set; } = new();
+
+    private ObservableCollection<ProjectVariant> _variants = new();
+    public ObservableCollection<ProjectVariant> Variants 
+    { 
+        get => _variants; 
+        set { _variants = value; OnPropertyChanged(); } 
+    }
+
+    /// <summary>
+    /// These views follow the first variant. With no variants a fresh empty collection is returned
+    /// each time, so items added to it are lost.
+    /// </summary>
+    [XmlIgnore] public ObservableCollection<MaterialPosition> Materials => Variants.FirstOrDefault()?.Materials ?? new ObservableCollection<MaterialPosition>();
+    [XmlIgnore] public ObservableCollection<WorkStep> WorkSteps => Variants.FirstOrDefault()?.WorkSteps ?? new ObservableCollection<WorkStep>();
+
+    /// <summary>
+    /// Counts variants beyond the first; never negative, also for an empty list.
+    /// </summary>
+    [XmlIgnore]
+    public int AdditionalVariantsCount => Variants.Count > 1 ? Variants.Count - 1 : 0;
+    [XmlIgnore]
+    public bool HasAdditionalVariants => AdditionalVariantsCount > 0;
+    [XmlIgnore]
+    public string AdditionalVariantsText => $"+ {AdditionalVariantsCount} weitere Variante{(AdditionalVariantsCount != 1 ? "n" : "")}";
+
+    // --- BRIDGE TO UI (So you don't break the other XAML Binding references) ---
+    [XmlIgnore] public string DesiredPrice => Variants.FirstOrDefault()?.DesiredPrice ?? "0";
+    /// <summary>
+    /// With no variants this reports false, although a new variant defaults to true.
+    /// </summary>
+    [XmlIgnore] public bool IncludeLaborCosts => Variants.FirstOrDefault()?.IncludeLaborCosts ?? false;
+
+    // --- BACKWARDS COMPATIBILITY FOR OLD XML FILES ---
+    [XmlElement("DesiredPrice")] public string LegacyDesiredPrice { get; set; } = "0";
+    [XmlElement("IncludeLaborCosts")] public bool LegacyIncludeLaborCosts { get; set; } = true;
+    [XmlElement("Materials")] public ObservableCollection<MaterialPosition> LegacyMaterials { get; set; } = new();
+    [XmlElement("WorkSteps")] public ObservableCollection<WorkStep> LegacyWorkSteps { get; set; } = new();
+}

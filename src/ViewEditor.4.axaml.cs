@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using MakersApp.Controls;
+using MakersApp.ViewModels;
+
+namespace MakersApp;
+
+public partial class ViewEditor : UserControl
+{
+    
+}

@@ -1,0 +1,202 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text; 
+using Avalonia.Media;
+using Avalonia.Layout;
+using Avalonia.VisualTree;
+
+namespace MakersApp
+{
+    public partial class ViewFinances : UserControl
+    {
+        public ViewFinances()
+        {
+            InitializeComponent();
+            // Each instance creates its own view model, so state does not carry over between
+            // instances of this screen.
+            this.DataContext = new MainViewModel();
+        }
+
+        private MainViewModel? VM => DataContext as MainViewModel;
+
+        /// <summary>
+        /// The analysis button is restyled after each month change because the search state may
+        /// differ for the new month.
+        /// </summary>
+        private void BtnPrevMonth_Click(object? sender, RoutedEventArgs e) { if (VM != null) { VM.PrevMonthCommand.Execute(null); UpdateAnalyzeButtonState(); } }
+        private void BtnNextMonth_Click(object? sender, RoutedEventArgs e) { if (VM != null) { VM.NextMonthCommand.Execute(null); UpdateAnalyzeButtonState(); } }
+        
+        private void BtnSearch_Click(object? sender, RoutedEventArgs e) 
+        { 
+            if (VM != null) 
+            { 
+                // Index order must match the ComboBoxItem order in the markup; an index of -1
+                // (nothing selected) falls back to "ALL".
+                VM.CurrentFinanceTargetType = CmbTargetType.SelectedIndex switch
+                {
+                    0 => "ALL",
+                    1 => "CUSTOMER",
+                    2 => "ACCOUNT",
+                    _ => "ALL"
+                };
+                VM.FinanceSearchKeyword = TxtKeyword.Text ?? ""; 
+                VM.FinanceSearchTerms.Clear();
+                // Both "|" and "," separate terms, so "a | b,c" gives the three terms "a", "b" and
+                // "c"; blank pieces are dropped and an empty box leaves no terms.
+                foreach (var part in VM.FinanceSearchKeyword.Split(new[] { '|', ',' }))
+                {
+                    var trimmed = part.Trim();
+                    if (!string.IsNullOrEmpty(trimmed)) VM.FinanceSearchTerms.Add(trimmed);
+                }
+                // Customer and account searches always reset the category filter to "ALL"; only a
+                // general search takes the category from the main form.
+                if (VM.CurrentFinanceTargetType == "CUSTOMER") VM.FilterCategory = "ALL";
+                else if (VM.CurrentFinanceTargetType == "ACCOUNT") VM.FilterCategory = "ALL";
+                else
+                {
+                    // When no main form is found, FilterCategory keeps its previous value.
+                    var mainForm = FindMainForm() as MainForm;
+                    if (mainForm != null)
+                    {
+                        var catName = mainForm.CmbCategory.SelectedItem as string;
+                        // Maps the display names in the main form's category box to filter codes;
+                        // an unmatched or null name becomes "ALL".
+                        VM.FilterCategory = catName switch { "전체" => "ALL", "사업비" => "BIZ", "기부금" => "DONATION", "회비입금" => "MEMBERSHIP", "원금상환" => "REPAY_PRINCIPAL", "이자상환" => "REPAY_INTEREST", "기타" => "OTHER", _ => "ALL" };
+                    }
+                }
+                // Runs the search before restyling the analysis button, so the style reflects the
+                // new search state.
+                VM.FinanceSearchCommand.Execute(null); UpdateAnalyzeButtonState();
+            } 
+        }
+
+        private void BtnGoFinancePage_Click(object? sender, RoutedEventArgs e) 
+        { 
+            if (VM != null) 
+            { 
+                VM.GoToFinancePageCommand.Execute(null); 
+                // Returns to the top of the list after a page jump; this takes the first
+                // ScrollViewer under the control, which is the entry list.
+                var list = this.FindDescendantOfType<ScrollViewer>();
+                list?.ScrollToHome();
+            } 
+        }
+
+        private void BtnOpenReceipt_Click(object? sender, RoutedEventArgs e) 
+        { 
+            // Only buttons whose Tag is bound to a FinanceItem open a receipt; the row button has
+            // no Tag and does nothing here.
+            if (sender is Button { Tag: FinanceItem f } && VM != null) VM.OpenReceiptCommand.Execute(f); 
+        }
+        
+        /// <summary>
+        /// Async void as an event handler; an exception from the analysis escapes it uncaught.
+        /// </summary>
+        private async void BtnAnalyzePeriod_Click(object? sender, RoutedEventArgs e) 
+        { 
+            if (VM != null) await VM.AnalyzeCurrentFinancePeriodAsync(); 
+        }
+
+        public void UpdateAnalyzeButtonState() 
+        { 
+            // Walks the first descendant at each level, so the button found is the first button in
+            // the first nested StackPanel under the first top Border. Reordering the header or
+            // dashboard markup changes which button this restyles, or makes the chain fail and
+            // silently skip the update.
+            if (this.FindDescendantOfType<Border>()?.FindDescendantOfType<Grid>()?.FindDescendantOfType<StackPanel>() is { } panel && panel.FindDescendantOfType<StackPanel>() is { } actionPanel && actionPanel.FindDescendantOfType<StackPanel>() is { } row && row.FindDescendantOfType<StackPanel>() is { } btnPanel && btnPanel.FindDescendantOfType<Button>() is { } analyzeBtn) 
+            {
+                if (VM != null) 
+                {
+                    if (VM.IsFinanceSearchActive) 
+                    { 
+                        analyzeBtn.Content = VM.Str_Btn_AccLedger_AiReport; 
+                        analyzeBtn.Background = new SolidColorBrush(Avalonia.Media.Color.FromRgb(52, 152, 219)); 
+                        analyzeBtn.Foreground = Brushes.White; 
+                    }
+                    else 
+                    { 
+                        analyzeBtn.Content = VM.Str_Btn_AccLedger_AiReport; 
+                        analyzeBtn.Background = new SolidColorBrush(Avalonia.Media.Color.FromRgb(239, 246, 255)); 
+                        analyzeBtn.Foreground = new SolidColorBrush(Avalonia.Media.Color.FromRgb(37, 99, 235)); 
+                    }
+                }
+            } 
+        }
+
+        private async void BtnExportPeriod_Click(object? sender, RoutedEventArgs e) 
+        { 
+            if (VM == null) return; 
+            // Exports the whole month from Finances, not the paged or filtered list shown on
+            // screen, ordered by date.
+            var items = VM.Finances.Where(x => x.Date.Month == VM.TargetDate.Month && x.Date.Year == VM.TargetDate.Year).OrderBy(x => x.Date).ToList(); 
+            if (items.Count == 0) VM.StatusMessage = VM.Str_Msg_AccLedger_NoBook;
+            else 
+            { 
+                var sb = new StringBuilder(); 
+                sb.AppendLine($"=== [{VM.Str_Txt_Fin_BookTitle}] {VM.CurMonthStr} ==="); 
+                sb.AppendLine($"📅 {VM.Str_Export_Fin_IncomeSummary} : ₩ {VM.MonthlyIncome:N0}"); 
+                sb.AppendLine($"📅 {VM.Str_Export_Fin_ExpenseSummary} : ₩ {VM.MonthlyExpense:N0}"); 
+                sb.AppendLine($"📅 {VM.Str_Export_Fin_BalanceSummary} : ₩ {VM.MonthlyProfit:N0}");
+                sb.AppendLine("-----------------------------------------------------------------------"); 
+                foreach (var i in items) 
+                {
+                    string category = i.Type == "Income" ? VM.Str_Fin_Income : VM.Str_Fin_Expense;
+                    // The category name is added to each line only while search terms are set;
+                    // without terms the line holds date, income or expense, description and
+                    // amount.
+                    if (VM.FinanceSearchTerms.Any()) sb.AppendLine($"[{i.DateString}] [{category}] [{VM.GetIsoCategoryName(i.Category)}] {i.Description} : ₩ {i.Amount:N0}");
+                    else sb.AppendLine($"[{i.DateString}] [{category}] {i.Description} : ₩ {i.Amount:N0}");
+                }
+                sb.AppendLine("=======================================================================");
+                
+                var mainForm = FindMainForm();
+                var dlg = new SaveFileDialog 
+                { 
+                    Title = VM.Str_Ex_BookTxt, 
+                    InitialFileName = $"{VM.CurMonthStr}_{VM.Str_Txt_Fin_BookTitle}.txt", 
+                    Filters = new List<FileDialogFilter> 
+                    { 
+                        new FileDialogFilter { Name = VM.Str_Doc_Fin_Excel, Extensions = new List<string> { "xls" } }, 
+                        new FileDialogFilter { Name = VM.Str_Doc_Fin_Text, Extensions = new List<string> { "txt" } }, 
+                        new FileDialogFilter { Name = VM.Str_Doc_Fin_Pdf, Extensions = new List<string> { "pdf" } } 
+                    }
+                };
+                
+                // Without a main form, the dialog is owned by this control's own window.
+                var file = await dlg.ShowAsync(mainForm ?? TopLevel.GetTopLevel(this) as Window);
+                if (file != null) 
+                {
+                    try 
+                    { 
+                        // Chosen by the extension the dialog returns, which is case-sensitive; any
+                        // name not ending in ".xls" or ".pdf" falls back to the plain-text book
+                        // built above.
+                        if (file.EndsWith(".xls")) File.WriteAllText(file, LedgerDataExporter.GenerateLedgerExcelHtml(items, VM.CurrentDepositTotal, VM.MonthlyIncome, VM.MonthlyExpense, VM.MonthlyProfit, VM.Str_HTML_Fin_Title, VM.Str_HTML_Fin_Subtitle, VM.Str_HTML_Col_No, VM.Str_HTML_Col_Date, VM.Str_HTML_Col_Class, VM.Str_HTML_Col_Desc, VM.Str_HTML_Col_Amount, VM.Str_HTML_Item_Fin_Dep, VM.Str_HTML_Summ_Income, VM.Str_HTML_Summ_Expense, VM.Str_HTML_Summ_Balance, VM.Str_Fin_Income, VM.Str_Fin_Expense, VM.Str_HTML_Footer, VM.Str_HTML_Sign_Treas, VM.Str_HTML_Sign_Pres, VM.Str_Export_TotalSum));
+                        else if (file.EndsWith(".pdf")) LedgerDataExporter.GenerateLedgerPdf(file, items, VM.CurrentDepositTotal, VM.MonthlyIncome, VM.MonthlyExpense, VM.MonthlyProfit, VM.Str_HTML_Fin_Title, VM.Str_HTML_Fin_Subtitle, VM.Str_HTML_Col_No, VM.Str_HTML_Col_Date, VM.Str_HTML_Col_Class, VM.Str_HTML_Col_Desc, VM.Str_HTML_Col_Amount, VM.Str_HTML_Item_Fin_Dep, VM.Str_HTML_Summ_Income, VM.Str_HTML_Summ_Expense, VM.Str_HTML_Summ_Balance, VM.Str_Fin_Income, VM.Str_Fin_Expense, VM.Str_HTML_Footer, VM.Str_HTML_Sign_Treas, VM.Str_HTML_Sign_Pres, VM.Str_Export_TotalSum);
+                        else File.WriteAllText(file, sb.ToString());
+                    } 
+                    catch (Exception ex) { VM.StatusMessage = string.Format(VM.Fmt_Msg_AccLedger_ExportFail, ex.Message); }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Climbs the owner chain to the first MainForm, SettingForm or AuditMonitorForm; if none
+        /// is found it returns this control's top-level window, or null when the control is not in
+        /// a window.
+        /// </summary>
+        private Window? FindMainForm() {
+            var window = TopLevel.GetTopLevel(this) as Window;
+            while (window != null) {
+                if (window is MainForm || window is SettingForm || window is AuditMonitorForm) return window;
+                window = window.Owner as Window;
+            }
+            var top = TopLevel.GetTopLevel(this) as Window;
+            return top;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace MakersApp;
+
+public partial class ViewProjects : UserControl
+{
+}
