@@ -28,6 +28,12 @@ public class ProjectVariant : ObservableObject
 
 public class ProjectData : ObservableObject
 {
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+
+    // Zuletzt geöffnet oder gespeichert (Sortierung "LastUsed")
+    private DateTime _lastUsedAt = DateTime.Now;
+    public DateTime LastUsedAt { get => _lastUsedAt; set { _lastUsedAt = value; OnPropertyChanged(); } }
+
     private string _projectName = "Unbenannt";
     public string ProjectName { get => _projectName; set { _projectName = value; OnPropertyChanged(); } }
 
