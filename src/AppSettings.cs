@@ -47,4 +47,9 @@ public class AppSettings : ObservableObject
     public CompanyProfile CompanyProfile { get; set; } = new();
 
     public ObservableCollection<LearnedActivity> LearnedActivities { get; set; } = new();
+
+    // Materialkatalog: Favoriten, ausgeblendete Einträge und eigene Vorlagen (PresetEngineV2)
+    public List<string> FavoritePresetIds { get; set; } = new();
+    public List<string> HiddenPresetIds { get; set; } = new();
+    public List<PresetItem> CustomPresets { get; set; } = new();
 }

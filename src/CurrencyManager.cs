@@ -33,3 +33,20 @@ public static class CurrencyManager
         return AvailableCurrencies.FirstOrDefault(c => c.Symbol == symbol) ?? AvailableCurrencies.First();
     }
 }
+
+/// <summary>Eine wählbare Währung; gespeichert wird nur das Symbol.</summary>
+public class CurrencyInfo
+{
+    public string Name { get; }
+    public string Symbol { get; }
+    public string Code { get; }
+
+    public CurrencyInfo(string name, string symbol, string code)
+    {
+        Name = name;
+        Symbol = symbol;
+        Code = code;
+    }
+
+    public string DisplayText => $"{Symbol}  {Name} ({Code})";
+}

@@ -1,10 +1,6 @@
 using System;
+using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
 using MakersApp.ViewModels; // Namespace ViewModel
 
 namespace MakersApp
@@ -24,5 +20,31 @@ namespace MakersApp
             // view model.
             ViewModel.OnActionRequest += (s, args) => OnActionRequest?.Invoke(this, args);
         }   
+
+        /// <summary>
+        /// Shows the question and waits for the answer: true for the confirm button, false for
+        /// cancel. With an empty cancel text only the confirm button is shown.
+        /// </summary>
+        public Task<bool> ShowAsync(string title, string message, string confirmText, string cancelText, string icon, bool isYesNo)
+        {
+            ViewModel.Title = title;
+            ViewModel.Message = message;
+            ViewModel.ConfirmText = confirmText;
+            ViewModel.CancelText = cancelText;
+            ViewModel.Icon = icon;
+            ViewModel.ShowCancel = isYesNo && !string.IsNullOrEmpty(cancelText);
+            IsVisible = true;
+
+            var answer = new TaskCompletionSource<bool>();
+            EventHandler<BomActionEventArgs> handler = null;
+            handler = (_, args) =>
+            {
+                ViewModel.OnActionRequest -= handler;
+                IsVisible = false;
+                answer.TrySetResult(args.Confirmed);
+            };
+            ViewModel.OnActionRequest += handler;
+            return answer.Task;
+        }
     }
 }

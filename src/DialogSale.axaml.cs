@@ -47,6 +47,10 @@ public partial class DialogSale : UserControl
     public string CustomerAddress => ViewModel.CustomerAddress ?? "";
     public string ShippingAddress => ViewModel.ShippingAddress ?? "";
     public string InvoiceNotes => ViewModel.InvoiceNotes ?? "";
-    public string SelectedPlatform => ViewModel.SelectedPlatform;
-    public string SelectedVariantName => ViewModel.SelectedVariantNameOut;
+    public string SelectedPlatform => ViewModel.SelectedPlatformName ?? "";
+    public string SelectedVariantName => ViewModel.SelectedVariantName ?? "";
+    /// <summary>
+    /// The sale filled in by the last Book (the edited entry itself when editing).
+    /// </summary>
+    public SaleEntry? SaleData => ViewModel.SaleData;
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Xml.Serialization;
 
 namespace MakersApp
 {
@@ -76,6 +77,21 @@ namespace MakersApp
 
         private string _invoicePath = "";
         public string InvoicePath { get => _invoicePath; set { _invoicePath = value; OnPropertyChanged(nameof(InvoicePath)); } }
+
+        // Berechnungsmodus aus dem Verkaufsdialog und das Projekt, in dem verbucht wurde
+        private int _calcMode;
+        public int CalcMode { get => _calcMode; set { _calcMode = value; OnPropertyChanged(nameof(CalcMode)); } }
+
+        private string _designerGUID = "";
+        public string DesignerGUID { get => _designerGUID; set { _designerGUID = value; OnPropertyChanged(nameof(DesignerGUID)); } }
+
+        /// <summary>
+        /// Profit in cents (Profit is in whole currency units), as the booking toast reads it.
+        /// </summary>
+        [XmlIgnore] public long ProfitValue => (long)Math.Round(Profit * 100m);
+
+        private bool _isFlashing;
+        [XmlIgnore] public bool IsFlashing { get => _isFlashing; set { _isFlashing = value; OnPropertyChanged(nameof(IsFlashing)); } }
     }
 
     public class FeeProfile : ObservableObject

@@ -89,3 +89,19 @@ public class TopFlopEntry
     /// </summary>
     public string ValueString => (NetProfit < 0 ? "" : "+") + NetProfit.ToString("C");
 }
+
+/// <summary>
+/// Steuerliche Zuordnung einer Buchung für die EÜR (Einnahmen-Überschuss-Rechnung).
+/// </summary>
+public enum TaxCategory
+{
+    Income_Sales,
+    Income_Shipping,
+    Expense_Material,
+    Expense_Fees,
+    Expense_Shipping,
+    Expense_Packaging,
+    Expense_Tools,
+    Expense_Machines,
+    Expense_Operating
+}

@@ -5,6 +5,7 @@ using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
 
@@ -506,9 +507,12 @@ namespace MakersApp
 
         private void UpdateLogoText()
         {
-            var logoPart1 = this.FindControl<TextBlock>("txtLogoPart1");
-            var logoSymbol = this.FindControl<TextBlock>("txtLogoSymbol");
-            var logoPart2 = this.FindControl<TextBlock>("txtLogoPart2");
+            // The logo parts live in each LogoControl's own name scope (sidebar and splash).
+            foreach (var logo in this.GetLogicalDescendants().OfType<LogoControl>())
+            {
+            var logoPart1 = logo.FindControl<TextBlock>("txtLogoPart1");
+            var logoSymbol = logo.FindControl<TextBlock>("txtLogoSymbol");
+            var logoPart2 = logo.FindControl<TextBlock>("txtLogoPart2");
 
             if (logoPart1 != null && logoSymbol != null && logoPart2 != null)
             {
@@ -547,6 +551,7 @@ namespace MakersApp
                     logoSymbol.Classes.Clear();
                     logoSymbol.Foreground = GetResourceBrush("BrushPrimary");
                 }
+            }
             }
         }
 

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using MakersApp.Models;
 
 namespace MakersApp;
 

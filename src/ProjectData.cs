@@ -12,6 +12,7 @@ namespace MakersApp;
 public class ProjectVariant : ObservableObject
 {
     public string Id { get; set; } = Guid.NewGuid().ToString();
+    [XmlIgnore] public string VariantId => Id;
     
     private string _name = "Original";
     public string Name { get => _name; set { _name = value; OnPropertyChanged(); } }
@@ -48,6 +49,16 @@ public class ProjectData : ObservableObject
     
     private string _notes = "";
     public string Notes { get => _notes; set { _notes = value; OnPropertyChanged(); } }
+
+    // Auftrag / Kunde aus den Projekteinstellungen
+    public string OrderNumber { get; set; } = "";
+    public string DetailedAddress { get; set; } = "";
+
+    // Prototyp: Material wird direkt aus dem Werkstattbestand genommen
+    public bool IsPrototype { get; set; }
+
+    // Zuletzt im Editor aktive Variante (ProjectVariant.Id)
+    public string LastActiveVariantId { get; set; } = "";
 
     private string _status = "Idee";
     public string Status 

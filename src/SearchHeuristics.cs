@@ -209,7 +209,7 @@ namespace MakersApp
             };
         }
 
-        private static MaterialCategory MapCalcMethodToCategory(string? calcMethod)
+        internal static MaterialCategory MapCalcMethodToCategory(string? calcMethod)
         {
             return calcMethod switch
             {

@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using MakersApp.Models;
 using MakersApp.ViewModels;
 
 namespace MakersApp;

@@ -5,10 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
-using Material.Icons;
-using Material.Icons.Avalonia;
-using MsBox.Avalonia;
-using MsBox.Avalonia.Enums;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.LogicalTree;
@@ -27,8 +23,6 @@ namespace MakersApp;
 
 public partial class ViewEditor : UserControl
 {
-    public ViewEditor() { InitializeComponent(); }
-
     private string? linkedItemLink = null;
     private string? draggedItem = null;
 

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using MakersApp.Controls;
 using MakersApp.ViewModels;
 
 namespace MakersApp;

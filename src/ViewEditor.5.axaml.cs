@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using MakersApp.Models;
 using MakersApp.ViewModels;
 
 namespace MakersApp

@@ -1,7 +1,4 @@
 using Avalonia.Input.Platform;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;

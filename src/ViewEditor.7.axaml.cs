@@ -224,5 +224,40 @@ namespace MakersApp
 
             return card;
         }
+
+        // Öffnet den Verkaufsdialog: neu (editSale null) oder für einen vorhandenen Verkauf
+        private void OpenSaleDialog(SaleEntry? editSale)
+        {
+            var overlaySale = this.FindControl<DialogSale>("OverlaySale");
+            if (overlaySale == null) return;
+            CalculateTotals();
+            overlaySale.Setup(editSale, _lastCalculatedTotalCost, _project, _activeVariant.Name);
+            ShowSaleOverlay(overlaySale);
+        }
+
+        private void ShowSaleOverlay(Control overlay)
+        {
+            if (OverlayContainer != null) OverlayContainer.IsVisible = true;
+            if (MainContent != null) { MainContent.Opacity = 0.4; MainContent.IsEnabled = false; }
+            overlay.IsVisible = true;
+        }
+
+        private void BtnBookSale_Click(object? sender, RoutedEventArgs e) => OpenSaleDialog(null);
+
+        private void BtnGenerateInvoice_Click(object? sender, RoutedEventArgs e)
+        {
+            var overlayInvoicePreview = this.FindControl<DialogInvoicePreview>("OverlayInvoicePreview");
+            if ((sender as Control)?.DataContext is not SaleEntry sale || overlayInvoicePreview == null) return;
+            _currentInvoiceSale = sale;
+            overlayInvoicePreview.Setup(sale, false);
+            ShowSaleOverlay(overlayInvoicePreview);
+        }
+
+        private void BtnEditSale_Click(object? sender, RoutedEventArgs e)
+        {
+            if ((sender as Control)?.DataContext is SaleEntry sale) OpenSaleDialog(sale);
+        }
+
+        private void BtnDeleteSale_Click(object? sender, RoutedEventArgs e) => OnDeleteSaleClick(sender, e);
     }
 }

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text; 
 using Avalonia.Media;
 using Avalonia.Layout;
-using Avalonia.VisualTree;
+using Avalonia.Platform.Storage;
 
 namespace MakersApp
 {
@@ -52,22 +52,11 @@ namespace MakersApp
                     var trimmed = part.Trim();
                     if (!string.IsNullOrEmpty(trimmed)) VM.FinanceSearchTerms.Add(trimmed);
                 }
-                // Customer and account searches always reset the category filter to "ALL"; only a
-                // general search takes the category from the main form.
+                // Every search target resets the category filter to "ALL".
                 if (VM.CurrentFinanceTargetType == "CUSTOMER") VM.FilterCategory = "ALL";
                 else if (VM.CurrentFinanceTargetType == "ACCOUNT") VM.FilterCategory = "ALL";
-                else
-                {
-                    // When no main form is found, FilterCategory keeps its previous value.
-                    var mainForm = FindMainForm() as MainForm;
-                    if (mainForm != null)
-                    {
-                        var catName = mainForm.CmbCategory.SelectedItem as string;
-                        // Maps the display names in the main form's category box to filter codes;
-                        // an unmatched or null name becomes "ALL".
-                        VM.FilterCategory = catName switch { "전체" => "ALL", "사업비" => "BIZ", "기부금" => "DONATION", "회비입금" => "MEMBERSHIP", "원금상환" => "REPAY_PRINCIPAL", "이자상환" => "REPAY_INTEREST", "기타" => "OTHER", _ => "ALL" };
-                    }
-                }
+                // The main window has no category picker, so a general search covers all categories.
+                else VM.FilterCategory = "ALL";
                 // Runs the search before restyling the analysis button, so the style reflects the
                 // new search state.
                 VM.FinanceSearchCommand.Execute(null); UpdateAnalyzeButtonState();
@@ -79,18 +68,32 @@ namespace MakersApp
             if (VM != null) 
             { 
                 VM.GoToFinancePageCommand.Execute(null); 
-                // Returns to the top of the list after a page jump; this takes the first
-                // ScrollViewer under the control, which is the entry list.
-                var list = this.FindDescendantOfType<ScrollViewer>();
-                list?.ScrollToHome();
+                // Returns to the top of the entry list after a page jump.
+                FinanceListScroller.ScrollToHome();
             } 
         }
 
         private void BtnOpenReceipt_Click(object? sender, RoutedEventArgs e) 
         { 
-            // Only buttons whose Tag is bound to a FinanceItem open a receipt; the row button has
-            // no Tag and does nothing here.
-            if (sender is Button { Tag: FinanceItem f } && VM != null) VM.OpenReceiptCommand.Execute(f); 
+            // Only buttons whose Tag is bound to an entry open a receipt; the click stops here so
+            // the row button around it does not open the entry as well.
+            if (sender is Button { Tag: TransactionEntry f } && VM != null) VM.OpenReceiptCommand.Execute(f); 
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// Opens the source of the clicked entry: a sale's project in the editor, an expense in the
+        /// workshop.
+        /// </summary>
+        private void BtnTransaction_Click(object? sender, RoutedEventArgs e)
+        {
+            if (sender is not Button { DataContext: TransactionEntry entry } || FindMainForm() is not MainWindow main) return;
+            if (entry is GroupedSaleTransactionEntry { ProjectData: { } project })
+            {
+                DataService.CurrentProject = project;
+                main.MainContentArea.Content = new ViewEditor(project);
+            }
+            else main.MainContentArea.Content = new ViewWorkshop();
         }
         
         /// <summary>
@@ -103,11 +106,8 @@ namespace MakersApp
 
         public void UpdateAnalyzeButtonState() 
         { 
-            // Walks the first descendant at each level, so the button found is the first button in
-            // the first nested StackPanel under the first top Border. Reordering the header or
-            // dashboard markup changes which button this restyles, or makes the chain fail and
-            // silently skip the update.
-            if (this.FindDescendantOfType<Border>()?.FindDescendantOfType<Grid>()?.FindDescendantOfType<StackPanel>() is { } panel && panel.FindDescendantOfType<StackPanel>() is { } actionPanel && actionPanel.FindDescendantOfType<StackPanel>() is { } row && row.FindDescendantOfType<StackPanel>() is { } btnPanel && btnPanel.FindDescendantOfType<Button>() is { } analyzeBtn) 
+            // Restyles the analysis button of each dashboard card.
+            foreach (var analyzeBtn in new[] { BtnAnalyzeIncome, BtnAnalyzeExpense, BtnAnalyzeProfit }) 
             {
                 if (VM != null) 
                 {
@@ -138,36 +138,34 @@ namespace MakersApp
             { 
                 var sb = new StringBuilder(); 
                 sb.AppendLine($"=== [{VM.Str_Txt_Fin_BookTitle}] {VM.CurMonthStr} ==="); 
-                sb.AppendLine($"📅 {VM.Str_Export_Fin_IncomeSummary} : ₩ {VM.MonthlyIncome:N0}"); 
-                sb.AppendLine($"📅 {VM.Str_Export_Fin_ExpenseSummary} : ₩ {VM.MonthlyExpense:N0}"); 
-                sb.AppendLine($"📅 {VM.Str_Export_Fin_BalanceSummary} : ₩ {VM.MonthlyProfit:N0}");
+                sb.AppendLine($"📅 {VM.Str_Export_Fin_IncomeSummary} : {VM.MonthlyIncome:C}"); 
+                sb.AppendLine($"📅 {VM.Str_Export_Fin_ExpenseSummary} : {VM.MonthlyExpense:C}"); 
+                sb.AppendLine($"📅 {VM.Str_Export_Fin_BalanceSummary} : {VM.MonthlyProfit:C}");
                 sb.AppendLine("-----------------------------------------------------------------------"); 
                 foreach (var i in items) 
                 {
-                    string category = i.Type == "Income" ? VM.Str_Fin_Income : VM.Str_Fin_Expense;
+                    string category = i.Type == "Einnahme" ? VM.Str_Fin_Income : VM.Str_Fin_Expense;
                     // The category name is added to each line only while search terms are set;
                     // without terms the line holds date, income or expense, description and
                     // amount.
-                    if (VM.FinanceSearchTerms.Any()) sb.AppendLine($"[{i.DateString}] [{category}] [{VM.GetIsoCategoryName(i.Category)}] {i.Description} : ₩ {i.Amount:N0}");
-                    else sb.AppendLine($"[{i.DateString}] [{category}] {i.Description} : ₩ {i.Amount:N0}");
+                    if (VM.FinanceSearchTerms.Any()) sb.AppendLine($"[{i.DateString}] [{category}] [{i.CategoryString}] {i.Description} : {i.Amount:C}");
+                    else sb.AppendLine($"[{i.DateString}] [{category}] {i.Description} : {i.Amount:C}");
                 }
                 sb.AppendLine("=======================================================================");
                 
                 var mainForm = FindMainForm();
-                var dlg = new SaveFileDialog 
+                var picked = await (mainForm ?? TopLevel.GetTopLevel(this))!.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
                 { 
                     Title = VM.Str_Ex_BookTxt, 
-                    InitialFileName = $"{VM.CurMonthStr}_{VM.Str_Txt_Fin_BookTitle}.txt", 
-                    Filters = new List<FileDialogFilter> 
+                    SuggestedFileName = $"{VM.CurMonthStr}_{VM.Str_Txt_Fin_BookTitle}.txt", 
+                    FileTypeChoices = new List<FilePickerFileType> 
                     { 
-                        new FileDialogFilter { Name = VM.Str_Doc_Fin_Excel, Extensions = new List<string> { "xls" } }, 
-                        new FileDialogFilter { Name = VM.Str_Doc_Fin_Text, Extensions = new List<string> { "txt" } }, 
-                        new FileDialogFilter { Name = VM.Str_Doc_Fin_Pdf, Extensions = new List<string> { "pdf" } } 
+                        new FilePickerFileType(VM.Str_Doc_Fin_Excel) { Patterns = new List<string> { "*.xls" } }, 
+                        new FilePickerFileType(VM.Str_Doc_Fin_Text) { Patterns = new List<string> { "*.txt" } }, 
+                        new FilePickerFileType(VM.Str_Doc_Fin_Pdf) { Patterns = new List<string> { "*.pdf" } } 
                     }
-                };
-                
-                // Without a main form, the dialog is owned by this control's own window.
-                var file = await dlg.ShowAsync(mainForm ?? TopLevel.GetTopLevel(this) as Window);
+                });
+                var file = picked?.TryGetLocalPath();
                 if (file != null) 
                 {
                     try 
@@ -185,14 +183,14 @@ namespace MakersApp
         }
 
         /// <summary>
-        /// Climbs the owner chain to the first MainForm, SettingForm or AuditMonitorForm; if none
+        /// Climbs the owner chain to the first MainWindow; if none
         /// is found it returns this control's top-level window, or null when the control is not in
         /// a window.
         /// </summary>
         private Window? FindMainForm() {
             var window = TopLevel.GetTopLevel(this) as Window;
             while (window != null) {
-                if (window is MainForm || window is SettingForm || window is AuditMonitorForm) return window;
+                if (window is MainWindow) return window;
                 window = window.Owner as Window;
             }
             var top = TopLevel.GetTopLevel(this) as Window;

@@ -154,7 +154,7 @@ namespace MakersApp
                 BindResource(option, ContentControl.ContentProperty, textKey);
                 if (isChecked)
                     option.IsChecked = true;
-                option.AddHandler(ToggleButton.CheckedEvent, Sort_Checked);
+                option.AddHandler(ToggleButton.IsCheckedChangedEvent, Sort_Checked);
                 option.Classes.Add("FilterPill");
                 sortPanel.Children.Add(option);
             }
@@ -219,8 +219,8 @@ namespace MakersApp
                 ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel
                 {
                     Orientation = Orientation.Horizontal,
-                    ItemHeight = 108,
-                    ItemWidth = 180
+                    ItemHeight = 260,
+                    ItemWidth = 340
                 }),
                 ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateProjectTile())
             };
@@ -287,7 +287,7 @@ namespace MakersApp
             var listProjectsTable = new ItemsControl
             {
                 Name = "listProjectsTable",
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateProjectRow())
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildProjectRow())
             };
             nameScope.Register("listProjectsTable", listProjectsTable);
             scrollTable.Content = listProjectsTable;

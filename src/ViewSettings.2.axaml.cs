@@ -1,21 +1,40 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Platform.Storage;
-using MakersApp.Services;
+using MakersApp.ViewModels;
 using CommunityToolkit.Mvvm.DependencyInjection; 
 
 namespace MakersApp;
 
 public partial class ViewSettings : UserControl
 {
+    public ViewSettings() : this(new SettingsViewModel())
+    {
+    }
+
     public ViewSettings(SettingsViewModel viewModel)
     {
         InitializeComponent();
         DataContext = viewModel;
+        listPlatforms.ItemTemplate = CreatePlatformRowTemplate();
+        listPlatforms.ItemsPanel = CreatePlatformListPanel();
+        listFees.ItemTemplate = new FuncDataTemplate<FeeItem>((_, _) => BuildFeeRow());
+        DetachedFromVisualTree += (_, _) => viewModel.Dispose();
+    }
+
+    private SettingsViewModel ViewModel => (SettingsViewModel)DataContext;
+
+    private void BtnAddFee_Click(object? sender, RoutedEventArgs e) => ViewModel.AddFee();
+
+    private void BtnDeleteFee_Click(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is FeeItem fee) ViewModel.DeleteFee(fee);
     }
 
     // Row shown for each fee in the fee list.

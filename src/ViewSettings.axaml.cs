@@ -80,5 +80,17 @@ namespace MakersApp
             // Spacing puts an even 10-unit gap between rows.
             return new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 10 });
         }
+
+        private void BtnAddPlatform_Click(object? sender, RoutedEventArgs e) => ViewModel.AddPlatform();
+
+        private void BtnEditPlatform_Click(object? sender, RoutedEventArgs e)
+        {
+            if ((sender as Control)?.DataContext is FeeProfile profile) ViewModel.SelectedProfile = profile;
+        }
+
+        private void BtnDeletePlatform_Click(object? sender, RoutedEventArgs e)
+        {
+            if ((sender as Control)?.DataContext is FeeProfile profile) ViewModel.DeletePlatform(profile);
+        }
     }
 }

@@ -10,9 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 
 namespace MakersApp
 {
@@ -23,7 +20,7 @@ namespace MakersApp
         /// tile's DataContext, which must be a material item exposing Name, CategoryDisplay,
         /// ContentInput, ReadableStock and ReadablePriceInfo; the caller assigns that DataContext.
         /// </summary>
-        private Button BuildMaterialTile()
+        private Button CreateMaterialTile()
         {
             var tile = new Button();
             tile.Classes.Add("GoldenTile");

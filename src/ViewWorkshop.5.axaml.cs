@@ -16,7 +16,7 @@ namespace MakersApp;
 
 public partial class ViewWorkshop : UserControl
 {
-    private Button BuildMachineTile()
+    private Button CreateMachineTile()
     {
         // Every binding below is relative to the DataContext, so the tile shows data only once a
         // machine object is assigned to it.

@@ -9,7 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 public partial class ViewWorkshop : UserControl
 {
-    private Button BuildInvestmentTile()
+    private Button CreateToolTile()
     {
         var tile = new Button();
         tile.Classes.Add("GoldenTile");

@@ -12,7 +12,7 @@ public partial class ViewWorkshop : UserControl
     /// Builds one tile with no DataContext of its own; the Date, Name and Cost bindings resolve
     /// against whatever DataContext the tile inherits or is given.
     /// </summary>
-    private Control BuildInvestmentTile()
+    private Control CreateGeneralTile()
     {
         var tile = new Button();
         tile.Classes.Add("GoldenTile");

@@ -66,21 +66,21 @@ public partial class ViewWorkshop : UserControl
         tabs.Items.Add(CreateTab("Icon_Machines", "Str_Workshop_Tab_MachinesIcon", CreateAssetPage(
             "Str_Workshop_Desc_Machines", BtnAddMachine_Click, "Str_Dialog_Machine_Title", "Machine",
             "listMachines", "listMachinesTable",
-            new FuncTemplate<Panel>(CreateMachineTilesPanel),
+            new FuncTemplate<Panel>(BuildWrapItemsPanel),
             new FuncDataTemplate<Machine>((_, _) => CreateMachineTile()),
-            new FuncDataTemplate<Machine>((_, _) => CreateMachineRow()),
+            MachineRowTemplate,
             nameScope)));
         tabs.Items.Add(CreateTab("Icon_Tools", "Str_Workshop_Tab_ToolsIcon", CreateAssetPage(
             "Str_Workshop_Desc_Tools", BtnAddTool_Click, "Str_Workshop_Btn_AddTool", "Tool",
             "listToolsGrid", "listTools",
-            new FuncTemplate<Panel>(CreateToolTilesPanel),
+            new FuncTemplate<Panel>(BuildWrapItemsPanel),
             new FuncDataTemplate<Investment>((_, _) => CreateToolTile()),
             new FuncDataTemplate<Investment>((_, _) => CreateToolRow()),
             nameScope)));
         tabs.Items.Add(CreateTab("Icon_Subscription", "Str_Workshop_Tab_GeneralIcon", CreateAssetPage(
             "Str_Workshop_Desc_Fixed", BtnAddGeneral_Click, "Str_Workshop_Btn_AddGen", "Gen",
             "listGeneralGrid", "listGeneral",
-            new FuncTemplate<Panel>(CreateGeneralTilesPanel),
+            new FuncTemplate<Panel>(BuildWrapItemsPanel),
             new FuncDataTemplate<Investment>((_, _) => CreateGeneralTile()),
             new FuncDataTemplate<Investment>((_, _) => CreateGeneralRow()),
             nameScope)));
@@ -196,7 +196,7 @@ public partial class ViewWorkshop : UserControl
         page.Children.Add(topBar);
 
         page.Children.Add(CreateTilesView("scrollGrid", "listMaterialsGrid", true,
-            new FuncTemplate<Panel>(CreateMaterialTilesPanel),
+            new FuncTemplate<Panel>(BuildWrapItemsPanel),
             new FuncDataTemplate<GlobalMaterial>((_, _) => CreateMaterialTile()),
             nameScope));
 
@@ -279,7 +279,7 @@ public partial class ViewWorkshop : UserControl
         {
             pill.IsChecked = true;
         }
-        pill.AddHandler(ToggleButton.CheckedEvent, Filter_Checked);
+        pill.AddHandler(ToggleButton.IsCheckedChangedEvent, Filter_Checked);
         return pill;
     }
 

@@ -9,17 +9,201 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
-using MakersApp.Data;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using System.ComponentModel.Design;
+using System.Linq;
 using MakersApp.ViewModels;
 
 namespace MakersApp;
 
 public partial class ViewWorkshop : UserControl
 {
+    // Gewählte Filter-Pille im Lager (ihr Tag ist der Text-Schlüssel)
+    private string _materialFilter = "Str_Workshop_Filter_All";
+    private WorkshopMaterialRows? _materialRows;
+    private WorkshopInvestmentRows? _investmentRows;
+
     public ViewWorkshop()
     {
         // Erst initialisieren und dann die XAML-Datei laden und die Felder aus ihr binden
         InitializeComponent();
+
+        var overlayMachine = this.FindControl<DialogMachine>("OverlayMachine")!;
+        overlayMachine.OnSave += (s, m) => SaveAndReload();
+        overlayMachine.OnUpdate += (s, m) => SaveAndReload();
+        overlayMachine.OnCancel += (s, e) => CloseAllOverlays();
+
+        var overlayInvestment = this.FindControl<DialogInvestment>("OverlayInvestment")!;
+        overlayInvestment.OnSave += (s, args) =>
+        {
+            (args.IsTool ? DataService.CurrentWorkshop.Tools : DataService.CurrentWorkshop.GeneralInvestments).Add(args.Item);
+            SaveAndReload();
+        };
+        overlayInvestment.OnUpdate += (s, args) => SaveAndReload();
+        overlayInvestment.OnCancel += (s, e) => CloseAllOverlays();
+
+        var overlayMaterial = this.FindControl<DialogMaterial>("OverlayMaterial")!;
+        overlayMaterial.OnSaveGlobal += (s, mat) =>
+        {
+            if (!DataService.CurrentWorkshop.MaterialInventory.Contains(mat)) DataService.CurrentWorkshop.MaterialInventory.Add(mat);
+            SaveAndReload();
+        };
+        overlayMaterial.OnCancel += (s, e) => CloseAllOverlays();
+
+        LoadData();
+    }
+
+    /// <summary>Fills the tiles and tables of all four tabs from DataService.CurrentWorkshop.</summary>
+    private void LoadData()
+    {
+        var workshop = DataService.CurrentWorkshop;
+        ApplyCurrentFilter();
+        this.FindControl<ItemsControl>("listMachines")!.ItemsSource = workshop.MachinePool;
+        this.FindControl<ItemsControl>("listMachinesTable")!.ItemsSource = workshop.MachinePool;
+        this.FindControl<ItemsControl>("listToolsGrid")!.ItemsSource = workshop.Tools;
+        this.FindControl<ItemsControl>("listTools")!.ItemsSource = workshop.Tools;
+        this.FindControl<ItemsControl>("listGeneralGrid")!.ItemsSource = workshop.GeneralInvestments;
+        this.FindControl<ItemsControl>("listGeneral")!.ItemsSource = workshop.GeneralInvestments;
+    }
+
+    /// <summary>Shows the stock materials of the chosen filter pill in tiles and table.</summary>
+    private void ApplyCurrentFilter()
+    {
+        MaterialCategory? category = _materialFilter switch
+        {
+            "Str_Workshop_Filter_Plates" => MaterialCategory.Plate,
+            "Str_Workshop_Filter_Profiles" => MaterialCategory.Profile,
+            "Str_Workshop_Filter_Parts" => MaterialCategory.Part,
+            "Str_Workshop_Filter_Fluids" => MaterialCategory.Fluid,
+            _ => null
+        };
+        var list = DataService.CurrentWorkshop.MaterialInventory.Where(m => category == null || m.Category == category).ToList();
+        this.FindControl<ItemsControl>("listMaterialsGrid")!.ItemsSource = list;
+        this.FindControl<ItemsControl>("listMaterialsTable")!.ItemsSource = list;
+    }
+
+    /// <summary>Called by the main window when the screen is left.</summary>
+    public void SaveData() => DataService.SaveWorkshop();
+
+    private void SaveAndReload()
+    {
+        DataService.SaveWorkshop();
+        LoadData();
+        CloseAllOverlays();
+    }
+
+    private void Filter_Checked(object? sender, RoutedEventArgs e)
+    {
+        if (sender is RadioButton { IsChecked: true, Tag: string filter })
+        {
+            _materialFilter = filter;
+            ApplyCurrentFilter();
+        }
+    }
+
+    // Umschalter Kacheln/Liste: der Name des Knopfes trägt das Suffix der Seite ("", "Machine", "Tool", "Gen")
+    private void ViewToggle_Click(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Control { Name: string name }) return;
+        bool showTable = name.StartsWith("btnToggleList");
+        string suffix = name.Substring(showTable ? "btnToggleList".Length : "btnToggleTiles".Length);
+        this.FindControl<ScrollViewer>("scrollGrid" + suffix)!.IsVisible = !showTable;
+        this.FindControl<Grid>("gridList" + suffix)!.IsVisible = showTable;
+    }
+
+    private void ShowOverlay(Control dialog)
+    {
+        this.FindControl<Grid>("OverlayContainer")!.IsVisible = true;
+        dialog.IsVisible = true;
+    }
+
+    private void CloseAllOverlays()
+    {
+        this.FindControl<Grid>("OverlayContainer")!.IsVisible = false;
+        this.FindControl<DialogMaterial>("OverlayMaterial")!.IsVisible = false;
+        this.FindControl<DialogMachine>("OverlayMachine")!.IsVisible = false;
+        this.FindControl<DialogInvestment>("OverlayInvestment")!.IsVisible = false;
+        this.FindControl<DialogConfirm>("OverlayConfirm")!.IsVisible = false;
+        var mainContent = this.FindControl<Grid>("MainContent")!;
+        mainContent.Opacity = 1;
+        mainContent.IsEnabled = true;
+    }
+
+    private void OverlayBackground_PointerPressed(object? sender, PointerPressedEventArgs e) => CloseAllOverlays();
+
+    // Klicks im Dialog erreichen den Hintergrund nicht
+    private void Content_PointerPressed(object? sender, PointerPressedEventArgs e) => e.Handled = true;
+
+    private string GetResString(string key, string fallback)
+    {
+        if (Application.Current?.Resources.TryGetValue(key, out var val) == true && val is string s) return s;
+        return fallback;
+    }
+
+    private void BtnAddMaterial_Click(object? sender, RoutedEventArgs e)
+    {
+        var dialog = this.FindControl<DialogMaterial>("OverlayMaterial")!;
+        dialog.SetupGlobal(null);
+        ShowOverlay(dialog);
+    }
+
+    internal void BtnEditMaterial_Click(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is not GlobalMaterial mat) return;
+        var dialog = this.FindControl<DialogMaterial>("OverlayMaterial")!;
+        dialog.SetupGlobal(mat);
+        ShowOverlay(dialog);
+    }
+
+    // Der Löschknopf liegt in der Kachel: der Klick darf nicht auch den Bearbeiten-Dialog öffnen
+    internal void BtnActionDeleteMaterial_Click(object? sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        DeleteMaterial_Click(sender, e);
+    }
+
+    private void BtnAddMachine_Click(object? sender, RoutedEventArgs e)
+    {
+        var dialog = this.FindControl<DialogMachine>("OverlayMachine")!;
+        dialog.Setup(DataService.CurrentWorkshop, "");
+        ShowOverlay(dialog);
+    }
+
+    private void BtnAddTool_Click(object? sender, RoutedEventArgs e) => OpenInvestmentDialog(null, true);
+
+    private void BtnAddGeneral_Click(object? sender, RoutedEventArgs e) => OpenInvestmentDialog(null, false);
+
+    internal void BtnEditInvestment_Click(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is Investment inv)
+            OpenInvestmentDialog(inv, DataService.CurrentWorkshop.Tools.Contains(inv));
+    }
+
+    internal void BtnDeleteInvestment_Click(object? sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        DeleteInvestment_Click(sender, e);
+    }
+
+    private void OpenInvestmentDialog(Investment? item, bool isTool)
+    {
+        var dialog = this.FindControl<DialogInvestment>("OverlayInvestment")!;
+        if (item == null) dialog.ViewModel.SetupNew(isTool);
+        else dialog.ViewModel.SetupEdit(item, isTool);
+        ShowOverlay(dialog);
+    }
+
+    // Tabellenzeilen: das Markup von ViewWorkshop.axaml (Lager), ViewWorkshop.2.axaml (Werkzeuge), XamlClosure_19 (Fixkosten)
+    private Control CreateMaterialRow() => (_materialRows ??= new WorkshopMaterialRows(this)).RowTemplate.Build(null)!;
+
+    private Control CreateToolRow() => (_investmentRows ??= new WorkshopInvestmentRows(this)).RowTemplate.Build(null)!;
+
+    private Control CreateGeneralRow()
+    {
+        var services = new ServiceContainer();
+        services.AddService(typeof(ViewWorkshop), this);
+        return (Control)XamlClosure_19.Build_12(services);
     }
 
     // Vorlage für eine Maschinenzeile: Bearbeiten-Button mit Symbol, Name, Kaufdatum und Anschaffungskosten, daneben Löschen-Button
@@ -158,9 +342,54 @@ public partial class ViewWorkshop : UserControl
 
     private void BtnEditMachine_Click(object? sender, RoutedEventArgs e)
     {
+        if ((sender as Control)?.DataContext is not Machine machine) return;
+        var dialog = this.FindControl<DialogMachine>("OverlayMachine")!;
+        dialog.SetupEdit(DataService.CurrentWorkshop, machine);
+        ShowOverlay(dialog);
     }
 
     private void BtnActionDeleteMachine_Click(object? sender, RoutedEventArgs e)
     {
+        e.Handled = true;
+        DeleteMachine_Click(sender, e);
     }
+}
+
+/// <summary>
+/// ViewWorkshop.axaml: the row template of the stock materials table (and the ListRowBtn style).
+/// The view builds its layout in code and takes only the template from here.
+/// </summary>
+public partial class WorkshopMaterialRows : UserControl
+{
+    private readonly ViewWorkshop _owner;
+
+    public WorkshopMaterialRows(ViewWorkshop owner)
+    {
+        _owner = owner;
+        InitializeComponent();
+    }
+
+    public IDataTemplate RowTemplate => this.GetLogicalDescendants().OfType<ItemsControl>().First().ItemTemplate!;
+
+    private void BtnEditMaterial_Click(object? sender, RoutedEventArgs e) => _owner.BtnEditMaterial_Click(sender, e);
+    private void BtnActionDeleteMaterial_Click(object? sender, RoutedEventArgs e) => _owner.BtnActionDeleteMaterial_Click(sender, e);
+}
+
+/// <summary>
+/// ViewWorkshop.2.axaml: the row template of the tools table; the view takes only the template.
+/// </summary>
+public partial class WorkshopInvestmentRows : UserControl
+{
+    private readonly ViewWorkshop _owner;
+
+    public WorkshopInvestmentRows(ViewWorkshop owner)
+    {
+        _owner = owner;
+        InitializeComponent();
+    }
+
+    public IDataTemplate RowTemplate => this.GetLogicalDescendants().OfType<ItemsControl>().First().ItemTemplate!;
+
+    private void BtnEditInvestment_Click(object? sender, RoutedEventArgs e) => _owner.BtnEditInvestment_Click(sender, e);
+    private void BtnDeleteInvestment_Click(object? sender, RoutedEventArgs e) => _owner.BtnDeleteInvestment_Click(sender, e);
 }

@@ -9,7 +9,7 @@ namespace MakersApp.Dialog;
 /// Modal update prompt; closes with true for install now and false for later, so callers awaiting
 /// ShowDialog&lt;bool&gt; get that choice.
 /// </summary>
-public class DialogUpdateAvailable : Window
+public partial class DialogUpdateAvailable : Window
 {
     public DialogUpdateAvailable()
     {

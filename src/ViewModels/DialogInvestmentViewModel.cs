@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace MakersApp.ViewModels
 {
-    public partial class DialogInvestmentViewModel : ObservableObject
+    public partial class DialogInvestmentViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
         [ObservableProperty] private string _name = "";
         [ObservableProperty] private string _costText = "";

@@ -5,11 +5,10 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using MakersApp.Views;
 
 namespace MakersApp.ViewModels
 {
-    public partial class DialogMachineViewModel : ObservableObject
+    public partial class DialogMachineViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
         [ObservableProperty] private string _name = "";
         [ObservableProperty] private string _powerText = "1000";

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace MakersApp.ViewModels
 {
-    public partial class DialogNewProjectViewModel : ObservableObject
+    public partial class DialogNewProjectViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
         [ObservableProperty] private string _name = "";
         [ObservableProperty] private string _watermark = "";

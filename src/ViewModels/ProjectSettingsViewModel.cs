@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MakersApp.ViewModels
 {
-    public partial class ProjectSettingsViewModel : ObservableObject
+    public partial class ProjectSettingsViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
         [ObservableProperty] private string _projectName = "";
         [ObservableProperty] private DateTime _createdAt = DateTime.Now;

@@ -8,7 +8,7 @@ using Avalonia;
 
 namespace MakersApp.ViewModels
 {
-    public partial class WorkStepFormViewModel : ObservableObject
+    public partial class WorkStepFormViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
         // ==========================================
         // GLOBALER AKTIVITÄTEN-KATALOG
