@@ -34,7 +34,7 @@ public static class DataService
     private static readonly object _saveLock = new();
 
     public static string DataFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MakersApp");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MakersApp");
     private static string SettingsFile => Path.Combine(DataFolder, "settings.xml");
     private static string WorkshopFile => Path.Combine(DataFolder, "workshop.xml");
     private static string ProjectsFolder => Path.Combine(DataFolder, "Projects");

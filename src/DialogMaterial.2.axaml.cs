@@ -30,7 +30,7 @@ namespace MakersApp
                 // Wraps a ReflectionBindingExtension so the path is resolved at runtime by
                 // reflection against the data context; a misspelt path fails silently rather than
                 // at build time.
-                Binding Reflect(string path, IValueConverter converter = null)
+                ReflectionBinding Reflect(string path, IValueConverter converter = null)
                 {
                     var extension = new ReflectionBindingExtension(path);
                     extension.Converter = converter;
@@ -39,7 +39,7 @@ namespace MakersApp
 
                 // DynamicResource bindings follow theme or language changes while the tile is
                 // alive, unlike values resolved once.
-                IBinding Resource(string key) => new DynamicResourceExtension(key).ProvideValue(serviceProvider);
+                BindingBase Resource(string key) => new DynamicResourceExtension(key).ProvideValue(serviceProvider);
 
                 var root = new Panel();
 

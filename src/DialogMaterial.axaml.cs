@@ -1,12 +1,15 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using System;
+using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
-using System.Text.RegularExpressions;
 using MakersApp.Core;
 using MakersApp.ViewModels;
 
@@ -14,6 +17,260 @@ namespace MakersApp
 {
     public partial class DialogMaterial : UserControl
     {
+        /// <summary>The dialog's view model, also its DataContext (the tile commands live on it).</summary>
+        public MaterialFormViewModel FormViewModel { get; } = new MaterialFormViewModel();
+
+        /// <summary>Project mode: a new position (not yet in the variant) or the edited one.</summary>
+        public event EventHandler<MaterialPosition>? OnSaveProject;
+        public event EventHandler<MaterialPosition>? OnUpdateProject;
+        public event EventHandler<MaterialPosition>? OnSaveProjectAndAddWorkStep;
+        /// <summary>Workshop mode: the new material (not yet in MaterialInventory) or the edited one.</summary>
+        public event EventHandler<GlobalMaterial>? OnSaveGlobal;
+        public event EventHandler? OnCancel;
+
+        private bool _isLoading;
+        private bool _isAutoAssigning;
+        private bool _isUpdatingVisualizer;
+        private string? _prefillName;
+        private string? _prefillUnit;
+        // Eigene Vorlage: Zielordner und (beim Bearbeiten) ihre ID
+        private string _customTargetPath = "";
+        private string? _editingCustomId;
+        private readonly TileServices _tileServices;
+
+        public DialogMaterial()
+        {
+            InitializeComponent();
+            DataContext = FormViewModel;
+            _tileServices = new TileServices(this);
+
+            var list = this.FindControl<ItemsControl>("lstCatalogue");
+            if (list != null) list.ItemTemplate = new FuncDataTemplate<PresetItem>((item, scope) => (Control)XamlClosure_6.Build_6(_tileServices));
+
+            FormViewModel.TileOpened += (s, item) =>
+            {
+                _customTargetPath = "";
+                _editingCustomId = null;
+                ShowFinalInput(item);
+                if (item.IsCustom) ApplyCustomValues(item);
+            };
+            FormViewModel.CustomEditRequested += (s, item) =>
+            {
+                _customTargetPath = item.Path;
+                ShowFinalInput(item);
+                ApplyCustomValues(item);
+                _editingCustomId = item.ID;
+            };
+            FormViewModel.CategoryApplied += (s, cat) => { if (!_isLoading && FormViewModel.IsInputVisible) { UpdateDimensionPanels(cat); SourceMode_Changed(null, null); } };
+        }
+
+        /// <summary>Opens the dialog for a project: the catalogue for a new position, the form for an existing one.</summary>
+        public void OpenForProject(MaterialPosition? existing, string? prefillName = null, string? prefillUnit = null)
+        {
+            FormViewModel.IsProjectMode = true;
+            FormViewModel.EditingGlobalMaterial = null;
+            FormViewModel.EditingProjectMaterial = existing;
+            Open(prefillName, prefillUnit);
+            if (existing == null) return;
+
+            ShowFinalInput(new PresetItem
+            {
+                ID = string.IsNullOrEmpty(existing.LinkedGlobalMaterialName) ? "CUSTOM_BASE" : "STOCKITEM",
+                Name = existing.Name, DefaultName = existing.Name, DefaultUnit = existing.Unit, TargetCategory = existing.Category
+            });
+            _isLoading = true;
+            var vm = FormViewModel;
+            vm.Unit = existing.Unit;
+            vm.StockDim1 = existing.StockDim1; vm.StockDim2 = existing.StockDim2;
+            vm.UsageDim1 = existing.UsageDim1; vm.UsageDim2 = existing.UsageDim2;
+            vm.InputPrice = existing.BasePriceFromInventory.ToString("0.00");
+            vm.QuantityInput = existing.QuantityInput;
+            vm.IsYieldEnabled = existing.Yield > 1;
+            vm.YieldInput = existing.Yield.ToString("0.##");
+            vm.IsCutFull = existing.CutStrategy == 1;
+            vm.SourceMode = existing.SourceMode;
+            vm.HasDeviatingStock = existing.HasDeviatingStock;
+            vm.IsStockItem = !string.IsNullOrEmpty(existing.LinkedGlobalMaterialName);
+            if (existing.Category == MaterialCategory.Fluid) vm.CategoryIndex = IsMassUnit(existing.Unit) ? 4 : 3;
+            vm.SyncDimensionsIfRequired();
+            _isLoading = false;
+            SourceMode_Changed(null, null);
+            UpdateDimensionPanels(existing.Category);
+        }
+
+        /// <summary>Opens the dialog for the workshop inventory: new material or the edited one.</summary>
+        public void SetupGlobal(GlobalMaterial? existing)
+        {
+            FormViewModel.IsProjectMode = false;
+            FormViewModel.EditingProjectMaterial = null;
+            FormViewModel.EditingGlobalMaterial = existing;
+            Open(null, null);
+            if (existing == null) return;
+
+            ShowFinalInput(new PresetItem { ID = "CUSTOM_BASE", Name = existing.Name, DefaultName = existing.Name, DefaultUnit = existing.Unit, TargetCategory = existing.Category });
+            _isLoading = true;
+            var vm = FormViewModel;
+            vm.Unit = existing.Unit;
+            var parts = (existing.ContentInput ?? "").Split('*', 'x', 'X', '×');
+            vm.StockDim1 = parts[0].Trim();
+            vm.StockDim2 = parts.Length > 1 ? parts[1].Trim() : "";
+            vm.InputPrice = existing.PackagePrice.ToString("0.00");
+            vm.StockCount = existing.InStock.ToString("0.##");
+            if (existing.Category == MaterialCategory.Fluid) vm.CategoryIndex = IsMassUnit(existing.Unit) ? 4 : 3;
+            vm.SyncDimensionsIfRequired();
+            _isLoading = false;
+            SourceMode_Changed(null, null);
+            UpdateDimensionPanels(existing.Category);
+        }
+
+        private void Open(string? prefillName, string? prefillUnit)
+        {
+            _prefillName = prefillName;
+            _prefillUnit = prefillUnit;
+            _customTargetPath = "";
+            _editingCustomId = null;
+            var txtName = this.FindControl<TextBox>("txtName");
+            if (txtName != null) txtName.Text = "";
+            FormViewModel.StartWizard();
+            IsVisible = true;
+        }
+
+        /// <summary>Stored values of an own template: content, price and usage sizes.</summary>
+        private void ApplyCustomValues(PresetItem item)
+        {
+            _isLoading = true;
+            var vm = FormViewModel;
+            var parts = (item.ContentInput ?? "").Split('*');
+            if (!string.IsNullOrEmpty(parts[0])) vm.StockDim1 = parts[0];
+            if (parts.Length > 1) vm.StockDim2 = parts[1];
+            if (!string.IsNullOrEmpty(item.UsageDim1)) vm.UsageDim1 = item.UsageDim1;
+            if (!string.IsNullOrEmpty(item.UsageDim2)) vm.UsageDim2 = item.UsageDim2;
+            if (item.PackagePrice > 0) vm.InputPrice = item.PackagePrice.ToString("0.00");
+            vm.SyncDimensionsIfRequired();
+            _isLoading = false;
+            UpdateDimensionPanels(item.TargetCategory);
+        }
+
+        public void SourceMode_Changed(object? sender, RoutedEventArgs? e)
+        {
+            if (_isLoading) return;
+            var vm = FormViewModel;
+            bool cut = vm.SelectedCategory == MaterialCategory.Plate || vm.SelectedCategory == MaterialCategory.Profile;
+            var chkCut = this.FindControl<CheckBox>("chkCutFull");
+            if (chkCut != null) chkCut.IsVisible = vm.IsProjectMode && cut;
+            // Lagergröße: frei bei eigenem Material und in der Werkstatt, bei Lagermaterial nur "abweichend"
+            var panel = this.FindControl<StackPanel>("panelOriginalDimensions");
+            if (panel != null) panel.IsEnabled = !vm.IsProjectMode || !vm.IsStockItem || vm.HasDeviatingStock;
+            UpdateVisualizer();
+        }
+
+        public void Slider_Changed(object? sender, RoutedEventArgs e) { if (!_isAutoAssigning && !_isLoading) UpdateVisualizer("slider"); }
+
+        public void BtnSave_Click(object? sender, RoutedEventArgs e) => Save(false);
+        public void BtnSaveAndWorkStep_Click(object? sender, RoutedEventArgs e) => Save(true);
+        public void BtnCancel_Click(object? sender, RoutedEventArgs e) => OnCancel?.Invoke(this, EventArgs.Empty);
+
+        private void Save(bool addWorkStep)
+        {
+            var vm = FormViewModel;
+            vm.SyncDimensionsIfRequired();
+            if (!vm.Validate()) return;
+            if (!vm.IsProjectMode)
+            {
+                OnSaveGlobal?.Invoke(this, vm.WriteGlobalMaterial());
+                return;
+            }
+            bool editing = vm.EditingProjectMaterial != null;
+            var pos = vm.WriteProjectMaterial();
+            if (addWorkStep) OnSaveProjectAndAddWorkStep?.Invoke(this, pos);
+            else if (editing) OnUpdateProject?.Invoke(this, pos);
+            else OnSaveProject?.Invoke(this, pos);
+        }
+
+        /// <summary>"Als eigene Vorlage speichern": the form goes to the own templates (the open own folder).</summary>
+        public void BtnSaveTemplate_Click(object? sender, RoutedEventArgs e)
+        {
+            var vm = FormViewModel;
+            vm.SyncDimensionsIfRequired();
+            if (!vm.Validate()) return;
+            EnsurePathExistsAndSavePreset(_customTargetPath, vm.BuildTemplateMaterial(), false, _editingCustomId);
+            vm.ValidationMessage = GetResString("Str_Dialog_Mat_TemplateSaved", "Als eigene Vorlage gespeichert.");
+            vm.RefreshKeepingFolder();
+        }
+
+        /// <summary>Add panel: a new own entry opens the form with the typed name.</summary>
+        public void BtnAddEntry_Click(object? sender, RoutedEventArgs e)
+        {
+            var vm = FormViewModel;
+            if (string.IsNullOrWhiteSpace(vm.NewEntryName)) return;
+            string path = vm.CurrentCustomPath;
+            _prefillName = MaterialFormViewModel.FormatMaterialName(vm.NewEntryName);
+            vm.IsAddPanelVisible = false;
+            ShowFinalInput(new PresetItem { ID = "CUSTOM_BASE", Name = _prefillName, TargetCategory = MaterialCategory.Part, DefaultUnit = "Stk" });
+            _customTargetPath = path;
+            _editingCustomId = null;
+        }
+
+        /// <summary>Add panel: a new own folder in the open own folder.</summary>
+        public void BtnAddFolder_Click(object? sender, RoutedEventArgs e)
+        {
+            var vm = FormViewModel;
+            if (string.IsNullOrWhiteSpace(vm.NewEntryName)) return;
+            string path = vm.CurrentCustomPath;
+            EnsurePathExistsAndSavePreset((path.Length > 0 ? path + "/" : "") + vm.NewEntryName.Trim(), null, true);
+            vm.IsAddPanelVisible = false;
+            vm.RefreshKeepingFolder();
+        }
+
+        private static string GetResString(string key, string fallback)
+        {
+            return Avalonia.Application.Current?.Resources[key]?.ToString() ?? fallback;
+        }
+
+        /// <summary>
+        /// Services the tile template (Build_6) asks for: the resource lookup through the
+        /// application, the dialog's name scope (#btnEditMode) and type names ($parent[UserControl]).
+        /// </summary>
+        private sealed class TileServices : IServiceProvider, IAvaloniaXamlIlParentStackProvider, IXamlTypeResolver
+        {
+            private readonly DialogMaterial _owner;
+            public TileServices(DialogMaterial owner) { _owner = owner; }
+
+            public IEnumerable<object> Parents => Application.Current != null ? new object[] { Application.Current } : Array.Empty<object>();
+
+            public Type Resolve(string qualifiedTypeName) => qualifiedTypeName switch
+            {
+                "UserControl" => typeof(UserControl),
+                _ => typeof(Control).Assembly.GetType("Avalonia.Controls." + qualifiedTypeName) ?? typeof(Control)
+            };
+
+            public object? GetService(Type serviceType)
+            {
+                if (serviceType == typeof(INameScope)) return NameScope.GetNameScope(_owner);
+                if (serviceType.IsInstanceOfType(this)) return this;
+                return null;
+            }
+        }
+
+        private partial class XamlClosure_6
+        {
+            /// <summary>Items panel of a tile's tag list.</summary>
+            public static object Build_7(IServiceProvider serviceProvider) => new WrapPanel { Orientation = Orientation.Horizontal };
+
+            /// <summary>One tag chip.</summary>
+            public static object Build_8(IServiceProvider serviceProvider)
+            {
+                var text = new TextBlock { FontSize = 10, Foreground = Brushes.White };
+                text.Bind(TextBlock.TextProperty, new ReflectionBindingExtension("").ProvideValue(serviceProvider));
+                return new Border
+                {
+                    Background = new SolidColorBrush(Color.FromArgb(0x40, 0, 0, 0)),
+                    CornerRadius = new Avalonia.CornerRadius(6), Padding = new Avalonia.Thickness(6, 1),
+                    Margin = new Avalonia.Thickness(0, 0, 4, 2), Child = text
+                };
+            }
+        }
+
     private void ShowFinalInput(PresetItem item)
     {
         // Both flags stay raised while fields are filled so the TextChanged, input and deviation
@@ -29,7 +286,7 @@ namespace MakersApp
         FormViewModel.FinalPreset = item;
 
         var lblTitle = this.FindControl<TextBlock>("lblTitle");
-        var toggleEdit = this.FindControl<Avalonia.Controls.Primitives.ToggleButton>("btnToggleEdit");
+        var toggleEdit = this.FindControl<Avalonia.Controls.Primitives.ToggleButton>("btnEditMode");
 
         FormViewModel.IsWizardVisible = false;
         FormViewModel.IsInputVisible = true;
@@ -129,6 +386,7 @@ namespace MakersApp
                 if (globalMat != null)
                 {
                     FormViewModel.InputPrice = globalMat.PackagePrice.ToString("0.00");
+                    FormViewModel.StockCount = globalMat.InStock.ToString("0.##");
                     
                     // Sheet content is stored as "width*height", e.g. "3500*2500" gives usage 3500
                     // by 2500; the slider maximums are raised to those sizes first so the slider
@@ -138,10 +396,12 @@ namespace MakersApp
                         var parts = globalMat.ContentInput.Split('*');
                         // 3500 and 2500 are used only when the split yields fewer parts; a string
                         // containing "*" always yields at least two.
-                        double w = parts.Length > 0 ? UnitSystem.ParseMath(parts[0]) : 3500;
-                        double h = parts.Length > 1 ? UnitSystem.ParseMath(parts[1]) : 2500;
+                        double w = parts.Length > 0 ? (double)UnitSystem.ParseMath(parts[0]) : 3500;
+                        double h = parts.Length > 1 ? (double)UnitSystem.ParseMath(parts[1]) : 2500;
                         FormViewModel.UsageDim1 = w.ToString("0");
                         FormViewModel.UsageDim2 = h.ToString("0");
+                        // Die Lagergröße ist die Packung des Werkstattmaterials
+                        FormViewModel.StockDim1 = FormViewModel.UsageDim1; FormViewModel.StockDim2 = FormViewModel.UsageDim2;
                         
                         // --- FIX: Slider-Limits beim Preset-Match aktualisieren! ---
                         FormViewModel.Dim1Maximum = Math.Max(w, 1);
@@ -151,8 +411,9 @@ namespace MakersApp
                     }
                     else
                     {
-                        double val = UnitSystem.ParseMath(globalMat.ContentInput);
+                        double val = (double)UnitSystem.ParseMath(globalMat.ContentInput);
                         FormViewModel.UsageDim1 = val.ToString("0");
+                        FormViewModel.StockDim1 = FormViewModel.UsageDim1;
                         
                         // --- FIX: Slider-Limits beim Preset-Match aktualisieren! ---
                         FormViewModel.Dim1Maximum = Math.Max(val, 1);
@@ -166,10 +427,10 @@ namespace MakersApp
                 
                 // Null sizes parse as "0"; slider values are set first and RefreshSliderBounds
                 // then derives limits from them.
-                double sd1 = UnitSystem.ParseMath(FormViewModel.StockDim1 ?? "0");
-                double sd2 = UnitSystem.ParseMath(FormViewModel.StockDim2 ?? "0");
-                double u1 = UnitSystem.ParseMath(usageDef.Dim1 ?? "0");
-                double u2 = UnitSystem.ParseMath(usageDef.Dim2 ?? "0");
+                double sd1 = (double)UnitSystem.ParseMath(FormViewModel.StockDim1 ?? "0");
+                double sd2 = (double)UnitSystem.ParseMath(FormViewModel.StockDim2 ?? "0");
+                double u1 = (double)UnitSystem.ParseMath(usageDef.Dim1 ?? "0");
+                double u2 = (double)UnitSystem.ParseMath(usageDef.Dim2 ?? "0");
 
                 FormViewModel.UsageDim1SliderValue = u1; FormViewModel.StockDim1SliderValue = sd1;
                 FormViewModel.UsageDim2SliderValue = u2; FormViewModel.StockDim2SliderValue = sd2;
@@ -337,7 +598,12 @@ namespace MakersApp
         }
 
         public void CutMode_Changed(object sender, RoutedEventArgs e) { UpdateVisualizer(); }
-        public void ToggleYield_Changed(object sender, RoutedEventArgs e) { UpdateVisualizer(); }
+        public void ToggleYield_Changed(object sender, RoutedEventArgs e)
+        {
+            var panelYieldInput = this.FindControl<StackPanel>("panelYieldInput");
+            if (panelYieldInput != null) panelYieldInput.IsVisible = (sender as CheckBox)?.IsChecked == true;
+            UpdateVisualizer();
+        }
         public void Yield_KeyUp(object sender, Avalonia.Input.KeyEventArgs e) { UpdateVisualizer(); }
         public void Input_Changed(object sender, RoutedEventArgs e) 
         { 

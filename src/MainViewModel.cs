@@ -145,11 +145,14 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         return FinanceSearchTerms.Any(term => fields.Any(f => f?.Contains(term, StringComparison.OrdinalIgnoreCase) == true));
     }
 
-    [RelayCommand]
-    private void PrevMonth() { TargetDate = TargetDate.AddMonths(-1); CurrentFinancePage = 1; Refresh(); }
+    // Ein anderer Monat beginnt auf Seite 1
+    partial void OnTargetDateChanged(DateTime value) { CurrentFinancePage = 1; StatusMessage = ""; Refresh(); }
 
     [RelayCommand]
-    private void NextMonth() { TargetDate = TargetDate.AddMonths(1); CurrentFinancePage = 1; Refresh(); }
+    private void PrevMonth() => TargetDate = TargetDate.AddMonths(-1);
+
+    [RelayCommand]
+    private void NextMonth() => TargetDate = TargetDate.AddMonths(1);
 
     [RelayCommand]
     private void FinanceSearch() { CurrentFinancePage = 1; Refresh(); OnPropertyChanged(nameof(IsFinanceSearchActive)); }
@@ -219,7 +222,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
     public string Str_Export_Fin_BalanceSummary => GetRes("Str_Export_Fin_BalanceSummary", "Gewinn / Verlust");
     public string Str_Fin_Income => GetRes("Str_Fin_Income", "Einnahme");
     public string Str_Fin_Expense => GetRes("Str_Fin_Expense", "Ausgabe");
-    public string Str_Ex_BookTxt => GetRes("Str_Ex_BookTxt", "📄 Monat exportieren");
+    public string Str_Ex_BookTxt => GetRes("Str_Ex_BookTxt", "📄 Exportieren");
     public string Str_Doc_Fin_Excel => GetRes("Str_Doc_Fin_Excel", "Excel-Tabelle (HTML)");
     public string Str_Doc_Fin_Text => GetRes("Str_Doc_Fin_Text", "Textdatei");
     public string Str_Doc_Fin_Pdf => GetRes("Str_Doc_Fin_Pdf", "PDF-Dokument");

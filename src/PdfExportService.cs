@@ -115,7 +115,7 @@ public static class PdfExportService
         decimal materialSum = 0m;
         foreach (var m in variant.Materials)
         {
-            w.Row(cols, 10, false, m.Name, $"{m.Quantity:0.##} {m.Unit}", m.TotalRowCost.ToString("C"));
+            w.Row(cols, 10, false, m.PrimaryDisplay, m.ReadableUsage, m.TotalRowCost.ToString("C"));
             materialSum += m.TotalRowCost;
         }
         w.Gap(12);
@@ -163,10 +163,14 @@ public static class PdfExportService
 
         public void Gap(double height) => _y += height;
 
+        // WinAnsi: der Text steht lesbar im PDF (Umlaute und € inbegriffen)
+        private static XFont Font(double size, bool bold)
+            => new XFont(SystemFontResolver.Family, size, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular, new XPdfFontOptions(PdfFontEncoding.WinAnsi));
+
         public void Line(string text, double size, bool bold = false)
         {
             if (string.IsNullOrWhiteSpace(text)) return;
-            var font = new XFont(SystemFontResolver.Family, size, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
+            var font = Font(size, bold);
             Ensure(size * 1.5);
             Gfx.DrawString(text, font, XBrushes.Black, new XRect(Margin, _y, Page.Width.Point - 2 * Margin, size * 1.5), XStringFormats.TopLeft);
             _y += size * 1.5;
@@ -179,7 +183,7 @@ public static class PdfExportService
 
         public void Row(double[] cols, double size, bool bold, params string[] cells)
         {
-            var font = new XFont(SystemFontResolver.Family, size, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
+            var font = Font(size, bold);
             Ensure(size * 1.6);
             double width = Page.Width.Point - 2 * Margin;
             for (int i = 0; i < cells.Length && i < cols.Length; i++)

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Xml.Serialization;
 
@@ -25,6 +27,41 @@ public class ProjectVariant : ObservableObject
     
     public ObservableCollection<MaterialPosition> Materials { get; set; } = new();
     public ObservableCollection<WorkStep> WorkSteps { get; set; } = new();
+
+    // Vom Editor berechneter Verkaufspreis in ganzen Euro
+    private int _finalCalculatedPrice;
+    [XmlIgnore] public int FinalCalculatedPrice { get => _finalCalculatedPrice; set { _finalCalculatedPrice = value; OnPropertyChanged(); } }
+
+    // Kacheln des Designers: vereinfachte Abbilder der Materialien und Arbeitsschritte
+    [XmlIgnore] public ObservableCollection<MaterialTile> MaterialTiles { get; } = new();
+    [XmlIgnore] public ObservableCollection<WorkStepTile> WorkStepTiles { get; } = new();
+
+    // Von den Arbeitsschritten verbrauchte Materialien; die Handler-Tabelle liest der Editor per Reflection
+    [XmlIgnore] public ObservableCollection<MaterialPosition> ExpandedWorkStepMaterialsCache { get; set; } = new();
+    [XmlIgnore] public ObservableCollection<MaterialPosition> ExpandedWorkStepMaterials => ExpandedWorkStepMaterialsCache;
+    private readonly Dictionary<NotifyCollectionChangedEventHandler, INotifyCollectionChanged> workStepMaterialHandlers = new();
+
+    public void RefreshMaterialComponentsCache() => OnPropertyChanged(nameof(ExpandedWorkStepMaterials));
+    public void RefreshCost() => OnPropertyChanged(nameof(Materials));
+    public void NotifyTotalsChanged() => OnPropertyChanged(nameof(FinalCalculatedPrice));
+}
+
+/// <summary>Kachel einer Materialposition: Name, Menge, Einheit (QuantityInput: verbrauchte Menge im Arbeitsschritt).</summary>
+public class MaterialTile
+{
+    public string Name { get; set; } = "";
+    public decimal Quantity { get; set; }
+    public string Unit { get; set; } = "";
+    public decimal QuantityInput { get; set; }
+}
+
+/// <summary>Kachel eines Arbeitsschritts mit Maschine und verbrauchten Materialien.</summary>
+public class WorkStepTile
+{
+    public string Description { get; set; } = "";
+    public int Minutes { get; set; }
+    public Machine Machine { get; set; }
+    public ObservableCollection<MaterialTile> UsedMaterials { get; } = new();
 }
 
 public class ProjectData : ObservableObject
@@ -32,7 +69,7 @@ public class ProjectData : ObservableObject
     public string Id { get; set; } = Guid.NewGuid().ToString();
 
     // Zuletzt geöffnet oder gespeichert (Sortierung "LastUsed")
-    private DateTime _lastUsedAt = DateTime.Now;
+    private DateTime _lastUsedAt = DateTime.MinValue;
     public DateTime LastUsedAt { get => _lastUsedAt; set { _lastUsedAt = value; OnPropertyChanged(); } }
 
     private string _projectName = "Unbenannt";
@@ -96,6 +133,8 @@ public class ProjectData : ObservableObject
     /// </summary>
     [XmlIgnore] public ObservableCollection<MaterialPosition> Materials => Variants.FirstOrDefault()?.Materials ?? new ObservableCollection<MaterialPosition>();
     [XmlIgnore] public ObservableCollection<WorkStep> WorkSteps => Variants.FirstOrDefault()?.WorkSteps ?? new ObservableCollection<WorkStep>();
+    [XmlIgnore] public ObservableCollection<MaterialTile> MaterialTiles => Variants.FirstOrDefault()?.MaterialTiles ?? new ObservableCollection<MaterialTile>();
+    [XmlIgnore] public ObservableCollection<WorkStepTile> WorkStepTiles => Variants.FirstOrDefault()?.WorkStepTiles ?? new ObservableCollection<WorkStepTile>();
 
     /// <summary>
     /// Counts variants beyond the first; never negative, also for an empty list.
@@ -117,6 +156,6 @@ public class ProjectData : ObservableObject
     // --- BACKWARDS COMPATIBILITY FOR OLD XML FILES ---
     [XmlElement("DesiredPrice")] public string LegacyDesiredPrice { get; set; } = "0";
     [XmlElement("IncludeLaborCosts")] public bool LegacyIncludeLaborCosts { get; set; } = true;
-    [XmlElement("Materials")] public ObservableCollection<MaterialPosition> LegacyMaterials { get; set; } = new();
-    [XmlElement("WorkSteps")] public ObservableCollection<WorkStep> LegacyWorkSteps { get; set; } = new();
+    [XmlArray("Materials")] public ObservableCollection<MaterialPosition> LegacyMaterials { get; set; } = new();
+    [XmlArray("WorkSteps")] public ObservableCollection<WorkStep> LegacyWorkSteps { get; set; } = new();
 }

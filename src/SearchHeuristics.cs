@@ -145,10 +145,10 @@ namespace MakersApp
                 }
             }
 
-            // Plain substring tests, so short tokens also fire inside longer words, e.g. "pla"
-            // inside "platte" makes "Sperrholzplatte" a filament in grams. The order of these
-            // blocks decides the category whenever several tokens match.
-            if (lowerInput.Contains("filament") || lowerInput.Contains("pla") || lowerInput.Contains("petg") || lowerInput.Contains("abs") || lowerInput.Contains("asa") || lowerInput.Contains("tpu") || lowerInput.Contains("nylon") || lowerInput.Contains("pacf") || lowerInput.Contains("flex"))
+            // Plain substring tests, so short tokens also fire inside longer words; "pla" counts
+            // only outside "plat…" so "Sperrholzplatte" or "Platine" is no filament. The order of
+            // these blocks decides the category whenever several tokens match.
+            if (lowerInput.Contains("filament") || (lowerInput.Contains("pla") && !lowerInput.Contains("plat")) || lowerInput.Contains("petg") || lowerInput.Contains("abs") || lowerInput.Contains("asa") || lowerInput.Contains("tpu") || lowerInput.Contains("nylon") || lowerInput.Contains("pacf") || lowerInput.Contains("flex"))
                 return ApplyUnitSystem(new HeuristicResult { Category = MaterialCategory.Fluid, DefaultUnit = "g" });
 
             if (lowerInput.Contains("resin") || lowerInput.Contains("harz") || lowerInput.Contains("öl") || lowerInput.Contains("oil") || lowerInput.Contains("spray") || lowerInput.Contains("reiniger") || lowerInput.Contains("aceton") || lowerInput.Contains("ipa") || lowerInput.Contains("farbe") || lowerInput.Contains("isopropanol") || lowerInput.Contains("firnis") || lowerInput.Contains("lack") || lowerInput.Contains("entfetter"))

@@ -337,6 +337,7 @@ namespace MakersApp
                         logoPath: previewDialog.LogoPath,
                         showShipping: previewDialog.ShowShipping
                     );
+                    _currentInvoiceSale.InvoicePath = filePath;
 
                     // Dialog schließen
                     var overlayConfirm = this.FindControl<DialogConfirm>("OverlayConfirm");

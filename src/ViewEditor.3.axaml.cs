@@ -16,6 +16,8 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Templates;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Avalonia;
 
 
 
@@ -29,7 +31,7 @@ public partial class ViewEditor : UserControl
 
 
     //der kleine dragger icon und das gerhen
-    private void Item_PointerPressed(object? sender, PointerPressedEventArgs e)
+    internal void Item_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var point = e.GetCurrentPoint(sender as Control);
         // Only a left-button press starts a drag; any other button leaves the event unhandled.
@@ -53,9 +55,10 @@ public partial class ViewEditor : UserControl
     }
 
     // dein partner item kann auch nur ein button sein anders geths net
-    private void Item_DragOver(object? sender, DragEventArgs e)
+    internal void Item_DragOver(object? sender, DragEventArgs e)
     {
         e.DragEffects = DragDropEffects.Move;
+        createLinkModification((e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault(), out linkedItemLink);
 
         // A missing link, or one equal to the dragged item, refuses the drop, so a tile cannot be
         // dropped onto itself.
@@ -76,26 +79,22 @@ public partial class ViewEditor : UserControl
         }
     }
 
-    private void Item_DragLeave(object? sender, DragEventArgs e)
+    internal void Item_DragLeave(object? sender, DragEventArgs e)
     {
 
         var targetLink = (e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault();
-        Color unhighLight = Colors.Red;
-        foreach (var child in targetLink?.GetLogicalDescendants().OfType<Rectangle>() ?? [])
-        {
-            if (child.Name == "LinkGroupColor")
-            child.Fill = new SolidColorBrush(unhighLight);
-        }
         switchMaterialCount(targetLink, null); // hol mal die highlight wiederum weg
     }
 
 
-    private async void Item_Drop(object? sender, DragEventArgs e)
+    internal async void Item_Drop(object? sender, DragEventArgs e)
     {
         await Dispatcher.UIThread.InvokeAsync(async () =>
         {
             var targetLink = (e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault();
             if (targetLink == null) return;
+            createLinkModification(targetLink, out linkedItemLink);
+            if (string.IsNullOrEmpty(linkedItemLink)) return;
 
 
             if (string.IsNullOrEmpty(draggedItem)) return;
@@ -130,13 +129,11 @@ public partial class ViewEditor : UserControl
 
             UpdateUI();
 
-            // The change flag is only left true when the drop has no sender; any sender-driven
-            // drop also clears the highlight colours.
+            // A drop with a sender also clears the highlight colours.
             bool hasChanged = true;
 
             if (sender != null)
             {
-                hasChanged = false;
                 wipeOldFormColoring();
             }
 
@@ -145,5 +142,117 @@ public partial class ViewEditor : UserControl
             draggedItem = null;
             e.DragEffects = DragDropEffects.None;
         });
+    }
+
+    // --- Helfer der Zieh-Logik, an die Listen der aktiven Variante gebunden ---
+
+    private PointerPressedEventArgs? _pendingDragPress;
+    private DataTransfer? _pendingDragTransfer;
+    private DragDropEffects _pendingDragEffects;
+    private bool? _snapShotTaken = null;
+    private LinkManager? _linkMgr;
+    private StateManager? _stateMgr;
+    private LinkManager LinkMgr => _linkMgr ??= new LinkManager(this);
+    private StateManager StateMgr => _stateMgr ??= new StateManager(this);
+
+    /// <summary>Geordnete Kopie einer Liste beim Umsortieren.</summary>
+    private sealed class DisplayMatProjList : List<object> { }
+
+    /// <summary>
+    /// Link = Varianten-Id (36 Zeichen) + Art ("M" Material, "W" Arbeitsschritt) + Index in der
+    /// Liste. ProjMatList ist die Liste der Art des gezogenen Eintrags.
+    /// </summary>
+    private sealed class LinkManager(ViewEditor editor)
+    {
+        public System.Collections.IList ProjMatList => editor.draggedItem?.Length > 36 && editor.draggedItem[36] == 'W'
+            ? editor._activeVariant.WorkSteps : editor._activeVariant.Materials;
+
+        public object? GetLinkById(string id)
+        {
+            if (id.Length < 2 || !int.TryParse(id[1..], out int index)) return null;
+            var list = id[0] == 'W' ? (System.Collections.IList)editor._activeVariant.WorkSteps : editor._activeVariant.Materials;
+            return list == ProjMatList && index >= 0 && index < list.Count ? list[index] : null;
+        }
+    }
+
+    /// <summary>Speichert das Projekt, sobald eine Änderung (z. B. eine neue Reihenfolge) vorliegt.</summary>
+    private sealed class StateManager(ViewEditor editor)
+    {
+        public void SaveStateBeforeChange(bool? snapShotTaken, bool hasChanged)
+        {
+            if (hasChanged) editor.SaveData();
+        }
+    }
+
+    internal static ViewEditor? Owner(object? sender) => (sender as Visual)?.FindAncestorOfType<ViewEditor>();
+
+    private void createLinkModification(object? sender, out string? link)
+    {
+        link = null;
+        var item = (sender as Control)?.DataContext;
+        int index = item is WorkStep ws ? _activeVariant.WorkSteps.IndexOf(ws) : item is MaterialPosition mp ? _activeVariant.Materials.IndexOf(mp) : -1;
+        if (index < 0) return;
+        string kind = item is WorkStep ? "W" : "M";
+        // Während eines Ziehens zählen nur Einträge derselben Art als Ziel
+        if (draggedItem?.Length > 36 && draggedItem.Substring(36, 1) != kind) return;
+        link = _activeVariant.Id.PadRight(36).Substring(0, 36) + kind + index;
+    }
+
+    /// <summary>Merkt sich das Drücken; das Ziehen beginnt erst, wenn der Zeiger sich bewegt (Item_PointerMoved).</summary>
+    private void DoDragDrop(PointerPressedEventArgs e, DataTransfer transfer, DragDropEffects effects)
+    {
+        _pendingDragPress = e;
+        _pendingDragTransfer = transfer;
+        _pendingDragEffects = effects;
+        _dragStartPoint = e.GetPosition(this);
+    }
+
+    internal async void Item_PointerMoved(object? sender, PointerEventArgs e)
+    {
+        if (_pendingDragPress == null || _pendingDragTransfer == null || _isDragging) return;
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) { _pendingDragPress = null; draggedItem = null; return; }
+        var delta = e.GetPosition(this) - _dragStartPoint;
+        // Erst ab 4 Pixeln Bewegung wird gezogen, ein bloßer Klick bleibt ein Klick
+        if (Math.Abs(delta.X) < 4 && Math.Abs(delta.Y) < 4) return;
+
+        _isDragging = true;
+        var press = _pendingDragPress;
+        _pendingDragPress = null;
+        try { await DragDrop.DoDragDropAsync(press, _pendingDragTransfer, _pendingDragEffects); }
+        // Item_Drop arbeitet über die Dispatcher-Warteschlange; erst danach wird aufgeräumt
+        finally { _isDragging = false; Dispatcher.UIThread.Post(() => { draggedItem = null; wipeOldFormColoring(); }, DispatcherPriority.Background); }
+    }
+
+    /// <summary>Ziehgriffe (Button.IconDrag) in Vorlagen und Zeilen: Button behandelt das Drücken selbst.</summary>
+    private void DragHandle_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        var handle = (e.Source as Visual)?.GetSelfAndVisualAncestors().OfType<Button>().FirstOrDefault();
+        if (handle != null && handle.Classes.Contains("IconDrag")) Item_PointerPressed(handle, e);
+    }
+
+    private void createFormColoring(out Color highLight, DragEventArgs e)
+    {
+        highLight = Application.Current?.Resources.TryGetValue("BrushPrimary", out var res) == true && res is ISolidColorBrush brush ? brush.Color : Colors.Gold;
+    }
+
+    /// <summary>Nimmt die Hervorhebung vom Ziel: der Streifen zeigt wieder die Farbe seiner Gruppe.</summary>
+    private void switchMaterialCount(Button? target, object? highlight)
+    {
+        foreach (var child in target?.GetLogicalDescendants().OfType<Rectangle>() ?? [])
+        {
+            if (child.Name == "LinkGroupColor" && highlight == null) child.Bind(Shape.FillProperty, new Binding("LinkGroupColor"));
+        }
+    }
+
+    private void wipeOldFormColoring()
+    {
+        foreach (var button in this.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("ProjectTile")))
+            switchMaterialCount(button, null);
+    }
+
+    private void UpdateUI()
+    {
+        RefreshLists();
+        CalculateTotals();
     }
 }

@@ -232,14 +232,7 @@ namespace MakersApp
             if (overlaySale == null) return;
             CalculateTotals();
             overlaySale.Setup(editSale, _lastCalculatedTotalCost, _project, _activeVariant.Name);
-            ShowSaleOverlay(overlaySale);
-        }
-
-        private void ShowSaleOverlay(Control overlay)
-        {
-            if (OverlayContainer != null) OverlayContainer.IsVisible = true;
-            if (MainContent != null) { MainContent.Opacity = 0.4; MainContent.IsEnabled = false; }
-            overlay.IsVisible = true;
+            ShowOverlay(overlaySale);
         }
 
         private void BtnBookSale_Click(object? sender, RoutedEventArgs e) => OpenSaleDialog(null);
@@ -250,7 +243,7 @@ namespace MakersApp
             if ((sender as Control)?.DataContext is not SaleEntry sale || overlayInvoicePreview == null) return;
             _currentInvoiceSale = sale;
             overlayInvoicePreview.Setup(sale, false);
-            ShowSaleOverlay(overlayInvoicePreview);
+            ShowOverlay(overlayInvoicePreview);
         }
 
         private void BtnEditSale_Click(object? sender, RoutedEventArgs e)
@@ -259,5 +252,20 @@ namespace MakersApp
         }
 
         private void BtnDeleteSale_Click(object? sender, RoutedEventArgs e) => OnDeleteSaleClick(sender, e);
+
+        // Meldung mit eigenen Knöpfen über dem Fenster; liefert den Namen des geklickten Knopfes
+        private async System.Threading.Tasks.Task<string> ShowCustomMessage(string title, string message, MsBox.Avalonia.Enums.Icon icon, System.Collections.Generic.List<MsBox.Avalonia.Models.ButtonDefinition> buttons)
+        {
+            if (TopLevel.GetTopLevel(this) is not Window owner) return "";
+            var box = MsBox.Avalonia.MessageBoxManager.GetMessageBoxCustom(new MsBox.Avalonia.Dto.MessageBoxCustomParams
+            {
+                ContentTitle = title,
+                ContentMessage = message,
+                ButtonDefinitions = buttons,
+                Icon = icon,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner
+            });
+            return await box.ShowWindowDialogAsync(owner);
+        }
     }
 }

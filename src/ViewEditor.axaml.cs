@@ -191,7 +191,7 @@ namespace MakersApp
                 if (overlay != null && overlayContainer != null && mainContent != null)
                 {
                     _variantToRename = variant;
-                    overlay.Setup(variant.Name);
+                    overlay.Setup(variant.Name, isRenameMode: true);
                     overlay.IsVisible = true;
                     overlayContainer.IsVisible = true;
                     mainContent.Opacity = 0.4;
@@ -204,7 +204,7 @@ namespace MakersApp
         {
             if (sender is Button btn && btn.DataContext is ProjectVariant variant)
             {
-                if (Avalonia.VisualTree.VisualExtensions.GetVisualRoot(this) is not Window parentWindow) return;
+                if (TopLevel.GetTopLevel(this) is not Window parentWindow) return;
 
                 var box = MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard(
                     GetResString("Str_MsgBox_DeleteVariantTitle", "Löschen?"),
@@ -282,7 +282,7 @@ namespace MakersApp
 
                             if (_variantToRename.FinalCalculatedPrice != oldPrice)
                             {
-                                if (VisualRoot is Window parentWindow)
+                                if (TopLevel.GetTopLevel(this) is Window parentWindow)
                                 {
                                     var msgTitle = GetResString("Str_Editor_ClonePriceWarningTitle", "Aufgepasst");
                                     var msgBody = $"{GetResString("Str_Editor_ClonePriceWarningBody", "Der Name der Variante ist nahe am Limit. Aufgrund des Parameters auf dem Master-Sheet hat sich der Verkaufspreis geändert!")}\n\n{GetResString("Str_Editor_OldPrice", "Alter Preis")}: {oldPrice} €\n{GetResString("Str_Editor_NewPrice", "Neuer Preis")}: {_variantToRename.FinalCalculatedPrice} €";
@@ -330,8 +330,11 @@ namespace MakersApp
                 {
                     _project.OrderNumber = vm.CustomerName;
                     _project.DetailedAddress = vm.CustomerAddress;
-                    _project.Notes = vm.ProjectNotes;
+                    _project.Notes = vm.Notes;
+                    _project.UseCustomHourlyWage = vm.UseCustomHourlyWage;
+                    _project.CustomHourlyWage = UnitSystem.ParseMath(vm.CustomHourlyWage);
                     SaveData();
+                    CalculateTotals();
                     if (MainContent != null)
                     {
                         MainContent.Opacity = 1; MainContent.IsEnabled = true;
@@ -366,7 +369,7 @@ namespace MakersApp
                             // factor alone does not trigger the prompt.
                             if (Math.Abs(factRawStockDeduction - pos.StockDeduction) > 0.0001m)
                             {
-                                if (VisualRoot is Window parentWindow)
+                                if (TopLevel.GetTopLevel(this) is Window parentWindow)
                                 {
                                     var msgBox = MsBox.Avalonia.MessageBoxManager.GetMessageBoxCustom(new MsBox.Avalonia.Dto.MessageBoxCustomParams
                                     {
@@ -419,7 +422,7 @@ namespace MakersApp
                             }
                             else if (pos.ContentInput != pos.OriginalContentInput || pos.BasePriceFromInventory != pos.OriginalPackagePrice)
                             {
-                                if (VisualRoot is Window parentWindow)
+                                if (TopLevel.GetTopLevel(this) is Window parentWindow)
                                 {
                                     var msgBox = MsBox.Avalonia.MessageBoxManager.GetMessageBoxCustom(new MsBox.Avalonia.Dto.MessageBoxCustomParams
                                     {
@@ -486,7 +489,7 @@ namespace MakersApp
                     bool isNew = !_activeVariant.Materials.Contains(pos);
                     var linkedText = !string.IsNullOrEmpty(pos.LinkedGlobalMaterialName) ? $" ({GetResString("Str_Editor_FromFactory", "aus Fabrik")})" : "";
                     var tmpl = GetResString(isNew ? "Str_Editor_Notif_MaterialAdded" : "Str_Editor_Notif_MaterialUpdated", isNew ? "Material hinzugefügt: {0}{1}" : "Material aktualisiert: {0}{1}");
-                    HandleSaveSuccess(string.Format(tmpl, pos.Name, linkedText));
+                    HandleSaveSuccess(string.Format(tmpl, pos.Name, linkedText), pos);
 
                     // In prototype projects, saving a material also takes it out of workshop
                     // stock.
@@ -518,7 +521,8 @@ namespace MakersApp
                 {
                     bool isNew = !_activeVariant.Materials.Contains(pos);
                     var tmpl = GetResString(isNew ? "Str_Editor_Notif_MaterialAdded" : "Str_Editor_Notif_MaterialUpdated", isNew ? "Material hinzugefügt: {0}" : "Material aktualisiert: {0}");
-                    HandleSaveSuccess(string.Format(tmpl, pos.Name));
+                    HandleSaveSuccess(string.Format(tmpl, pos.Name), pos);
+                    OpenWorkStepDialog(null);
 
                     if (_project.IsPrototype) DeductPrototypeMaterial(pos);
                 };
@@ -532,7 +536,7 @@ namespace MakersApp
                 {
                     bool isNew = !_activeVariant.WorkSteps.Contains(ws);
                     var tmpl = GetResString(isNew ? "Str_Editor_Notif_WorkStepAdded" : "Str_Editor_Notif_WorkStepUpdated", isNew ? "Arbeitsschritt hinzugefügt: {0}" : "Arbeitsschritt aktualisiert: {0}");
-                    HandleSaveSuccess(string.Format(tmpl, ws.Description));
+                    HandleSaveSuccess(string.Format(tmpl, ws.Description), ws);
                 };
                 OverlayWorkStep.OnCancel += (s, e) => { MainContent.Opacity = 1; MainContent.IsEnabled = true; OverlayWorkStep.IsVisible = false; };
                 OverlayWorkStep.OnDelete += (s, ws) => { RemoveWorkStep(ws); HandleUpdateSuccess(GetResString("Str_Editor_Notif_WorkStepDeleted", "Arbeitsschritt gelöscht")); };
@@ -773,17 +777,20 @@ namespace MakersApp
                         _currentInvoiceSale.DesignerGUID = _project?.Id ?? "unknown";
                     }
 
-                    if (promptInvoice)
+                    // Der Verkauf wird immer gespeichert, auch ohne Rechnungsabfrage. The sale is
+                    // saved under the name shown in the name box, which at this point already
+                    // holds the bumped name.
                     {
-                        // The sale is saved under the name shown in the name box, which at this
-                        // point already holds the bumped name.
-                        DataService.SaveProject(OverlaySale.SaleData, overrideName: txtProjectName?.Text);
+                        DataService.SaveProject(OverlaySale.SaleData, _project, overrideName: txtProjectName?.Text);
                         if (_project != null) _lastSavedName = _project.ProjectName;
 
                         if (!keepDesigner && txtProjectName != null)
                         {
                             txtProjectName.Classes.Remove("Rename_Highlight");
                         }
+                        CalculateTotals();
+                        if (_currentInvoiceSale != null) _ = HighlightSaleAsync(_currentInvoiceSale);
+                        (TopLevel.GetTopLevel(this) as MainWindow)?.UpdateFreemiumIndicator();
                     }
 
                     if (promptInvoice)
@@ -801,6 +808,7 @@ namespace MakersApp
                             {
                                 MainContent.Opacity = 1; MainContent.IsEnabled = true;
                             }
+                            if (OverlayContainer != null) OverlayContainer.IsVisible = false;
                         }
                     }
                     else
@@ -809,14 +817,16 @@ namespace MakersApp
                         {
                             MainContent.Opacity = 1; MainContent.IsEnabled = true;
                         }
+                        if (OverlayContainer != null) OverlayContainer.IsVisible = false;
                     }
                 };
-                OverlaySale.OnCancel += (s, e) => { MainContent.Opacity = 1; MainContent.IsEnabled = true; OverlaySale.IsVisible = false; };
+                OverlaySale.OnCancel += (s, e) => { MainContent.Opacity = 1; MainContent.IsEnabled = true; OverlaySale.IsVisible = false; OverlayContainer.IsVisible = false; };
             }
 
             if (OverlayInvoicePreview != null)
             {
-                OverlayInvoicePreview.OnCancel += (s, e) => { MainContent.Opacity = 1; MainContent.IsEnabled = true; OverlayInvoicePreview.IsVisible = false; };
+                OverlayInvoicePreview.OnCancel += (s, e) => { MainContent.Opacity = 1; MainContent.IsEnabled = true; OverlayInvoicePreview.IsVisible = false; OverlayContainer.IsVisible = false; };
+                OverlayInvoicePreview.OnSaveAsPdf += async (s, e) => await OnSaveAsPdfClick(OverlayInvoicePreview);
 
                 OverlayInvoicePreview.OnSavePdfRequested += async (s, targetPdfPath) =>
                 {
@@ -839,7 +849,7 @@ namespace MakersApp
                         // Missing settings count as showing the print dialog.
                         if (DataService.CurrentSettings?.ShowPrintDialog != false)
                         {
-                            if (VisualRoot is Window parentWindow)
+                            if (TopLevel.GetTopLevel(this) is Window parentWindow)
                             {
                                 var msgBox = MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard(resPrinting, resPrintDial, MsBox.Avalonia.Enums.ButtonEnum.OkCancel, MsBox.Avalonia.Enums.Icon.Setting);
                                 result = await msgBox.ShowWindowDialogAsync(parentWindow);
@@ -951,6 +961,7 @@ namespace MakersApp
                         MainContent.Opacity = 1; MainContent.IsEnabled = true;
                     }
                     OverlayInvoicePreview.IsVisible = false;
+                    if (OverlayContainer != null) OverlayContainer.IsVisible = false;
                 };
             }
         }

@@ -125,7 +125,16 @@ public partial class ViewProjects : UserControl
         this.FindControl<DialogConfirm>("OverlayConfirm")!.IsVisible = false;
     }
 
-    private void OverlayBackground_PointerPressed(object? sender, PointerPressedEventArgs e) => CloseAllOverlays();
+    private void OverlayBackground_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        // Eine offene Rückfrage gilt damit als "Nein"
+        var overlayConfirm = this.FindControl<DialogConfirm>("OverlayConfirm")!;
+        if (overlayConfirm.IsVisible) overlayConfirm.ViewModel.CancelCommand.Execute(null);
+        CloseAllOverlays();
+    }
+
+    private string GetResString(string key, string fallback)
+        => Application.Current?.Resources.TryGetValue(key, out var value) == true && value is string text ? text : fallback;
 
     // Klicks im Dialog erreichen den Hintergrund nicht
     private void Content_PointerPressed(object? sender, PointerPressedEventArgs e) => e.Handled = true;

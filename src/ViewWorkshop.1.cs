@@ -139,6 +139,12 @@ namespace MakersApp
 
                 return rowGrid;
             }
+
+            // Wie beim XAML-Compiler: das Wurzelobjekt (die ViewWorkshop) kommt aus dem Service-Provider
+            private sealed record Context(ViewWorkshop RootObject);
+
+            private static Context CreateContext(IServiceProvider serviceProvider)
+                => new((ViewWorkshop)serviceProvider.GetService(typeof(ViewWorkshop))!);
         }
     }
 }

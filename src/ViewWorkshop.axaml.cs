@@ -272,7 +272,7 @@ public partial class ViewWorkshop : UserControl
     /// </summary>
     private RadioButton CreateFilterPill(string textKey, bool isChecked)
     {
-        var pill = new RadioButton { GroupName = "MatFilter" };
+        var pill = new RadioButton { GroupName = "MatFilter", Tag = textKey };
         pill.Classes.Add("FilterPill");
         pill.Bind(ContentControl.ContentProperty, new DynamicResourceExtension(textKey));
         if (isChecked)

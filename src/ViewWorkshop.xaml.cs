@@ -130,7 +130,13 @@ public partial class ViewWorkshop : UserControl
         mainContent.IsEnabled = true;
     }
 
-    private void OverlayBackground_PointerPressed(object? sender, PointerPressedEventArgs e) => CloseAllOverlays();
+    private void OverlayBackground_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        // Eine offene Rückfrage gilt als "Nein", sonst bliebe der wartende Löschvorgang hängen
+        var confirm = this.FindControl<DialogConfirm>("OverlayConfirm")!;
+        if (confirm.IsVisible) confirm.ViewModel.CancelCommand.Execute(null);
+        CloseAllOverlays();
+    }
 
     // Klicks im Dialog erreichen den Hintergrund nicht
     private void Content_PointerPressed(object? sender, PointerPressedEventArgs e) => e.Handled = true;

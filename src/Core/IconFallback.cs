@@ -62,14 +62,14 @@ namespace MakersApp.Core
             if (n.Contains("resin") || n.Contains("harz")) return "BottleTonic";
             if (n.Contains("3d")) return "Printer3d";
             
-            if (n.Contains("schraube") || n.Contains("screw")) return "ScrewMachineFlat";
+            if (n.Contains("schraube") || n.Contains("screw")) return "ScrewMachineFlatTop";
             if (n.Contains("mutter") || n.Contains("nut")) return "Nut";
             if (n.Contains("scheibe") || n.Contains("washer")) return "CircleOutline";
-            if (n.Contains("gewinde") || n.Contains("einsatz") || n.Contains("insert") || n.Contains("heatset")) return "NutAnchor"; 
+            if (n.Contains("gewinde") || n.Contains("einsatz") || n.Contains("insert") || n.Contains("heatset")) return "ScrewLag"; 
             if (n.Contains("magnet") || n.Contains("neodym")) return "Magnet";
             if (n.Contains("lager") || n.Contains("bearing")) return "CircleDouble";
 
-            if (n.Contains("kabel") || n.Contains("wire") || n.Contains("litze") || n.Contains("awg")) return "Cable";
+            if (n.Contains("kabel") || n.Contains("wire") || n.Contains("litze") || n.Contains("awg")) return "CableData";
             if (n.Contains("platine") || n.Contains("pcb") || n.Contains("perfboard") || n.Contains("europlatine")) return "ExpansionCard"; 
             if (n.Contains("microcontroller") || n.Contains("mcu") || n.Contains("arduino") || n.Contains("esp") || n.Contains("pico")) return "Chip";
             if (n.Contains("led") || n.Contains("ws2812") || n.Contains("cob")) return "LedOn";
@@ -81,7 +81,7 @@ namespace MakersApp.Core
             if (n.Contains("spray") || n.Contains("lack") || n.Contains("paint")) return "SprayBottle";
             if (n.Contains("reiniger") || n.Contains("cleaner") || n.Contains("ipa") || n.Contains("aceton")) return "Spray"; 
             
-            if (n.Contains("folie") || n.Contains("vinyl") || n.Contains("tape") || n.Contains("transfer")) return "RollDrop"; 
+            if (n.Contains("folie") || n.Contains("vinyl") || n.Contains("tape") || n.Contains("transfer")) return "PaperRoll"; 
             if (n.Contains("schaum") || n.Contains("foam") || n.Contains("eva") || n.Contains("xps")) return "ViewGallery"; 
 
             // 7. Fallback

@@ -113,13 +113,6 @@ public partial class MaterialVisualizerControl : UserControl
         double usageW = p.UsageW;
         double usageH = p.UsageH;
 
-        // Clamp usage to the stock dimensions
-        if (p.HasSourceStock)
-        {
-            if (usageW > p.SourceW) usageW = p.SourceW;
-            if (usageH > p.SourceH) usageH = p.SourceH;
-        }
-        
         // Visual Stock Layout Renderer for Plates (Nicht bei Endlos-Material ausführen!)
         if (p.HasSourceStock && p.Category == MaterialCategory.Plate)
         {
@@ -130,8 +123,8 @@ public partial class MaterialVisualizerControl : UserControl
             {
                 // Compare the straight and the rotated grid and keep whichever holds more pieces.
                 // The 0.001 tolerance keeps an exact fit from being lost to floating-point
-                // rounding. Example: 1000x500 stock with 300x600 pieces fits 0 straight but 3x1 =
-                // 3 rotated, so the dimensions are swapped.
+                // rounding. Example: 1000x500 stock with 300x600 pieces fits 0 straight but 1x1 =
+                // 1 rotated, so the dimensions are swapped.
                 int normalCount = (int)(Math.Floor((p.SourceW + 0.001) / usageW) * Math.Floor((p.SourceH + 0.001) / usageH));
                 int rotatedCount = (int)(Math.Floor((p.SourceW + 0.001) / usageH) * Math.Floor((p.SourceH + 0.001) / usageW));
 
@@ -146,6 +139,11 @@ public partial class MaterialVisualizerControl : UserControl
                     maxStackWidthInside = normalCount;
                 }
             }
+
+            // Clamp usage to the stock dimensions (after the rotation check, so a piece that
+            // only fits rotated is not shrunk)
+            if (usageW > p.SourceW) usageW = p.SourceW;
+            if (usageH > p.SourceH) usageH = p.SourceH;
 
             // A count of zero means the piece fits neither way. It is forced to 1 so that the
             // division when counting stacks below never divides by zero.

@@ -1,7 +1,5 @@
 using Avalonia.Media;
 using Material.Icons;
-using MakersApp.Enums;
-using MakersApp.Utils;
 using System.Text.Json;
 
 namespace MakersApp.Dialog

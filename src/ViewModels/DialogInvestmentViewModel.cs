@@ -9,6 +9,8 @@ namespace MakersApp.ViewModels
         [ObservableProperty] private string _name = "";
         [ObservableProperty] private string _costText = "";
         [ObservableProperty] private DateTime? _date = DateTime.Now;
+        [ObservableProperty] private string _receiptNumber = "";
+        [ObservableProperty] private string _receiptPath = "";
 
         [ObservableProperty] private string _title = "";
         [ObservableProperty] private string _subtitle = "";
@@ -42,6 +44,7 @@ namespace MakersApp.ViewModels
             Name = "";
             CostText = "";
             Date = DateTime.Now;
+            ReceiptNumber = ""; ReceiptPath = "";
             ClearErrors();
 
             ApplyHeaderTexts();
@@ -56,6 +59,7 @@ namespace MakersApp.ViewModels
             Name = item.Name;
             CostText = item.Cost.ToString("0.00");
             Date = item.Date;
+            ReceiptNumber = item.ReceiptNumber; ReceiptPath = item.ReceiptPath;
             ClearErrors();
 
             ApplyHeaderTexts();
@@ -134,12 +138,15 @@ namespace MakersApp.ViewModels
             item.Name = string.IsNullOrEmpty(Name) ? "Unbenannt" : Name;
             item.Cost = UnitSystem.ParseMath(CostText ?? "0");
             item.Date = Date ?? DateTime.Now;
+            item.ReceiptNumber = ReceiptNumber ?? "";
+            item.ReceiptPath = ReceiptPath ?? "";
             
             string catTool = GetRes("Str_Cat_Tool", "Werkzeug");
             string catFixed = GetRes("Str_Cat_Fixed", "Fixkosten");
             
             // The category stores the resource text current at save time, not a key.
             item.Category = _isToolMode ? catTool : catFixed;
+            item.TaxCategory = _isToolMode ? TaxCategory.Expense_Tools : TaxCategory.Expense_Operating;
 
             if (_editingItem != null)
             {

@@ -15,6 +15,8 @@ namespace MakersApp.ViewModels
         [ObservableProperty] private string _priceText = "0,35";
         [ObservableProperty] private string _acquisitionCostText = "0,00";
         [ObservableProperty] private DateTime? _buyDate = DateTime.Now;
+        [ObservableProperty] private string _receiptNumber = "";
+        [ObservableProperty] private string _receiptPath = "";
         [ObservableProperty] private string _title = "";
         [ObservableProperty] private string _saveButtonText = "";
 
@@ -59,6 +61,7 @@ namespace MakersApp.ViewModels
             _hasWarned = false;
             ClearErrors();
             Name = ""; PowerText = "1000"; PriceText = "0,35"; AcquisitionCostText = "0,00"; BuyDate = DateTime.Now;
+            ReceiptNumber = ""; ReceiptPath = "";
             Title = GetRes("Str_Dialog_Machine_Header", "Neue Maschine"); 
             SaveButtonText = GetRes("Str_Global_Save", "Speichern");
             SelectedIcons.Clear();
@@ -83,9 +86,10 @@ namespace MakersApp.ViewModels
             EditingMachine = mac;
             _hasWarned = false;
             ClearErrors();
-            // Uses the current culture, and "0.##" drops trailing zeros: 0.30 shows as 0,3 or 0.3.
-            Name = mac.Name; PowerText = mac.PowerWatts.ToString(); PriceText = mac.ElectricityPrice.ToString("0.##");
+            // Uses the current culture, and "G29" keeps every decimal place but drops trailing zeros: 0.3245 stays 0,3245.
+            Name = mac.Name; PowerText = mac.PowerWatts.ToString(); PriceText = mac.ElectricityPrice.ToString("G29");
             AcquisitionCostText = mac.AcquisitionCost.ToString("0.00"); BuyDate = mac.BuyDate;
+            ReceiptNumber = mac.ReceiptNumber; ReceiptPath = mac.ReceiptPath;
             Title = GetRes("Str_Global_EditIcon", "✏️ Bearbeiten"); SaveButtonText = GetRes("Str_Global_Save", "Speichern");
             
             SelectedIcons.Clear();
@@ -111,8 +115,9 @@ namespace MakersApp.ViewModels
             bool hasError = false;
 
             if (string.IsNullOrWhiteSpace(Name)) { IsNameError = true; hasError = true; }
-            if (string.IsNullOrWhiteSpace(PowerText) || UnitSystem.ParseMath(PowerText) < 0) { IsPowerError = true; hasError = true; }
-            if (string.IsNullOrWhiteSpace(PriceText) || UnitSystem.ParseMath(PriceText) < 0) { IsPriceError = true; hasError = true; }
+            // ParseMath gives 0 for a non-number, so zero is refused along with negative values.
+            if (string.IsNullOrWhiteSpace(PowerText) || UnitSystem.ParseMath(PowerText) <= 0) { IsPowerError = true; hasError = true; }
+            if (string.IsNullOrWhiteSpace(PriceText) || UnitSystem.ParseMath(PriceText) <= 0) { IsPriceError = true; hasError = true; }
             if (string.IsNullOrWhiteSpace(AcquisitionCostText) || UnitSystem.ParseMath(AcquisitionCostText) < 0) { IsAcquisitionCostError = true; hasError = true; }
 
             // Only the first failing attempt shows the warning and returns. Once warned, execution
@@ -152,6 +157,7 @@ namespace MakersApp.ViewModels
                 EditingMachine.ElectricityPrice = price;
                 EditingMachine.AcquisitionCost = cost; 
                 EditingMachine.BuyDate = date;
+                EditingMachine.ReceiptNumber = ReceiptNumber ?? ""; EditingMachine.ReceiptPath = ReceiptPath ?? "";
                 EditingMachine.SupportedIcons.Clear(); 
                 foreach(var s in SelectedIcons) EditingMachine.SupportedIcons.Add(s);
 
@@ -167,7 +173,9 @@ namespace MakersApp.ViewModels
                     PowerWatts = power, 
                     ElectricityPrice = price, 
                     AcquisitionCost = cost, 
-                    BuyDate = date 
+                    BuyDate = date,
+                    ReceiptNumber = ReceiptNumber ?? "",
+                    ReceiptPath = ReceiptPath ?? ""
                 };
                 foreach(var s in SelectedIcons) newMac.SupportedIcons.Add(s);
                 foreach(var l in SelectedLinkedMachines) newMac.LinkedMachineNames.Add(l);

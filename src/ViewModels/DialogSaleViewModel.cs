@@ -152,7 +152,7 @@ namespace MakersApp.ViewModels
             FinalQuantity = qty;
             ShipIn = shipping;
             PackagingCost = packaging;
-            FinalSinglePrice = Math.Round((total - shipping) / qty, 2);
+            FinalSinglePrice = (total - shipping) / qty;
             FinalProfit = total - fees - ShipOut - packaging - productionCost;
 
             if (!valid)

@@ -11,6 +11,8 @@ namespace MakersApp.ViewModels
         [ObservableProperty] private string _customHourlyWage = "30";
         [ObservableProperty] private bool _isCustomWageVisible;
         [ObservableProperty] private string _notes = "";
+        [ObservableProperty] private string _customerName = "";
+        [ObservableProperty] private string _customerAddress = "";
 
         private bool _useCustomHourlyWage;
         public bool UseCustomHourlyWage 

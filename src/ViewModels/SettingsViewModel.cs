@@ -30,7 +30,6 @@ namespace MakersApp.ViewModels
 
         public SettingsViewModel()
         {
-            Settings.CompanyProfile ??= new CompanyProfile();
             Company = Settings.CompanyProfile;
             SelectedProfile = FeeProfiles.FirstOrDefault();
             Settings.PropertyChanged += OnSettingChanged;

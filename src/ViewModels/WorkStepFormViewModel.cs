@@ -68,6 +68,7 @@ namespace MakersApp.ViewModels
         [ObservableProperty] private string _newActivityName = "";
 
         private WorkStep? _editingStep;
+        public WorkStep? EditingStep => _editingStep;
 
         public event EventHandler<WorkStep>? OnSave;
         public event EventHandler? OnCancel;
@@ -176,8 +177,8 @@ namespace MakersApp.ViewModels
         [RelayCommand]
         private void Save() 
         {
-            // Minutes that cannot be parsed are saved as 0.
-            int.TryParse(Minutes, out int min);
+            // Minutes go through ParseMath like the yield ("1,5", "2*30"); text that cannot be parsed is saved as 0.
+            int min = (int)Math.Round(UnitSystem.ParseMath(Minutes));
             // An edited step is changed in place rather than copied.
             WorkStep stepToSave = _editingStep ?? new WorkStep();
             

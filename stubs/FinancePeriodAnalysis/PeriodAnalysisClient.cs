@@ -26,7 +26,7 @@ namespace FinancePeriodAnalysis
     {
         /// <summary>
         /// Sums the entries by kind and category and ranks the products by their summed amount:
-        /// the best ones first, then the worst ones that are not already among the best.
+        /// the better half as best, the weakest of the others as worst.
         /// </summary>
         public static Task<PeriodAnalysis> AnalyzeAsync(IEnumerable<AnalysisEntry> entries, int rankCount = 3)
         {
@@ -35,7 +35,8 @@ namespace FinancePeriodAnalysis
                 .GroupBy(e => e.Product)
                 .Select(g => new KeyValuePair<string, decimal>(g.Key, g.Sum(e => e.Amount)))
                 .ToList();
-            var best = products.OrderByDescending(p => p.Value).Take(rankCount).ToList();
+            // Die bessere Hälfte (höchstens rankCount) zählt als beste, aus dem Rest die schwächsten.
+            var best = products.OrderByDescending(p => p.Value).Take(Math.Min(rankCount, (products.Count + 1) / 2)).ToList();
             var result = new PeriodAnalysis
             {
                 Income = list.Where(e => e.IsIncome).Sum(e => e.Amount),

@@ -1,3 +1,4 @@
+global using Avalonia.Headless.XUnit;
 using System;
 using System.IO;
 using Avalonia;
@@ -5,6 +6,8 @@ using Avalonia.Headless;
 using MakersApp;
 
 [assembly: AvaloniaTestApplication(typeof(MakersApp.Tests.TestAppBuilder))]
+// One UI thread and one DataService for all tests: run them one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MakersApp.Tests;
 
