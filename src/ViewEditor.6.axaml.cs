@@ -111,7 +111,7 @@ namespace MakersApp
                 Opacity = 0.6
             };
             deleteButton.Classes.Add("IconDelete");
-            deleteButton.Click += BtnDeleteVariant_Click;
+            deleteButton.Click += OnDeleteVariantClick;
             deleteButton.Bind(Control.TagProperty, new Binding("."));
             deleteButton.Bind(ToolTip.TipProperty, deleteButton.GetResourceObservable("Str_Editor_Tooltip_DeleteVariant"));
             actionPanel.Children.Add(deleteButton);
@@ -193,7 +193,7 @@ namespace MakersApp
                 Content = "🗑\uFE0F"
             };
             deleteButton.Classes.Add("IconDelete");
-            deleteButton.Click += BtnDeleteVariant_Click;
+            deleteButton.Click += OnDeleteVariantClick;
             deleteButton.Bind(Control.TagProperty, new Binding("."));
             actionPanel.Children.Add(deleteButton);
 

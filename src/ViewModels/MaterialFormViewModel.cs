@@ -220,7 +220,7 @@ namespace MakersApp.ViewModels
         [RelayCommand]
         private void NavigateBack()
         {
-            if (IsInputVisible) { IsInputVisible = false; IsWizardVisible = true; IsSaveAndWorkStepVisible = false; DialogTitle = ""; ShowFolder(CurrentFolder); return; }
+            if (IsInputVisible) { IsInputVisible = false; IsWizardVisible = true; IsSaveAndWorkStepVisible = false; DialogTitle = ""; ValidationMessage = ""; ShowFolder(CurrentFolder); return; }
             ShowFolder(CurrentFolder?.Parent);
         }
 

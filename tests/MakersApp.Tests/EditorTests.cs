@@ -77,6 +77,7 @@ public class EditorTests
         var box = view.FindControl<TextBox>("txtProjectName")!;
 
         box.Text = "Stehlampe";
+        Dispatcher.UIThread.RunJobs();
         Assert.Contains("Rename_Highlight", box.Classes);
 
         view.SaveData();
@@ -123,6 +124,7 @@ public class EditorTests
 
         price.Text = "120";
         labor.IsChecked = false;
+        Dispatcher.UIThread.RunJobs();
         Click(ButtonWith(view.FindControl<ItemsControl>("listVariantsTiles")!, "ProjectTile", project.Variants[1]));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("Buche", view.FindControl<TextBlock>("lblActiveVariantName")!.Text);
@@ -141,6 +143,27 @@ public class EditorTests
         Click(dialog.FindControl<Button>("btnOk")!);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(new[] { "Eiche", "Kirsche" }, project.Variants.Select(v => v.Name));
+    }
+
+    [AvaloniaFact]
+    public void DeleteVariant_AfterConfirm_AndNeverTheLast()
+    {
+        var project = NewProject("Vase", "Klein", "Groß");
+        var (_, view) = Open(project);
+        var confirm = view.FindControl<DialogConfirm>("OverlayConfirm")!;
+
+        Click(ButtonWith(view.FindControl<ItemsControl>("listVariantsTiles")!, "IconDelete", project.Variants[0]));
+        Assert.True(confirm.IsVisible);
+        confirm.ViewModel.ConfirmCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("Groß", Assert.Single(project.Variants).Name);
+        Assert.Equal("Groß", view.FindControl<TextBlock>("lblActiveVariantName")!.Text);
+        Assert.False(view.FindControl<Grid>("OverlayContainer")!.IsVisible);
+
+        Click(ButtonWith(view.FindControl<ItemsControl>("listVariantsTiles")!, "IconDelete", project.Variants[0]));
+        Assert.Single(project.Variants);
+        Assert.False(confirm.IsVisible);
     }
 
     [AvaloniaFact]
@@ -218,7 +241,7 @@ public class EditorTests
 
         Assert.Empty(project.Variants[0].Materials);
         Assert.Equal(7m, gm.InStock);
-        Assert.Equal(1, view.FindControl<Border>("NotificationToast")!.Opacity);
+        Assert.Equal(1, view.FindControl<Border>("NotificationToast")!.GetBaseValue(Visual.OpacityProperty).Value);
     }
 
     [AvaloniaFact]
@@ -315,7 +338,7 @@ public class EditorTests
         var link = new object[] { ButtonWith(view, "ProjectTile", c), null! };
         typeof(ViewEditor).GetMethod("createLinkModification", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, link);
         typeof(ViewEditor).GetField("draggedItem", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(view, link[1]);
-        var target = ButtonWith(view, "ProjectTile", a);
+        var target = ButtonWith(view, "ProjectTile", a).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "A");
         target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, new DataTransfer(), target, new Point(5, 5), KeyModifiers.None));
         Dispatcher.UIThread.RunJobs();
 
@@ -349,11 +372,11 @@ public class EditorTests
         var (_, view) = Open(project);
         Click(ButtonWith(view, "IconDelete", step));
         var toast = view.FindControl<Border>("NotificationToast")!;
-        Assert.Equal(1, toast.Opacity);
-        Assert.Contains("Arbeitsschritt gelöscht", view.FindControl<TextBlock>("txtNotificationMessage")!.Text);
+        Assert.Equal(1, toast.GetBaseValue(Visual.OpacityProperty).Value);
+        Assert.Equal(Application.Current!.Resources["Str_Editor_Notif_WorkStepDeleted"], view.FindControl<TextBlock>("txtNotificationMessage")!.Text);
 
         typeof(ViewEditor).GetMethod("NotificationToast_PointerPressed", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, new object[] { toast, null! });
 
-        Assert.Equal(0, toast.Opacity);
+        Assert.Equal(0, toast.GetBaseValue(Visual.OpacityProperty).Value);
     }
 }

@@ -115,6 +115,7 @@ public class SalesTests
         Assert.Equal(4, sale.QuantitySold);
         Assert.Equal(20m, sale.SoldPrice);
         window.Close();
+        DataService.CurrentSettings.InvoicePromptAfterSave = true;
     }
 
     [AvaloniaFact]
@@ -140,6 +141,7 @@ public class SalesTests
         Assert.DoesNotContain("<SaleEntry>", File.ReadAllText(Path.Combine(DataService.DataFolder, "Projects", project.Id + ".xml")));
         DataService.CurrentWorkshop.MaterialInventory.Remove(wood);
         window.Close();
+        DataService.CurrentSettings.InvoicePromptAfterSave = true;
     }
 
     [AvaloniaFact]
@@ -166,9 +168,11 @@ public class SalesTests
         sale.InvoicePath = Path.Combine(TestAppBuilder.ConfigHome, "fehlt.pdf");
         Click(preview.FindControl<Button>("btnPrint"));
         var box = Assert.Single(window.OwnedWindows);
-        Assert.Contains("Fehler", box.Title);
+        Assert.Equal(Avalonia.Application.Current!.Resources["Str_Editor_ErrPrintTitle"], box.Title);
         box.Close();
         window.Close();
+        DataService.CurrentSettings.ShowPrintDialog = true;
+        DataService.CurrentSettings.InvoicePromptAfterSave = true;
     }
 
     [Fact]
@@ -183,7 +187,7 @@ public class SalesTests
     [Fact]
     public void Dialog_ProfitAndMargin_FollowInputsFeesAndCalcMode()
     {
-        Platform("TestMarkt", new FeeItem { Name = "Provision", Percent = 10m, AddVat = false },
+        var platform = Platform("TestMarkt", new FeeItem { Name = "Provision", Percent = 10m, AddVat = false },
             new FeeItem { Name = "Zahlung", Fixed = 1m, AddVat = false, IsDefaultSelected = false });
         var project = new ProjectData();
         project.Variants.Add(new ProjectVariant { Name = "Eiche" });
@@ -208,6 +212,7 @@ public class SalesTests
         vm.CalcModeIndex = 1;
         Assert.Equal(104.50m - 10.45m - 1m - 4.50m - 1.50m - 10m, vm.FinalProfit);
         Assert.Equal(50m, vm.FinalSinglePrice);
+        DataService.CurrentWorkshop.FeeProfiles.Remove(platform);
     }
 
     [AvaloniaFact]
@@ -219,7 +224,7 @@ public class SalesTests
         vm.OnBook += (s, e) => booked = true;
         vm.TotalRevenueText = "zwölf";
         var book = vm.BookCommand.ExecuteAsync(null);
-        Assert.NotEqual("💰 Verbuchen", vm.SaveButtonText);
+        Assert.Equal(Avalonia.Application.Current!.Resources["Str_Global_CheckInputs"], vm.SaveButtonText);
         await book;
         Assert.False(booked);
         Assert.Null(vm.SaleData);
