@@ -41,6 +41,20 @@ public class ProjectVariant : ObservableObject
     [XmlIgnore] public ObservableCollection<MaterialPosition> ExpandedWorkStepMaterials => ExpandedWorkStepMaterialsCache;
     private readonly Dictionary<NotifyCollectionChangedEventHandler, INotifyCollectionChanged> workStepMaterialHandlers = new();
 
+    /// <summary>Hält den Stand des Designers als Kacheln fest (Name, Menge, Einheit; Schritte mit Maschine und Materialien).</summary>
+    public void CaptureTiles(IEnumerable<Machine> machinePool)
+    {
+        MaterialTiles.Clear();
+        foreach (var m in Materials) MaterialTiles.Add(new MaterialTile { Name = m.Name, Quantity = m.Quantity, Unit = m.Unit });
+        WorkStepTiles.Clear();
+        foreach (var ws in WorkSteps)
+        {
+            var tile = new WorkStepTile { Description = ws.Description, Minutes = ws.Minutes, Machine = machinePool?.FirstOrDefault(x => x.Name == ws.MachineName) };
+            foreach (var used in ws.UsedMaterials) tile.UsedMaterials.Add(new MaterialTile { Name = used.GlobalMaterialName, QuantityInput = used.Quantity });
+            WorkStepTiles.Add(tile);
+        }
+    }
+
     public void RefreshMaterialComponentsCache() => OnPropertyChanged(nameof(ExpandedWorkStepMaterials));
     public void RefreshCost() => OnPropertyChanged(nameof(Materials));
     public void NotifyTotalsChanged() => OnPropertyChanged(nameof(FinalCalculatedPrice));

@@ -98,6 +98,7 @@ namespace MakersApp
                     // counts the removed sale.
                     CalculateTotals();
                     SaveData();
+                    (TopLevel.GetTopLevel(this) as MainWindow)?.UpdateFreemiumIndicator();
                     CloseAllOverlays();
 
                     ShowNotification(GetResString("Str_Editor_Notif_SaleDeleted", "Verkauf gelöscht. Material erstattet."), "🗑️");

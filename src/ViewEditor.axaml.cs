@@ -662,6 +662,7 @@ namespace MakersApp
                         // over.
                         foreach (var v in _project?.Variants ?? System.Linq.Enumerable.Empty<ProjectVariant>())
                         {
+                            v.CaptureTiles(DataService.CurrentWorkshop?.MachinePool);
                             v.Materials.Clear();
                             v.WorkSteps.Clear();
 
