@@ -97,6 +97,24 @@ public class SalesTests
     }
 
     [AvaloniaFact]
+    public async Task Book_WithoutKeepingTheDesign_RenamesAndRebuildsVariantsFromTiles()
+    {
+        var (window, editor, project) = OpenEditor();
+        Click(editor.FindControl<Button>("btnBookSale"));
+        var dialog = editor.FindControl<DialogSale>("OverlaySale");
+        dialog.FindControl<CheckBox>("ChkKeepInDesigner").IsChecked = false;
+        dialog.ViewModel.TotalRevenueText = "20";
+        await dialog.ViewModel.BookCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("Testhaus (2)", project.ProjectName);
+        var material = Assert.Single(project.Variants[0].Materials);
+        Assert.Equal(("Testholz", 2m, 1m), (material.Name, material.Quantity, material.Yield));
+        Assert.Equal("", material.LinkedGlobalMaterialName ?? "");
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task EditFromCard_ChangesThatSale()
     {
         DataService.CurrentSettings.InvoicePromptAfterSave = false;
