@@ -81,7 +81,7 @@ namespace MakersApp
                 Margin = new Thickness(20, 15, 0, 0),
                 Spacing = 5
             };
-            tileGrid.Children.Add(actionPanel);
+            root.Children.Add(actionPanel);
 
             var editButton = new Button
             {
