@@ -26,5 +26,5 @@ public static class LanguageManager
     };
 
     public static LanguageInfo GetByCode(string code) =>
-        AvailableLanguages.FirstOrDefault(l => l.Code == code) ?? AvailableLanguages[0];
+        AvailableLanguages.FirstOrDefault(l => l.Code == code);
 }
