@@ -84,6 +84,7 @@ public class ShellTests
 
         ((App)Application.Current).ApplyCulture("de", "€");
         DataService.CurrentSettings.Language = "de";
+        DataService.SaveSettings();
     }
 
     [AvaloniaTheory]
