@@ -55,7 +55,7 @@ namespace MakersApp.Core
             if (n.Contains("kunststoff") || n.Contains("plastic")) return "HexagonOutline";
 
             // 5. Additive Fertigung, Befestigung, Elektronik, Kabel & Energie
-            if (n.Contains("filament") || n.Contains("pla") || n.Contains("abs") || n.Contains("asa") || n.Contains("tpu")) return "Printer3dNozzle"; 
+            if (n.Contains("filament") || (n.Contains("pla") && !n.Contains("plat")) || n.Contains("abs") || n.Contains("asa") || n.Contains("tpu")) return "Printer3dNozzle"; 
             // "petg" also contains no earlier filament keyword, so it needs its own rule; PETG
             // sheets fall through to later checks.
             if (n.Contains("petg") && !n.Contains("platte") && !n.Contains("sheet")) return "Printer3dNozzle"; 

@@ -292,5 +292,6 @@ public class MaterialsTests
         Assert.Equal("Eigene Vorlagen", roots.Last().Name);
         Assert.All(all, i => Assert.True(System.Enum.TryParse<Material.Icons.MaterialIconKind>(i.Icon, out _), i.Icon));
         Assert.Equal("ScrewMachineFlatTop", IconFallback.GetIcon("Senkkopfschraube", null));
+        Assert.Equal("ExpansionCard", IconFallback.GetIcon("Europlatine", null));
     }
 }
