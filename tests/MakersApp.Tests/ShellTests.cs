@@ -55,6 +55,23 @@ public class ShellTests
     }
 
     [AvaloniaFact]
+    public async Task Exit_SavesTheOpenWorkshopAndCloses()
+    {
+        var window = await StartAsync();
+        Click(window, "btnNavWorkshop");
+        DataService.CurrentWorkshop.Tools.Add(new Investment { Name = "Exit-Test" });
+        var exitButton = window.GetLogicalDescendants().OfType<Button>()
+            .First(b => Equals(b.Content, Application.Current!.Resources["Str_Menu_Exit"]));
+        exitButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.False(window.IsVisible);
+
+        DataService.Load();
+        var tool = Assert.Single(DataService.CurrentWorkshop.Tools, t => t.Name == "Exit-Test");
+        DataService.CurrentWorkshop.Tools.Remove(tool);
+        DataService.SaveWorkshop();
+    }
+
+    [AvaloniaFact]
     public async Task FirstStart_ShowsTourOnce_AndEnglishSwitchesTextsAndIsSaved()
     {
         var window = await StartAsync(firstRun: true);
