@@ -26,9 +26,6 @@ public static class DataService
     /// <summary>True only after the licence server accepted a key in this run (LicenseService).</summary>
     public static bool IsProVersion { get; internal set; }
 
-    /// <summary>True when no settings file existed at the last Load().</summary>
-    public static bool IsFirstStart { get; private set; }
-
     public static event EventHandler ProjectsChanged;
 
     private static readonly object _saveLock = new();
@@ -42,7 +39,6 @@ public static class DataService
     /// <summary>Loads settings, workshop and every project file. Called once at start.</summary>
     public static void Load()
     {
-        IsFirstStart = !File.Exists(SettingsFile);
         CurrentSettings = ReadXml<AppSettings>(SettingsFile) ?? new AppSettings();
         CurrentWorkshop = ReadXml<WorkshopData>(WorkshopFile) ?? new WorkshopData();
         Projects.Clear();

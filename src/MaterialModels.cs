@@ -19,19 +19,17 @@ public enum MaterialCategory
 
 public enum MaterialShape { Part, Plate, Profile, Fluid }
 
-public enum MaterialFamily { Other, Wood, Metal, Plastic }
+public enum MaterialFamily { Other }
 
 /// <summary>
 /// Decides which optional controls a material of a family and shape shows.
 /// </summary>
 public class MaterialDisplayMatrix
 {
-    private readonly MaterialFamily _family;
     private readonly MaterialShape _shape;
 
     public MaterialDisplayMatrix(MaterialFamily family, MaterialShape shape)
     {
-        _family = family;
         _shape = shape;
     }
 

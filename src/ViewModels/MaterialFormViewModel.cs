@@ -13,7 +13,7 @@ namespace MakersApp.ViewModels
     /// <summary>
     /// State of the material dialog: the catalogue (wizard) and the input form. Project mode edits a
     /// MaterialPosition, workshop mode a GlobalMaterial. The view fills names/units itself and
-    /// listens to TileOpened / CategoryApplied / AddRequested.
+    /// listens to TileOpened / CategoryApplied / CustomEditRequested.
     /// </summary>
     public partial class MaterialFormViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
