@@ -63,7 +63,12 @@ public partial class DialogInvoicePreview : UserControl
 
     private void BtnClose_Click(object? sender, RoutedEventArgs e) => OnCancel?.Invoke(this, EventArgs.Empty);
 
-    private void BtnPrint_Click(object? sender, RoutedEventArgs e) => OnSavePdfRequested?.Invoke(this, _sale?.InvoicePath ?? "");
+    private void BtnPrint_Click(object? sender, RoutedEventArgs e)
+    {
+        // Der Live-Druck liest den Verkauf: die hier geänderten Angaben gelten auch für ihn
+        if (_sale != null) { _sale.CustomerAddress = CustomerAddress; _sale.ShippingAddress = ShippingAddress; _sale.InvoiceNotes = Notes; }
+        OnSavePdfRequested?.Invoke(this, _sale?.InvoicePath ?? "");
+    }
 
     private void BtnSavePdf_Click(object? sender, RoutedEventArgs e) => OnSaveAsPdf?.Invoke(this, EventArgs.Empty);
 }

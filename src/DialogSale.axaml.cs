@@ -30,6 +30,7 @@ public partial class DialogSale : UserControl
     public void Setup(SaleEntry? editSale, decimal singleCost, ProjectData? project, string activeVariantName)
     {
         ViewModel.Setup(editSale, singleCost, project, activeVariantName);
+        ChkKeepInDesigner.IsChecked = true;
     }
 
     public SaleEntry? EditingSale => ViewModel.EditingSale;

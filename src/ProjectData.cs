@@ -49,7 +49,7 @@ public class ProjectVariant : ObservableObject
         WorkStepTiles.Clear();
         foreach (var ws in WorkSteps)
         {
-            var tile = new WorkStepTile { Description = ws.Description, Minutes = ws.Minutes, Machine = machinePool?.FirstOrDefault(x => x.Name == ws.MachineName) };
+            var tile = new WorkStepTile { Description = ws.Description, Minutes = ws.Minutes, Machine = machinePool?.FirstOrDefault(x => x.Name == (ws.MachineNames.FirstOrDefault() ?? ws.MachineName)) };
             foreach (var used in ws.UsedMaterials) tile.UsedMaterials.Add(new MaterialTile { Name = used.GlobalMaterialName, QuantityInput = used.Quantity });
             WorkStepTiles.Add(tile);
         }

@@ -137,7 +137,7 @@ public partial class ViewEditor : UserControl
 
     private void CloseAllOverlays()
     {
-        foreach (var dialog in OverlayContainer.GetLogicalDescendants().OfType<UserControl>()) dialog.IsVisible = false;
+        foreach (var dialog in OverlayContainer.Children.OfType<Panel>().SelectMany(host => host.Children)) dialog.IsVisible = false;
         OverlayContainer.IsVisible = false;
         MainContent.Opacity = 1;
         MainContent.IsEnabled = true;

@@ -339,6 +339,7 @@ namespace MakersApp
                         showShipping: previewDialog.ShowShipping
                     );
                     _currentInvoiceSale.InvoicePath = filePath;
+                    SaveData();
 
                     // Dialog schließen
                     var overlayConfirm = this.FindControl<DialogConfirm>("OverlayConfirm");

@@ -83,6 +83,12 @@ public partial class ViewEditor : UserControl
     {
 
         var targetLink = (e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault();
+        Color unhighLight = Colors.Red;
+        foreach (var child in targetLink?.GetLogicalDescendants().OfType<Rectangle>() ?? [])
+        {
+            if (child.Name == "LinkGroupColor")
+            child.Fill = new SolidColorBrush(unhighLight);
+        }
         switchMaterialCount(targetLink, null); // hol mal die highlight wiederum weg
     }
 

@@ -103,6 +103,7 @@ namespace MakersApp
         private void SwitchToVariant(ProjectVariant variant)
         {
             _activeVariant = variant;
+            if (_project != null) _project.LastActiveVariantId = variant.Id;
 
             var priceBox = this.FindControl<TextBox>("txtDesiredPrice");
             if (priceBox != null) priceBox.Text = _activeVariant.DesiredPrice;

@@ -251,7 +251,7 @@ public class EditorTests
         var (_, view) = Open(project);
         var steps = project.Variants[0].WorkSteps;
 
-        Click(view.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("accent")));
+        Click(view.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("Accent")));
         var dialog = view.FindControl<DialogWorkStep>("OverlayWorkStep")!;
         Assert.True(dialog.IsVisible);
         dialog.ViewModel.Description = "Test-Ölen";
