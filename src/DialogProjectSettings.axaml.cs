@@ -6,7 +6,7 @@ using MakersApp.ViewModels;
 
 namespace MakersApp;
 
-/// <summary>Projekteinstellungen: Kunde, Adresse, Notizen und eigener Stundenlohn.</summary>
+/// <summary>Projekteinstellungen: Kunde, Adresse, Notizen, Prototyp und eigener Stundenlohn.</summary>
 public partial class DialogProjectSettings : UserControl
 {
     public ProjectSettingsViewModel ViewModel { get; } = new ProjectSettingsViewModel();
@@ -29,6 +29,7 @@ public partial class DialogProjectSettings : UserControl
         ViewModel.CustomerName = project.OrderNumber ?? "";
         ViewModel.CustomerAddress = project.DetailedAddress ?? "";
         ViewModel.Notes = project.Notes ?? "";
+        ViewModel.IsPrototype = project.IsPrototype;
         ViewModel.UseCustomHourlyWage = project.UseCustomHourlyWage;
         ViewModel.CustomHourlyWage = project.CustomHourlyWage.ToString("0.##", CultureInfo.CurrentCulture);
     }

@@ -145,8 +145,8 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         return FinanceSearchTerms.Any(term => fields.Any(f => f?.Contains(term, StringComparison.OrdinalIgnoreCase) == true));
     }
 
-    // Ein anderer Monat beginnt auf Seite 1
-    partial void OnTargetDateChanged(DateTime value) { CurrentFinancePage = 1; StatusMessage = ""; Refresh(); }
+    // Ein anderer Monat beginnt auf Seite 1, ohne die Analyse des vorigen Monats
+    partial void OnTargetDateChanged(DateTime value) { CurrentFinancePage = 1; StatusMessage = ""; IsAnalysisVisible = false; Refresh(); }
 
     [RelayCommand]
     private void PrevMonth() => TargetDate = TargetDate.AddMonths(-1);

@@ -332,6 +332,7 @@ namespace MakersApp
                     _project.OrderNumber = vm.CustomerName;
                     _project.DetailedAddress = vm.CustomerAddress;
                     _project.Notes = vm.Notes;
+                    _project.IsPrototype = vm.IsPrototype;
                     _project.UseCustomHourlyWage = vm.UseCustomHourlyWage;
                     _project.CustomHourlyWage = UnitSystem.ParseMath(vm.CustomHourlyWage);
                     SaveData();

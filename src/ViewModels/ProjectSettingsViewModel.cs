@@ -13,6 +13,7 @@ namespace MakersApp.ViewModels
         [ObservableProperty] private string _notes = "";
         [ObservableProperty] private string _customerName = "";
         [ObservableProperty] private string _customerAddress = "";
+        [ObservableProperty] private bool _isPrototype;
 
         private bool _useCustomHourlyWage;
         public bool UseCustomHourlyWage 

@@ -232,10 +232,14 @@ public class EditorTests
         var gm = new GlobalMaterial { Name = "Test-Sperrholz", UsableContent = 1m, InStock = 5m };
         DataService.CurrentWorkshop.MaterialInventory.Add(gm);
         var project = NewProject("Prototyp");
-        project.IsPrototype = true;
         var pos = new MaterialPosition { Name = "Test-Sperrholz", LinkedGlobalMaterialName = "Test-Sperrholz", Quantity = 2, ContentInput = 1, IsDeductedAsPrototype = true };
         project.Variants[0].Materials.Add(pos);
         var (_, view) = Open(project);
+        Click(view.FindControl<Button>("btnProjectSettings")!);
+        var settings = view.FindControl<DialogProjectSettings>("OverlayProjectSettings")!;
+        settings.FindControl<CheckBox>("chkPrototype")!.IsChecked = true;
+        Click(settings.FindControl<Button>("btnSave")!);
+        Assert.True(project.IsPrototype);
 
         Click(ButtonWith(view, "IconDelete", pos));
 

@@ -235,6 +235,9 @@ public class FinancesTests
         Assert.Equal(new[] { "Top 2032", "Mittel 2032" }, vm.TopProducts.Select(p => p.Name));
         Assert.Equal(80m, vm.TopProducts[0].NetProfit);
         Assert.Equal(-4m, Assert.Single(vm.FlopProducts).NetProfit);
+
+        Click(view, "Str_Finances_Month_Next");
+        Assert.False(vm.IsAnalysisVisible);
         window.Close();
     }
 
