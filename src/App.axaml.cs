@@ -10,7 +10,7 @@ namespace MakersApp;
 
 public partial class App : Application
 {
-    // Jede Programmteil hat seine eigenen Textdateien: Resources/Strings/<Bereich>.<Sprache>.axaml
+    // Jeder Programmteil hat seine eigenen Textdateien: Resources/Strings/<Bereich>.<Sprache>.axaml
     private static readonly string[] StringAreas = { "Shell", "Projects", "Editor", "Materials", "Workshop", "Finances", "Settings", "Sales" };
 
     public override void Initialize()
@@ -42,15 +42,7 @@ public partial class App : Application
         var code = languageCode == "en" ? "en" : "de";
         foreach (var area in StringAreas)
         {
-            ResourceDictionary dict;
-            try
-            {
-                dict = (ResourceDictionary)AvaloniaXamlLoader.Load(new Uri($"avares://MakersApp/Resources/Strings/{area}.{code}.axaml"));
-            }
-            catch (Exception)
-            {
-                continue; // Bereich ohne eigene Texte
-            }
+            var dict = (ResourceDictionary)AvaloniaXamlLoader.Load(new Uri($"avares://MakersApp/Resources/Strings/{area}.{code}.axaml"));
             foreach (var entry in dict) Resources[entry.Key] = entry.Value;
         }
 

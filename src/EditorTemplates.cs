@@ -5,8 +5,8 @@ using Avalonia.Input;
 namespace MakersApp
 {
     /// <summary>
-    /// Gemeinsame Handler der beiden Material-Vorlagen: sie gehören dem Editor und werden an ihn
-    /// weitergereicht.
+    /// Gemeinsame Handler der beiden Material-Vorlagen (Ziehen und Ablegen auch für den
+    /// Arbeitsschritt-Bereich): sie gehören dem Editor und werden an ihn weitergereicht.
     /// </summary>
     public class EditorMaterialTemplateHost : UserControl
     {

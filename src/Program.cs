@@ -1,6 +1,5 @@
 using System;
 using Avalonia;
-using Material.Icons.Avalonia;
 
 namespace MakersApp;
 

@@ -780,21 +780,18 @@ namespace MakersApp
                         _currentInvoiceSale.DesignerGUID = _project?.Id ?? "unknown";
                     }
 
-                    // Der Verkauf wird immer gespeichert, auch ohne Rechnungsabfrage. The sale is
-                    // saved under the name shown in the name box, which at this point already
-                    // holds the bumped name.
-                    {
-                        DataService.SaveProject(OverlaySale.SaleData, _project, overrideName: txtProjectName?.Text);
-                        if (_project != null) _lastSavedName = _project.ProjectName;
+                    // The sale is saved whether or not an invoice is asked for, under the name
+                    // shown in the name box, which at this point already holds the bumped name.
+                    DataService.SaveProject(OverlaySale.SaleData, _project, overrideName: txtProjectName?.Text);
+                    if (_project != null) _lastSavedName = _project.ProjectName;
 
-                        if (!keepDesigner && txtProjectName != null)
-                        {
-                            txtProjectName.Classes.Remove("Rename_Highlight");
-                        }
-                        CalculateTotals();
-                        if (_currentInvoiceSale != null) _ = HighlightSaleAsync(_currentInvoiceSale);
-                        (TopLevel.GetTopLevel(this) as MainWindow)?.UpdateFreemiumIndicator();
+                    if (!keepDesigner && txtProjectName != null)
+                    {
+                        txtProjectName.Classes.Remove("Rename_Highlight");
                     }
+                    CalculateTotals();
+                    if (_currentInvoiceSale != null) _ = HighlightSaleAsync(_currentInvoiceSale);
+                    (TopLevel.GetTopLevel(this) as MainWindow)?.UpdateFreemiumIndicator();
 
                     if (promptInvoice)
                     {

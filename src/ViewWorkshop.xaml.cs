@@ -362,39 +362,31 @@ public partial class ViewWorkshop : UserControl
 }
 
 /// <summary>
-/// ViewWorkshop.axaml: the row template of the stock materials table (and the ListRowBtn style).
-/// The view builds its layout in code and takes only the template from here.
+/// Row templates of the workshop tables from markup: the view builds its layout in code and takes
+/// only the template; the template's handlers are handed on to the view.
 /// </summary>
-public partial class WorkshopMaterialRows : UserControl
+public class WorkshopRowTemplateHost : UserControl
 {
-    private readonly ViewWorkshop _owner;
+    protected readonly ViewWorkshop _owner;
 
-    public WorkshopMaterialRows(ViewWorkshop owner)
-    {
-        _owner = owner;
-        InitializeComponent();
-    }
+    protected WorkshopRowTemplateHost(ViewWorkshop owner) => _owner = owner;
 
     public IDataTemplate RowTemplate => this.GetLogicalDescendants().OfType<ItemsControl>().First().ItemTemplate!;
+}
+
+/// <summary>ViewWorkshop.axaml: the row template of the stock materials table (and the ListRowBtn style).</summary>
+public partial class WorkshopMaterialRows : WorkshopRowTemplateHost
+{
+    public WorkshopMaterialRows(ViewWorkshop owner) : base(owner) { InitializeComponent(); }
 
     private void BtnEditMaterial_Click(object? sender, RoutedEventArgs e) => _owner.BtnEditMaterial_Click(sender, e);
     private void BtnActionDeleteMaterial_Click(object? sender, RoutedEventArgs e) => _owner.BtnActionDeleteMaterial_Click(sender, e);
 }
 
-/// <summary>
-/// ViewWorkshop.2.axaml: the row template of the tools table; the view takes only the template.
-/// </summary>
-public partial class WorkshopInvestmentRows : UserControl
+/// <summary>ViewWorkshop.2.axaml: the row template of the tools table.</summary>
+public partial class WorkshopInvestmentRows : WorkshopRowTemplateHost
 {
-    private readonly ViewWorkshop _owner;
-
-    public WorkshopInvestmentRows(ViewWorkshop owner)
-    {
-        _owner = owner;
-        InitializeComponent();
-    }
-
-    public IDataTemplate RowTemplate => this.GetLogicalDescendants().OfType<ItemsControl>().First().ItemTemplate!;
+    public WorkshopInvestmentRows(ViewWorkshop owner) : base(owner) { InitializeComponent(); }
 
     private void BtnEditInvestment_Click(object? sender, RoutedEventArgs e) => _owner.BtnEditInvestment_Click(sender, e);
     private void BtnDeleteInvestment_Click(object? sender, RoutedEventArgs e) => _owner.BtnDeleteInvestment_Click(sender, e);

@@ -222,7 +222,7 @@ namespace MakersApp.ViewModels
             OnCancel?.Invoke(this, EventArgs.Empty);
         }
 
-        private static string GetRes(string key, string fallback)
+        internal static string GetRes(string key, string fallback)
             => Avalonia.Application.Current?.Resources[key]?.ToString() ?? fallback;
     }
 
@@ -246,7 +246,7 @@ namespace MakersApp.ViewModels
             {
                 string text = $"{Fee.Name} ({Fee.Percent:0.##} %";
                 if (Fee.Fixed != 0) text += $" + {Fee.Fixed:C}";
-                return text + (Fee.AddVat ? " + MwSt.)" : ")");
+                return text + (Fee.AddVat ? $" {DialogSaleViewModel.GetRes("Str_Settings_Fees_ColVat", "+ USt.")})" : ")");
             }
         }
     }

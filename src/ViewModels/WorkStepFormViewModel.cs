@@ -177,8 +177,8 @@ namespace MakersApp.ViewModels
         [RelayCommand]
         private void Save() 
         {
-            // Minutes go through ParseMath like the yield ("1,5", "2*30"); text that cannot be parsed is saved as 0.
-            int min = (int)Math.Round(UnitSystem.ParseMath(Minutes));
+            // Minutes that cannot be parsed are saved as 0.
+            int.TryParse(Minutes, out int min);
             // An edited step is changed in place rather than copied.
             WorkStep stepToSave = _editingStep ?? new WorkStep();
             

@@ -19,12 +19,9 @@ namespace InvoicePrintHost
         private readonly List<Action<RendererEventArgs>> _callbacks = new();
 
         /// <summary>Where printed PDFs end up.</summary>
-        public string SpoolFolder { get; set; } = Path.Combine(Path.GetTempPath(), "makersapp_print_spool");
+        public string SpoolFolder { get; } = Path.Combine(Path.GetTempPath(), "makersapp_print_spool");
 
         public bool IsActive { get; private set; }
-
-        /// <summary>The spool copy of the last printed PDF.</summary>
-        public string LastPrintedFile { get; private set; }
 
         public void AddWithCallBack(Action<RendererEventArgs> callback) => _callbacks.Add(callback);
 
@@ -41,9 +38,9 @@ namespace InvoicePrintHost
                     throw new InvalidDataException($"Not a PDF file: {pdfPath}");
             }
             Directory.CreateDirectory(SpoolFolder);
-            LastPrintedFile = Path.Combine(SpoolFolder, $"{DateTime.Now:yyyyMMdd_HHmmss_fff}_{Path.GetFileName(pdfPath)}");
-            File.Copy(pdfPath, LastPrintedFile, true);
-            Console.WriteLine($"[print host] printed {pdfPath} -> {LastPrintedFile}");
+            string spooled = Path.Combine(SpoolFolder, $"{DateTime.Now:yyyyMMdd_HHmmss_fff}_{Path.GetFileName(pdfPath)}");
+            File.Copy(pdfPath, spooled, true);
+            Console.WriteLine($"[print host] printed {pdfPath} -> {spooled}");
 
             var args = new RendererEventArgs { EventIdent = "FinishedNotification", FilePath = pdfPath };
             foreach (var callback in _callbacks.ToArray()) callback(args);

@@ -12,9 +12,9 @@ using MsBox.Avalonia.Models;
 
 namespace MsBox.Avalonia.Enums
 {
-    public enum ButtonEnum { Ok, YesNo, OkCancel, OkAbort, YesNoCancel, YesNoAbort }
-    public enum ButtonResult { Ok, Yes, No, Abort, Cancel, None }
-    public enum Icon { None, Battery, Database, Error, Forbidden, Info, Plus, Question, Setting, SpeakerLess, SpeakerMore, Stop, Stopwatch, Success, Warning, Wifi }
+    public enum ButtonEnum { Ok, YesNo, OkCancel }
+    public enum ButtonResult { Ok, Yes, No, Cancel, None }
+    public enum Icon { Error, Question, Setting, Warning }
 }
 
 namespace MsBox.Avalonia.Models
@@ -51,15 +51,12 @@ namespace MsBox.Avalonia
 {
     public static class MessageBoxManager
     {
-        public static Base.IMsBox<ButtonResult> GetMessageBoxStandard(string title, string text, ButtonEnum buttons = ButtonEnum.Ok, Icon icon = Icon.None)
+        public static Base.IMsBox<ButtonResult> GetMessageBoxStandard(string title, string text, ButtonEnum buttons, Icon icon)
         {
             var results = buttons switch
             {
                 ButtonEnum.YesNo => new[] { ButtonResult.Yes, ButtonResult.No },
                 ButtonEnum.OkCancel => new[] { ButtonResult.Ok, ButtonResult.Cancel },
-                ButtonEnum.OkAbort => new[] { ButtonResult.Ok, ButtonResult.Abort },
-                ButtonEnum.YesNoCancel => new[] { ButtonResult.Yes, ButtonResult.No, ButtonResult.Cancel },
-                ButtonEnum.YesNoAbort => new[] { ButtonResult.Yes, ButtonResult.No, ButtonResult.Abort },
                 _ => new[] { ButtonResult.Ok },
             };
             return new MessageBoxWindow<ButtonResult>(title, text, icon, WindowStartupLocation.CenterOwner,
@@ -109,7 +106,7 @@ namespace MsBox.Avalonia
                 button.Click += (_, _) => { result = value; window.Close(); };
                 buttonRow.Children.Add(button);
             }
-            var header = _icon == Icon.None ? _title : $"[{_icon}]  {_title}";
+            var header = $"[{_icon}]  {_title}";
             window.Content = new StackPanel
             {
                 Margin = new global::Avalonia.Thickness(20),

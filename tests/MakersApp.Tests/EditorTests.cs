@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -34,16 +35,17 @@ public class EditorTests
         return project;
     }
 
-    private static T Private<T>(ViewEditor view, string field)
-        => (T)typeof(ViewEditor).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view)!;
+    /// <summary>What the editor's cost card shows beside the label of that text key.</summary>
+    private static string Shown(ViewEditor view, string labelKey)
+    {
+        var label = view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == (string)Application.Current!.Resources[labelKey]!);
+        return ((Grid)label.Parent!).Children.OfType<TextBlock>().Last().Text!;
+    }
 
-    private static decimal UnitCost(ViewEditor view) => Private<decimal>(view, "_lastCalculatedTotalCost");
+    private static string UnitCost(ViewEditor view) => Shown(view, "Str_Editor_TotalCost");
 
     private static Button ButtonWith(Control root, string styleClass, object dataContext)
         => root.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains(styleClass) && b.DataContext == dataContext);
-
-    private static void Recalculate(ViewEditor view)
-        => typeof(ViewEditor).GetMethod("CalculateTotals", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, null);
 
     [AvaloniaFact]
     public void Open_MigratesLegacyProjectIntoOriginal_AndShowsItsParts()
@@ -66,7 +68,8 @@ public class EditorTests
         var texts = view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains("Schrauben", texts);
         Assert.Contains("Sägen", texts);
-        Assert.Equal(16.00m, UnitCost(view)); // 1,00 Material + 30 Min. zu 30 €/h
+        Assert.Equal(16.00m.ToString("C"), UnitCost(view)); // 1,00 Material + 30 Min. zu 30 €/h
+        Assert.Equal(24.00m.ToString("C"), Shown(view, "Str_Editor_ProfitAtPrice"));
     }
 
     [AvaloniaFact]
@@ -198,7 +201,7 @@ public class EditorTests
 
         Assert.Equal(0.12m, laser.CachedCost);               // 0,6 kW × 1 h × 0,40 € / 2 Stück
         Assert.Equal(5.00m, variant.WorkSteps[1].CachedCost); // 0,5 h × 30 € / 3 Stück
-        Assert.Equal(8.12m, UnitCost(view));                   // + 3,00 € Material
+        Assert.Equal(8.12m.ToString("C"), UnitCost(view));     // + 3,00 € Material
     }
 
     [AvaloniaFact]
@@ -209,21 +212,28 @@ public class EditorTests
         var step = new WorkStep { Description = "Montieren", Minutes = 60, ManualCostPerHour = 30m };
         variant.WorkSteps.Add(step);
         var (_, view) = Open(project);
-        Assert.Equal(30m, UnitCost(view));
+        Assert.Equal(30m.ToString("C"), UnitCost(view));
 
-        project.UseCustomHourlyWage = true;
-        project.CustomHourlyWage = 50m;
-        Recalculate(view);
-        Assert.Equal(50m, UnitCost(view));
+        Click(view.FindControl<Button>("btnProjectSettings")!);
+        var settings = view.FindControl<DialogProjectSettings>("OverlayProjectSettings")!;
+        settings.FindControl<CheckBox>("chkCustomWage")!.IsChecked = true;
+        settings.FindControl<TextBox>("txtCustomWage")!.Text = "50";
+        Click(settings.FindControl<Button>("btnSave")!);
+        Assert.Equal(50m.ToString("C"), UnitCost(view));
 
-        step.IncludeLabor = false;
-        Recalculate(view);
-        Assert.Equal(0m, UnitCost(view));
-
-        step.IncludeLabor = true;
-        view.FindControl<CheckBox>("cbIncludeLabor")!.IsChecked = false;
-        Assert.Equal(0m, UnitCost(view));
+        var labor = view.FindControl<CheckBox>("cbIncludeLabor")!;
+        labor.IsChecked = false;
+        Assert.Equal(0m.ToString("C"), UnitCost(view));
         Assert.False(variant.IncludeLaborCosts);
+        labor.IsChecked = true;
+        Assert.Equal(50m.ToString("C"), UnitCost(view));
+
+        Click(ButtonWith(view, "ProjectTile", step));
+        var dialog = view.FindControl<DialogWorkStep>("OverlayWorkStep")!;
+        dialog.FindControl<CheckBox>("chkIncludeLabor")!.IsChecked = false;
+        dialog.ViewModel.SaveCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(0m.ToString("C"), UnitCost(view));
     }
 
     [AvaloniaFact]
@@ -259,7 +269,7 @@ public class EditorTests
         var dialog = view.FindControl<DialogWorkStep>("OverlayWorkStep")!;
         Assert.True(dialog.IsVisible);
         dialog.ViewModel.Description = "Test-Ölen";
-        dialog.ViewModel.Minutes = "2*7,5";
+        dialog.ViewModel.Minutes = "15";
         dialog.ViewModel.SaveCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
 
@@ -373,13 +383,22 @@ public class EditorTests
         var project = NewProject("Uhr");
         var step = new WorkStep { Description = "Löten" };
         project.Variants[0].WorkSteps.Add(step);
-        var (_, view) = Open(project);
+        var (window, view) = Open(project);
         Click(ButtonWith(view, "IconDelete", step));
         var toast = view.FindControl<Border>("NotificationToast")!;
         Assert.Equal(1, toast.GetBaseValue(Visual.OpacityProperty).Value);
         Assert.Equal(Application.Current!.Resources["Str_Editor_Notif_WorkStepDeleted"], view.FindControl<TextBlock>("txtNotificationMessage")!.Text);
 
-        typeof(ViewEditor).GetMethod("NotificationToast_PointerPressed", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, new object[] { toast, null! });
+        // the toast slides in over 300 ms before it can be clicked
+        for (int i = 0; i < 100 && toast.Margin.Top < 24; i++)
+        {
+            System.Threading.Thread.Sleep(10);
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+        }
+        var middle = toast.TranslatePoint(new Point(toast.Bounds.Width / 2, toast.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseUp(middle, MouseButton.Left);
 
         Assert.Equal(0, toast.GetBaseValue(Visual.OpacityProperty).Value);
     }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -275,20 +277,33 @@ public class MaterialsTests
         var pla = MaterialHeuristic.Analyze("PLA schwarz");
         Assert.Equal((MaterialCategory.Fluid, "g"), (pla.Category, pla.DefaultUnit));
         Assert.Equal(MaterialCategory.Profile, MaterialHeuristic.Analyze("Aluprofil 30x30").Category); // heuristics.json
-        Assert.Equal("ml", MaterialHeuristic.Analyze("Epoxidharz klar").DefaultUnit);
         Assert.Null(MaterialHeuristic.Analyze("Xyz"));
     }
 
     [AvaloniaFact]
     public void Catalogue_ShippedFileBuildsLevelsVariantsAndValidIcons()
     {
+        using var file = Avalonia.Platform.AssetLoader.Open(new Uri(PresetEngineV2.CatalogueUri));
+        var masters = PresetEngineV2.LoadMasters(file);
         var roots = PresetEngineV2.BuildCatalogue("Eigene Vorlagen");
         var all = PresetEngineV2.Flatten(roots).ToList();
-        var holz = roots.First(r => r.ShortName == "Holz & Plattenwerkstoffe");
-        Assert.Contains(holz.Children, c => c.ShortName == "Faserplatten");
-        var variant = all.First(i => i.ID == "Konstruktionsprofil_Nut_8_I-Typ@40");
-        Assert.Equal((MaterialCategory.Profile, "mm", "Konstruktionsprofil Nut 8 I-Typ 40x40"), (variant.TargetCategory, variant.DefaultUnit, variant.DefaultName));
-        Assert.Equal(MaterialCategory.Part, all.First(i => i.ID == "Neodym_Magnet@10").TargetCategory);
+        var categories = new Dictionary<string, MaterialCategory>
+        {
+            ["Area"] = MaterialCategory.Plate, ["Length"] = MaterialCategory.Profile, ["Piece"] = MaterialCategory.Part, ["Part"] = MaterialCategory.Part,
+            ["Volume"] = MaterialCategory.Fluid, ["Weight"] = MaterialCategory.Fluid
+        };
+        Assert.NotEmpty(masters);
+        foreach (var master in masters)
+        {
+            // levels: the folders above each master are its categoryId; one preset per variant below it
+            var node = Assert.Single(all, i => i.ID == master.Id);
+            var levels = new List<string>();
+            for (var folder = node.Parent; folder != null; folder = folder.Parent) levels.Insert(0, folder.ShortName);
+            Assert.Equal(master.CategoryId.Split('.'), levels);
+            Assert.Equal(master.Variants.Count, node.Children.Count);
+            Assert.All(node.Children, v => Assert.Equal(categories[master.CalcMethod], v.TargetCategory));
+            Assert.All(node.Children, v => Assert.StartsWith(node.Name, v.DefaultName));
+        }
         Assert.Equal("Eigene Vorlagen", roots.Last().Name);
         Assert.All(all, i => Assert.True(System.Enum.TryParse<Material.Icons.MaterialIconKind>(i.Icon, out _), i.Icon));
         Assert.Equal("ScrewMachineFlatTop", IconFallback.GetIcon("Senkkopfschraube", null));

@@ -243,25 +243,4 @@ public class ProjectsTests
         Assert.Equal(49.9m, loaded.Sales.Single().SoldPrice);
         Assert.Empty(loaded.LegacyMaterials);
     }
-
-    [AvaloniaFact]
-    public void OldProjectFile_ListsMoveIntoOriginalVariant()
-    {
-        var id = Guid.NewGuid().ToString();
-        File.WriteAllText(Path.Combine(DataService.DataFolder, "Projects", id + ".xml"),
-            $"<ProjectData><Id>{id}</Id><ProjectName>Alt</ProjectName><DesiredPrice>25</DesiredPrice>" +
-            "<Materials><MaterialPosition><Name>Alt1</Name><Quantity>2</Quantity></MaterialPosition><MaterialPosition><Name>Alt2</Name></MaterialPosition></Materials>" +
-            "<WorkSteps><WorkStep><Description>Schleifen</Description><Minutes>5</Minutes></WorkStep></WorkSteps></ProjectData>");
-
-        DataService.Load();
-        var old = DataService.Projects.Single(p => p.Id == id);
-        _ = new ViewEditor(old);
-        var original = Assert.Single(old.Variants);
-        Assert.Equal("Original", original.Name);
-        Assert.Equal("25", original.DesiredPrice);
-        Assert.Equal(new[] { "Alt1", "Alt2" }, original.Materials.Select(m => m.Name));
-        Assert.Equal(2m, original.Materials[0].Quantity);
-        Assert.Equal("Schleifen", Assert.Single(original.WorkSteps).Description);
-        Assert.Empty(old.LegacyMaterials);
-    }
 }

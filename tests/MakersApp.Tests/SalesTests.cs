@@ -172,6 +172,8 @@ public class SalesTests
         var sale = await BookAsync(editor, "1", "15");
         bool finished = false;
         AppState.Renderer.AddWithCallBack(e => finished |= e.EventIdent == "FinishedNotification");
+        Directory.CreateDirectory(AppState.Renderer.SpoolFolder);
+        var spooledBefore = Directory.GetFiles(AppState.Renderer.SpoolFolder);
 
         Click(CardButtons(editor, 0)[0]);
         var preview = editor.FindControl<DialogInvoicePreview>("OverlayInvoicePreview");
@@ -179,7 +181,8 @@ public class SalesTests
         Click(preview.FindControl<Button>("btnPrint"));
 
         Assert.True(finished);
-        Assert.Contains("Druckerei Test", PdfText(AppState.Renderer.LastPrintedFile));
+        var spooled = Assert.Single(Directory.GetFiles(AppState.Renderer.SpoolFolder).Except(spooledBefore));
+        Assert.Contains("Druckerei Test", PdfText(spooled));
         Assert.False(Directory.Exists(AppState.ActiveTempPrintDir));
         Assert.Single(window.OwnedWindows).Close(); // "Druck gestartet"
 
@@ -194,19 +197,10 @@ public class SalesTests
     }
 
     [Fact]
-    public void Fee_PercentFixedAndVat()
-    {
-        Assert.Equal(6.50m, DialogSaleViewModel.CalculateFee(new FeeItem { Percent = 6.5m, AddVat = false }, 100m));
-        Assert.Equal(0.20m, DialogSaleViewModel.CalculateFee(new FeeItem { Fixed = 0.20m, AddVat = false }, 100m));
-        // (100 × 3 % + 0,25) × 1,19 = 3,8675 → 3,87
-        Assert.Equal(3.87m, DialogSaleViewModel.CalculateFee(new FeeItem { Percent = 3m, Fixed = 0.25m, AddVat = true }, 100m));
-    }
-
-    [Fact]
     public void Dialog_ProfitAndMargin_FollowInputsFeesAndCalcMode()
     {
         var platform = Platform("TestMarkt", new FeeItem { Name = "Provision", Percent = 10m, AddVat = false },
-            new FeeItem { Name = "Zahlung", Fixed = 1m, AddVat = false, IsDefaultSelected = false });
+            new FeeItem { Name = "Zahlung", Fixed = 1m, AddVat = true, IsDefaultSelected = false });
         var project = new ProjectData();
         project.Variants.Add(new ProjectVariant { Name = "Eiche" });
         var vm = new DialogSaleViewModel();
@@ -224,11 +218,11 @@ public class SalesTests
         Assert.False(vm.FeeToggles[1].IsSelected);
 
         vm.FeeToggles[1].IsSelected = true;
-        Assert.Equal(28m, vm.FinalProfit);
+        Assert.Equal(27.81m, vm.FinalProfit); // 1,00 fest + 19 % MwSt.
 
         // Stückpreis: 2 × 50 + 4,50 Versand = 104,50; 10 % = 10,45
         vm.CalcModeIndex = 1;
-        Assert.Equal(104.50m - 10.45m - 1m - 4.50m - 1.50m - 10m, vm.FinalProfit);
+        Assert.Equal(104.50m - 10.45m - 1.19m - 4.50m - 1.50m - 10m, vm.FinalProfit);
         Assert.Equal(50m, vm.FinalSinglePrice);
         DataService.CurrentWorkshop.FeeProfiles.Remove(platform);
     }

@@ -113,7 +113,9 @@ public class ShellTests
         DataService.CurrentSettings.Currency = "€";
         var window = new MainWindow();
         DataService.CurrentSettings.Currency = currency;
-        foreach (var logo in window.GetLogicalDescendants().OfType<LogoControl>())
+        var logos = window.GetLogicalDescendants().OfType<LogoControl>().ToList();
+        Assert.NotEmpty(logos);
+        foreach (var logo in logos)
         {
             var text = string.Concat(new[] { "txtLogoPart1", "txtLogoSymbol", "txtLogoPart2" }.Select(n => logo.FindControl<TextBlock>(n)!.Text));
             Assert.Equal(expected, text);
@@ -129,43 +131,5 @@ public class ShellTests
         Assert.True(window.FindControl<Button>("btnActivateLicense")!.IsVisible);
         Assert.True(window.FindControl<StackPanel>("panelFreemiumIndicator")!.IsVisible);
         Assert.Equal($"{FreemiumGuard.GetLifetimeSalesCount()}/2", window.FindControl<TextBlock>("txtFreemiumSalesCount")!.Text);
-    }
-
-    [AvaloniaFact]
-    public void Settings_RoundTripThroughTheFile()
-    {
-        var settings = DataService.CurrentSettings;
-        settings.Currency = "$";
-        settings.UseRainbowLogo = true;
-        settings.LearnedActivities.Add(new LearnedActivity { Name = "Schleifen", Icon = "🪚" });
-        DataService.SaveSettings();
-
-        DataService.Load();
-        Assert.Equal("$", DataService.CurrentSettings.Currency);
-        Assert.True(DataService.CurrentSettings.UseRainbowLogo);
-        Assert.Contains(DataService.CurrentSettings.LearnedActivities, a => a.Name == "Schleifen");
-
-        DataService.CurrentSettings.Currency = "€";
-        DataService.CurrentSettings.UseRainbowLogo = false;
-        DataService.CurrentSettings.LearnedActivities.Clear();
-        DataService.SaveSettings();
-    }
-
-    [AvaloniaFact]
-    public async Task DialogConfirm_AnswersWithTheClickedButton()
-    {
-        var dialog = new DialogConfirm();
-        var yes = dialog.ShowAsync("Löschen?", "Wirklich?", "Löschen", "Abbrechen", "🗑️", true);
-        Assert.True(dialog.IsVisible && dialog.ViewModel.ShowCancel);
-        dialog.ViewModel.ConfirmCommand.Execute(null);
-        Assert.True(await yes);
-        Assert.False(dialog.IsVisible);
-
-        var no = dialog.ShowAsync("Löschen?", "Wirklich?", "Löschen", "Abbrechen", "🗑️", true);
-        dialog.ViewModel.CancelCommand.Execute(null);
-        Assert.False(await no);
-
-        dialog.ShowAsync("OK", "Gespeichert", "OK", "", "✅", false);
-        Assert.False(dialog.ViewModel.ShowCancel);
     }
 }

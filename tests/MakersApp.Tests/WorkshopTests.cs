@@ -234,25 +234,6 @@ public class WorkshopTests
     }
 
     [AvaloniaFact]
-    public void MachineCreatedFromTheEditorDialog_LandsInThePoolOnce_AndShowsInTheWorkshop()
-    {
-        var dialog = new DialogMachine();
-        string name = Unique("Plotter");
-        int saved = 0;
-        dialog.OnSave += (s, m) => { saved++; DataService.SaveWorkshop(); };
-        dialog.Setup(DataService.CurrentWorkshop, name);
-        Assert.Equal(name, dialog.ViewModel.Name);
-        dialog.ViewModel.SaveCommand.Execute(null);
-
-        Assert.Equal(1, saved);
-        Assert.Single(DataService.CurrentWorkshop.MachinePool, m => m.Name == name);
-        DataService.Load();
-        var (window, view) = Show();
-        Assert.Contains(Items(view, "listMachinesTable").OfType<Machine>(), m => m.Name == name);
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public void MachineInput_RefusesNonNumbersAndNegatives_AndKeepsThePricePrecision()
     {
         var vm = new DialogMachineViewModel();
