@@ -38,7 +38,7 @@ public class ProjectVariant : ObservableObject
 
     // Von den Arbeitsschritten verbrauchte Materialien; die Handler-Tabelle liest der Editor per Reflection
     [XmlIgnore] public ObservableCollection<MaterialPosition> ExpandedWorkStepMaterialsCache { get; set; } = new();
-    [XmlIgnore] public ObservableCollection<MaterialPosition> ExpandedWorkStepMaterials => ExpandedWorkStepMaterialsCache;
+    [XmlIgnore] public ObservableCollection<MaterialPosition> ExpandedWorkStepMaterials { get; } = new();
     private readonly Dictionary<NotifyCollectionChangedEventHandler, INotifyCollectionChanged> workStepMaterialHandlers = new();
 
     /// <summary>Hält den Stand des Designers als Kacheln fest (Name, Menge, Einheit; Schritte mit Maschine und Materialien).</summary>

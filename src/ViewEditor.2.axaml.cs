@@ -279,7 +279,7 @@ namespace MakersApp
                         var exportSuccess = Avalonia.Application.Current?.Resources["Str_Global_ExportSuccess"]?.ToString() ?? "Export erfolgreich";
                         // The resource string must contain {0} for the path. Any other format
                         // placeholder would make string.Format throw, which the catch below
-                        // swallows.
+                        // reports.
                         var reportSuccessMsg = Avalonia.Application.Current?.Resources["Str_Editor_CostReportSuccess"]?.ToString() ?? "Der Nachweis wurde erfolgreich gespeichert unter:\n{0}";
 
                         await overlayConfirm.ShowAsync(
@@ -293,9 +293,11 @@ namespace MakersApp
                         CloseAllOverlays();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Fehler beim Speichern fangen
+                    // Fehler beim Speichern melden
+                    CloseAllOverlays();
+                    ShowNotification(string.Format(GetResString("Fmt_Msg_AccLedger_ExportFail", "Export fehlgeschlagen: {0}"), ex.Message), "⚠️");
                 }
             }
         }
@@ -366,9 +368,10 @@ namespace MakersApp
                         CloseAllOverlays();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Fehler fangen
+                    // Fehler melden
+                    ShowNotification(string.Format(GetResString("Fmt_Msg_AccLedger_ExportFail", "Export fehlgeschlagen: {0}"), ex.Message), "⚠️");
                 }
             }
         }

@@ -125,8 +125,8 @@ public partial class ViewEditor : UserControl
                 ? tempList.IndexOf(targetLinkGroup)
                 : tempList.Count;
 
-            if (targetIndex != -1)
-                tempList.Insert(targetIndex, draggedLinkGroup);
+            // Dropped onto itself, the group goes back to its old place.
+            tempList.Insert(targetIndex != -1 ? targetIndex : LinkMgr.ProjMatList.IndexOf(draggedLinkGroup), draggedLinkGroup);
 
             // The shared list is cleared and refilled from the reordered copy.
             LinkMgr.ProjMatList.Clear();

@@ -720,13 +720,8 @@ namespace MakersApp
                                 System.Collections.Specialized.NotifyCollectionChangedEventHandler handler = (sender, args) =>
                                 {
                                     v.ExpandedWorkStepMaterialsCache.Clear();
-                                    // The cache is cleared and refilled only from the items in
-                                    // this change event, not from the whole source. After an add
-                                    // it holds just the added items.
-                                    if (args.NewItems != null)
-                                    {
-                                        foreach (var item in args.NewItems) v.ExpandedWorkStepMaterialsCache.Add((MaterialPosition)item);
-                                    }
+                                    // The cache is refilled from the whole source.
+                                    foreach (var item in v.ExpandedWorkStepMaterials) v.ExpandedWorkStepMaterialsCache.Add(item);
                                     v.RefreshMaterialComponentsCache();
                                     v.RefreshCost();
                                     v.NotifyTotalsChanged();
@@ -739,20 +734,17 @@ namespace MakersApp
                                 // booking handler.
                                 var tempHandlersField = typeof(ProjectVariant).GetField("WorkStepMaterialHandlers", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.IgnoreCase);
                                 var handlers = (System.Collections.Generic.Dictionary<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.INotifyCollectionChanged>)tempHandlersField!.GetValue(v)!;
-                                // The old handler registrations are dropped before the cache
-                                // collection is replaced, so no handler stays attached to the
-                                // discarded collection through this table.
+                                // The old handlers are detached from the source and dropped
+                                // from this table, so only the handler built above stays.
+                                foreach (var old in handlers) old.Value.CollectionChanged -= old.Key;
                                 handlers.Clear();
 
                                 // A fresh collection replaces the cache, and the handler built
-                                // above is attached to it. Because the handler closes over `v`,
+                                // above watches the source. Because the handler closes over `v`,
                                 // each variant only refreshes itself.
                                 v.ExpandedWorkStepMaterialsCache = new System.Collections.ObjectModel.ObservableCollection<MaterialPosition>();
-                                if (v.ExpandedWorkStepMaterialsCache is System.Collections.Specialized.INotifyCollectionChanged newCol)
-                                {
-                                    newCol.CollectionChanged += handler;
-                                    handlers[handler] = newCol;
-                                }
+                                oldCol.CollectionChanged += handler;
+                                handlers[handler] = oldCol;
                                 v.RefreshMaterialComponentsCache();
                             }
                         }

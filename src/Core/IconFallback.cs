@@ -49,7 +49,7 @@ namespace MakersApp.Core
             if (n.Contains("messing") || n.Contains("kupfer") || n.Contains("brass") || n.Contains("copper") || n.Contains("buntmetall")) return "Gold";
 
             // 4. Kunststoffe & Verbundwerkstoffe
-            if (n.Contains("acryl") || n.Contains("polycarbonat") || n.Contains("plexiglas") || n.Contains("glas") || n.Contains("pc")) return "SquareOutline";
+            if (n.Contains("acryl") || n.Contains("polycarbonat") || n.Contains("plexiglas") || n.Contains("glas") || (n.Contains("pc") && !n.Contains("pcb"))) return "SquareOutline";
             if (n.Contains("dibond") || n.Contains("verbund") || n.Contains("composite")) return "LayersTriple";
             if (n.Contains("pom") || n.Contains("ptfe") || n.Contains("hdpe") || n.Contains("engineering")) return "HexagonMultiple";
             if (n.Contains("kunststoff") || n.Contains("plastic")) return "HexagonOutline";
@@ -76,7 +76,7 @@ namespace MakersApp.Core
             if (n.Contains("akku") || n.Contains("batterie") || n.Contains("zelle") || n.Contains("power")) return "BatteryHigh";
 
             // 6. Verbrauchsmaterialien
-            if (n.Contains("epoxy") || n.Contains("kleber") || n.Contains("leim") || n.Contains("glue") || n.Contains("ca") || n.Contains("cyanacrylat")) return "Eyedropper"; 
+            if (n.Contains("epoxy") || n.Contains("kleber") || n.Contains("leim") || n.Contains("glue") || System.Text.RegularExpressions.Regex.IsMatch(n, @"\bca\b") || n.Contains("cyanacrylat")) return "Eyedropper"; 
             if (n.Contains("öl") || n.Contains("oil") || n.Contains("finish")) return "FormatPaint"; 
             if (n.Contains("spray") || n.Contains("lack") || n.Contains("paint")) return "SprayBottle";
             if (n.Contains("reiniger") || n.Contains("cleaner") || n.Contains("ipa") || n.Contains("aceton")) return "Spray"; 

@@ -50,9 +50,17 @@ public class EditorTests
     [AvaloniaFact]
     public void Open_MigratesLegacyProjectIntoOriginal_AndShowsItsParts()
     {
-        var project = new ProjectData { ProjectName = "Alt", LegacyDesiredPrice = "40" };
-        project.LegacyMaterials.Add(new MaterialPosition { Name = "Schrauben", Quantity = 10, BasePriceFromInventory = 0.1m, ContentInput = 1 });
-        project.LegacyWorkSteps.Add(new WorkStep { Description = "Sägen", Minutes = 30, ManualCostPerHour = 30m });
+        // Eine Projektdatei im alten Format: Listen direkt im Projekt
+        string id = Guid.NewGuid().ToString();
+        Directory.CreateDirectory(Path.Combine(DataService.DataFolder, "Projects"));
+        File.WriteAllText(Path.Combine(DataService.DataFolder, "Projects", id + ".xml"), $"""
+            <ProjectData><Id>{id}</Id><ProjectName>Alt</ProjectName><DesiredPrice>40</DesiredPrice>
+              <Materials><MaterialPosition><Name>Schrauben</Name><Quantity>10</Quantity><BasePriceFromInventory>0.1</BasePriceFromInventory><ContentInput>1</ContentInput></MaterialPosition></Materials>
+              <WorkSteps><WorkStep><Description>Sägen</Description><Minutes>30</Minutes><ManualCostPerHour>30</ManualCostPerHour></WorkStep></WorkSteps>
+            </ProjectData>
+            """);
+        DataService.Load();
+        var project = DataService.Projects.Single(p => p.Id == id);
 
         var (_, view) = Open(project);
 
@@ -141,6 +149,8 @@ public class EditorTests
 
         // Umbenennen: derselbe Dialog, aber keine Kopie
         Click(ButtonWith(view.FindControl<ItemsControl>("listVariantsTiles")!, "IconEdit", project.Variants[1]));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Eiche", view.FindControl<TextBlock>("lblActiveVariantName")!.Text);
         var dialog = view.FindControl<DialogProjectVariant>("OverlayProjectVariant")!;
         dialog.FindControl<TextBox>("txtVariantName")!.Text = "Kirsche";
         Click(dialog.FindControl<Button>("btnOk")!);
@@ -349,15 +359,22 @@ public class EditorTests
         foreach (var s in new[] { a, b, c }) project.Variants[0].WorkSteps.Add(s);
         var (_, view) = Open(project);
 
-        var link = new object[] { ButtonWith(view, "ProjectTile", c), null! };
-        typeof(ViewEditor).GetMethod("createLinkModification", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, link);
-        typeof(ViewEditor).GetField("draggedItem", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(view, link[1]);
-        var target = ButtonWith(view, "ProjectTile", a).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "A");
-        target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, new DataTransfer(), target, new Point(5, 5), KeyModifiers.None));
-        Dispatcher.UIThread.RunJobs();
+        void Drop(WorkStep dragged, WorkStep onto)
+        {
+            var link = new object[] { ButtonWith(view, "ProjectTile", dragged), null! };
+            typeof(ViewEditor).GetMethod("createLinkModification", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, link);
+            typeof(ViewEditor).GetField("draggedItem", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(view, link[1]);
+            var target = ButtonWith(view, "ProjectTile", onto).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == onto.Description);
+            target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, new DataTransfer(), target, new Point(5, 5), KeyModifiers.None));
+            Dispatcher.UIThread.RunJobs();
+        }
 
+        Drop(c, a);
         Assert.Equal(new[] { "C", "A", "B" }, project.Variants[0].WorkSteps.Select(s => s.Description));
         Assert.Contains("<Description>C</Description>", File.ReadAllText(Path.Combine(DataService.DataFolder, "Projects", project.Id + ".xml")));
+
+        Drop(a, a);
+        Assert.Equal(new[] { "C", "A", "B" }, project.Variants[0].WorkSteps.Select(s => s.Description));
     }
 
     [AvaloniaFact]

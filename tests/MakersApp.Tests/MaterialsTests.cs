@@ -274,6 +274,8 @@ public class MaterialsTests
         MaterialHeuristic.Initialize();
         Assert.Equal(MaterialCategory.Plate, MaterialHeuristic.Analyze("Spanplatte 19mm").Category);
         Assert.Equal(MaterialCategory.Part, MaterialHeuristic.Analyze("Europlatine").Category);
+        Assert.Equal(MaterialCategory.Plate, MaterialHeuristic.Analyze("Polycarbonat 4mm").Category);
+        Assert.Equal(MaterialCategory.Profile, MaterialHeuristic.Analyze("Alurohr 20x2").Category);
         var pla = MaterialHeuristic.Analyze("PLA schwarz");
         Assert.Equal((MaterialCategory.Fluid, "g"), (pla.Category, pla.DefaultUnit));
         Assert.Equal(MaterialCategory.Profile, MaterialHeuristic.Analyze("Aluprofil 30x30").Category); // heuristics.json

@@ -111,6 +111,11 @@ public class SalesTests
         var material = Assert.Single(project.Variants[0].Materials);
         Assert.Equal(("Testholz", 2m, 1m), (material.Name, material.Quantity, material.Yield));
         Assert.Equal("", material.LinkedGlobalMaterialName ?? "");
+
+        var variant = project.Variants[0];
+        variant.ExpandedWorkStepMaterials.Add(new MaterialPosition { Name = "Leim" });
+        variant.ExpandedWorkStepMaterials.Add(new MaterialPosition { Name = "Öl" });
+        Assert.Equal(new[] { "Leim", "Öl" }, variant.ExpandedWorkStepMaterialsCache.Select(m => m.Name));
         window.Close();
     }
 
@@ -120,6 +125,7 @@ public class SalesTests
         DataService.CurrentSettings.InvoicePromptAfterSave = false;
         var (window, editor, project) = OpenEditor();
         var sale = await BookAsync(editor, "1", "20");
+        Assert.Contains("Erika Muster", File.ReadAllText(Path.Combine(DataService.DataFolder, "Projects", project.Id + ".xml")));
 
         Click(CardButtons(editor, 0)[1]);
         var vm = editor.FindControl<DialogSale>("OverlaySale").ViewModel;
