@@ -20,7 +20,7 @@ namespace MakersApp
     }
 
     /// <summary>
-    /// Material-Kacheln des Editors (ViewEditor.axaml): ItemsControl mit WrapPanel und der
+    /// Material-Kacheln des Editors (EditorMaterialTiles.axaml): ItemsControl mit WrapPanel und der
     /// Kachel-Vorlage.
     /// </summary>
     public partial class EditorMaterialTiles : EditorMaterialTemplateHost
@@ -29,7 +29,7 @@ namespace MakersApp
     }
 
     /// <summary>
-    /// Editor-Bereich im MVVM-Stil (erster Teil von ViewEditor.2.axaml, Design-Kontext
+    /// Editor-Bereich im MVVM-Stil (erster Teil von EditorPane.axaml, Design-Kontext
     /// EditorViewModel). Er wird nicht angezeigt: der Editor übernimmt aus ihm die Vorlage der
     /// Material-Zeile (zweiter Teil) für die Listenansicht.
     /// </summary>

@@ -31,7 +31,7 @@ public partial class ViewEditor : UserControl
     /// <summary>
     /// Baut die ganze Ansicht im Code, wie ViewWorkshop: alle Steuerelemente, die der Editor per
     /// Name sucht, kommen in einen NameScope, der am Ende abgeschlossen wird. Die Listen nutzen
-    /// als Vorlagen die Material-Kachel (ViewEditor.axaml), die Material-Zeile (ViewEditor.2.axaml),
+    /// als Vorlagen die Material-Kachel (EditorMaterialTiles.axaml), die Material-Zeile (EditorPane.axaml),
     /// die Schritt-Kachel (WorkStepLinkEditor.axaml) und die Builder der Fragmente.
     /// </summary>
     private void InitializeComponent()

@@ -66,7 +66,7 @@ public partial class ViewProjects : UserControl
         this.FindControl<Grid>("gridList")!.IsVisible = showTable;
     }
 
-    // Kachel-Vorlage: das Markup in ViewProjects.axaml
+    // Kachel-Vorlage: das Markup in ProjectTile.axaml
     private Control CreateProjectTile() => new ProjectTile();
 
     private void BtnNewProject_Click(object? sender, RoutedEventArgs e)

@@ -5,7 +5,7 @@ using Avalonia.VisualTree;
 namespace MakersApp;
 
 /// <summary>
-/// Projekt-Kachel: Item-Template der Kachelansicht von ViewProjects, Markup in ViewProjects.axaml.
+/// Projekt-Kachel: Item-Template der Kachelansicht von ViewProjects, Markup in ProjectTile.axaml.
 /// Die Klicks gehen an die Projektliste, die die Kachel zeigt.
 /// </summary>
 public partial class ProjectTile : UserControl

@@ -200,7 +200,7 @@ public partial class ViewWorkshop : UserControl
         ShowOverlay(dialog);
     }
 
-    // Tabellenzeilen: das Markup von ViewWorkshop.axaml (Lager), ViewWorkshop.2.axaml (Werkzeuge), XamlClosure_19 (Fixkosten)
+    // Tabellenzeilen: das Markup von WorkshopMaterialRows.axaml (Lager), WorkshopInvestmentRows.axaml (Werkzeuge), XamlClosure_19 (Fixkosten)
     private Control CreateMaterialRow() => (_materialRows ??= new WorkshopMaterialRows(this)).RowTemplate.Build(null)!;
 
     private Control CreateToolRow() => (_investmentRows ??= new WorkshopInvestmentRows(this)).RowTemplate.Build(null)!;
@@ -374,7 +374,7 @@ public class WorkshopRowTemplateHost : UserControl
     public IDataTemplate RowTemplate => this.GetLogicalDescendants().OfType<ItemsControl>().First().ItemTemplate!;
 }
 
-/// <summary>ViewWorkshop.axaml: the row template of the stock materials table (and the ListRowBtn style).</summary>
+/// <summary>WorkshopMaterialRows.axaml: the row template of the stock materials table (and the ListRowBtn style).</summary>
 public partial class WorkshopMaterialRows : WorkshopRowTemplateHost
 {
     public WorkshopMaterialRows(ViewWorkshop owner) : base(owner) { InitializeComponent(); }
@@ -383,7 +383,7 @@ public partial class WorkshopMaterialRows : WorkshopRowTemplateHost
     private void BtnActionDeleteMaterial_Click(object? sender, RoutedEventArgs e) => _owner.BtnActionDeleteMaterial_Click(sender, e);
 }
 
-/// <summary>ViewWorkshop.2.axaml: the row template of the tools table.</summary>
+/// <summary>WorkshopInvestmentRows.axaml: the row template of the tools table.</summary>
 public partial class WorkshopInvestmentRows : WorkshopRowTemplateHost
 {
     public WorkshopInvestmentRows(ViewWorkshop owner) : base(owner) { InitializeComponent(); }
