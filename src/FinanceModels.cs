@@ -45,15 +45,15 @@ public class TransactionEntry
             return cat switch
             {
                 TaxCategory.Income_Sales => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatSales", out var val) && val is string v ? v : "Umsatzerlöse (Waren)",
-                TaxCategory.Income_Shipping => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatShippingInc", out var val2) && val2 is string v2 ? v2 : "Umsatzerlöse (Porto)",
-                TaxCategory.Expense_Material => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatMaterial", out var val3) && val3 is string v3 ? v3 : "Wareneingang / Rohstoffe",
-                TaxCategory.Expense_Fees => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatFees", out var val4) && val4 is string v4 ? v4 : "Fremdleistungen / Gebühren",
-                TaxCategory.Expense_Shipping => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatShippingExp", out var val5) && val5 is string v5 ? v5 : "Portokosten",
-                TaxCategory.Expense_Packaging => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatPackaging", out var val6) && val6 is string v6 ? v6 : "Verpackungsmaterial",
-                TaxCategory.Expense_Tools => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatTools", out var val7) && val7 is string v7 ? v7 : "Werkzeuge (GWG)",
-                TaxCategory.Expense_Machines => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatMachines", out var val8) && val8 is string v8 ? v8 : "Maschinen & Anlagen",
-                TaxCategory.Expense_Operating => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatOperating", out var val9) && val9 is string v9 ? v9 : "Laufende Betriebsausgaben",
-                _ => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatMisc", out var val10) && val10 is string v10 ? v10 : "Sonstiges"
+                TaxCategory.Income_Shipping => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatShippingInc", out var val) && val is string v ? v : "Umsatzerlöse (Porto)",
+                TaxCategory.Expense_Material => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatMaterial", out var val) && val is string v ? v : "Wareneingang / Rohstoffe",
+                TaxCategory.Expense_Fees => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatFees", out var val) && val is string v ? v : "Fremdleistungen / Gebühren",
+                TaxCategory.Expense_Shipping => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatShippingExp", out var val) && val is string v ? v : "Portokosten",
+                TaxCategory.Expense_Packaging => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatPackaging", out var val) && val is string v ? v : "Verpackungsmaterial",
+                TaxCategory.Expense_Tools => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatTools", out var val) && val is string v ? v : "Werkzeuge (GWG)",
+                TaxCategory.Expense_Machines => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatMachines", out var val) && val is string v ? v : "Maschinen & Anlagen",
+                TaxCategory.Expense_Operating => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatOperating", out var val) && val is string v ? v : "Laufende Betriebsausgaben",
+                _ => Avalonia.Application.Current.Resources.TryGetValue("Str_Finances_CatMisc", out var val) && val is string v ? v : "Sonstiges"
             };
         }
         // Without a running Avalonia application (for example in tests or PDF export), the raw
