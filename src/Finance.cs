@@ -56,7 +56,7 @@ namespace MakersApp
         private decimal _packagingCost;
         public decimal PackagingCost { get => _packagingCost; set { _packagingCost = value; OnPropertyChanged(nameof(PackagingCost)); } }
 
-// Neue Felder für die Rechnung
+        // Felder für die Rechnung
         private string _customerAddress = "";
         public string CustomerAddress { get => _customerAddress; set { _customerAddress = value; OnPropertyChanged(nameof(CustomerAddress)); } }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Avalonia;
-using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Interactivity;
@@ -301,7 +300,7 @@ namespace MakersApp
             if (btnBack != null) btnBack.IsVisible = (_tourStep == 3 || _tourStep == 4);
             // On step 4 Next reads Start, and TourBtnNext_Click ends the tour instead of
             // advancing.
-            if (btnNext != null) btnNext.Content = _tourStep == 4 ? GetResString("Str_Wizard_BtnStart", "Starten") : GetResString("Str_Wizard_BtnNext", "Weiter");
+            if (btnNext != null) btnNext.Content = _tourStep == TourTotalSteps ? GetResString("Str_Wizard_BtnStart", "Starten") : GetResString("Str_Wizard_BtnNext", "Weiter");
 
             // Schritt-Anzeige aktualisieren
             BuildTourStepIndicator();
@@ -336,7 +335,7 @@ namespace MakersApp
                                 Brushes.Gray;
 
             // 4 Schritt-Punkte: 1 bis 4
-            for (int i = 1; i <= 4; i++)
+            for (int i = 1; i <= TourTotalSteps; i++)
             {
                 var dot = new Avalonia.Controls.Shapes.Ellipse
                 {
@@ -411,14 +410,14 @@ namespace MakersApp
 
             mask.Data = geometry;
 
-            // 3. Visor-Highlight Rahmen platzieren
+            // Visor-Highlight Rahmen platzieren
             highlight.IsVisible = true;
             Canvas.SetLeft(highlight, hX);
             Canvas.SetTop(highlight, hY);
             highlight.Width = hW;
             highlight.Height = hH;
 
-            // 4. Text-Bubble positionieren (legt sich rechts neben die Navigation)
+            // Text-Bubble positionieren (legt sich rechts neben die Navigation)
             double bubbleWidth = bubble.Bounds.Width > 0 ? bubble.Bounds.Width : 380;
             double bubbleHeight = bubble.Bounds.Height > 0 ? bubble.Bounds.Height : 240;
 
@@ -456,9 +455,9 @@ namespace MakersApp
         // --- Tour-Buttons ---
         public void TourBtnNext_Click(object sender, RoutedEventArgs e)
         {
-            // Steps run 1 to 4, matching TourTotalSteps and the four dots in
-            // BuildTourStepIndicator; a fifth step needs all three changed plus the resource keys.
-            if (_tourStep < 4)
+            // Steps run 1 to TourTotalSteps, one per dot in BuildTourStepIndicator; a fifth step
+            // needs the constant raised plus the resource keys.
+            if (_tourStep < TourTotalSteps)
             {
                 _tourStep++;
                 UpdateTour();

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text; 
 using Avalonia.Media;
-using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 
 namespace MakersApp
@@ -77,7 +76,7 @@ namespace MakersApp
         { 
             // Only buttons whose Tag is bound to an entry open a receipt; the click stops here so
             // the row button around it does not open the entry as well.
-            if (sender is Button { Tag: TransactionEntry f } && VM != null) VM.OpenReceiptCommand.Execute(f); 
+            if (sender is Button { Tag: TransactionEntry entry } && VM != null) VM.OpenReceiptCommand.Execute(entry); 
             e.Handled = true;
         }
 
@@ -87,7 +86,7 @@ namespace MakersApp
         /// </summary>
         private void BtnTransaction_Click(object? sender, RoutedEventArgs e)
         {
-            if (sender is not Button { DataContext: TransactionEntry entry } || FindMainForm() is not MainWindow main) return;
+            if (sender is not Button { DataContext: TransactionEntry entry } || FindMainWindow() is not MainWindow main) return;
             if (entry is GroupedSaleTransactionEntry { ProjectData: { } project })
             {
                 DataService.CurrentProject = project;
@@ -142,19 +141,19 @@ namespace MakersApp
                 sb.AppendLine($"📅 {VM.Str_Export_Fin_ExpenseSummary} : {VM.MonthlyExpense:C}"); 
                 sb.AppendLine($"📅 {VM.Str_Export_Fin_BalanceSummary} : {VM.MonthlyProfit:C}");
                 sb.AppendLine("-----------------------------------------------------------------------"); 
-                foreach (var i in items) 
+                foreach (var entry in items) 
                 {
-                    string category = i.Type == "Einnahme" ? VM.Str_Fin_Income : VM.Str_Fin_Expense;
+                    string category = entry.Type == "Einnahme" ? VM.Str_Fin_Income : VM.Str_Fin_Expense;
                     // The category name is added to each line only while search terms are set;
                     // without terms the line holds date, income or expense, description and
                     // amount.
-                    if (VM.FinanceSearchTerms.Any()) sb.AppendLine($"[{i.DateString}] [{category}] [{i.CategoryString}] {i.Description} : {i.Amount:C}");
-                    else sb.AppendLine($"[{i.DateString}] [{category}] {i.Description} : {i.Amount:C}");
+                    if (VM.FinanceSearchTerms.Any()) sb.AppendLine($"[{entry.DateString}] [{category}] [{entry.CategoryString}] {entry.Description} : {entry.Amount:C}");
+                    else sb.AppendLine($"[{entry.DateString}] [{category}] {entry.Description} : {entry.Amount:C}");
                 }
                 sb.AppendLine("=======================================================================");
                 
-                var mainForm = FindMainForm();
-                var picked = await (mainForm ?? TopLevel.GetTopLevel(this))!.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+                var mainWindow = FindMainWindow();
+                var picked = await (mainWindow ?? TopLevel.GetTopLevel(this))!.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
                 { 
                     Title = VM.Str_Ex_BookTxt, 
                     SuggestedFileName = $"{VM.CurMonthStr}_{VM.Str_Txt_Fin_BookTitle}.txt", 
@@ -187,14 +186,13 @@ namespace MakersApp
         /// is found it returns this control's top-level window, or null when the control is not in
         /// a window.
         /// </summary>
-        private Window? FindMainForm() {
+        private Window? FindMainWindow() {
             var window = TopLevel.GetTopLevel(this) as Window;
             while (window != null) {
                 if (window is MainWindow) return window;
                 window = window.Owner as Window;
             }
-            var top = TopLevel.GetTopLevel(this) as Window;
-            return top;
+            return TopLevel.GetTopLevel(this) as Window;
         }
     }
 }
