@@ -1,6 +1,5 @@
 using System;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using MakersApp.ViewModels;
 
 namespace MakersApp;

@@ -6,9 +6,7 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Platform.Storage;
 using MakersApp.ViewModels;
-using CommunityToolkit.Mvvm.DependencyInjection; 
 
 namespace MakersApp;
 
