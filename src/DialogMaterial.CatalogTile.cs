@@ -17,7 +17,7 @@ namespace MakersApp
 {
     public partial class DialogMaterial : UserControl
     {
-        private partial class XamlClosure_6
+        private partial class CatalogTileTemplate
         {
             /// <summary>
             /// Builds the visual tree for one catalogue entry. All three layers (tile, add tile,
@@ -25,7 +25,7 @@ namespace MakersApp
             /// bindings on the same data item, so IsAddButton must be set before the tile is first
             /// shown.
             /// </summary>
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static object BuildTile(IServiceProvider serviceProvider)
             {
                 // Wraps a ReflectionBindingExtension so the path is resolved at runtime by
                 // reflection against the data context; a misspelt path fails silently rather than
@@ -148,8 +148,8 @@ namespace MakersApp
                 tagList.Margin = new Thickness(0, 6, 0, 0);
                 // Tag layout and tag item visuals come from separate builders sharing the same
                 // service provider, so their resource lookups resolve in the same scope.
-                tagList.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_7(serviceProvider));
-                tagList.ItemTemplate = new FuncDataTemplate<object>((item, scope) => (Control)Build_8(serviceProvider));
+                tagList.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildTagPanel(serviceProvider));
+                tagList.ItemTemplate = new FuncDataTemplate<object>((item, scope) => (Control)BuildTag(serviceProvider));
 
                 var customMarker = new Ellipse();
                 tileGrid.Children.Add(customMarker);

@@ -45,7 +45,7 @@ namespace MakersApp
             _tileServices = new TileServices(this);
 
             var list = this.FindControl<ItemsControl>("lstCatalogue");
-            if (list != null) list.ItemTemplate = new FuncDataTemplate<PresetItem>((item, scope) => (Control)XamlClosure_6.Build_6(_tileServices));
+            if (list != null) list.ItemTemplate = new FuncDataTemplate<PresetItem>((item, scope) => (Control)CatalogTileTemplate.BuildTile(_tileServices));
 
             FormViewModel.TileOpened += (s, item) =>
             {
@@ -228,7 +228,7 @@ namespace MakersApp
         }
 
         /// <summary>
-        /// Services the tile template (Build_6) asks for: the resource lookup through the
+        /// Services the tile template (BuildTile) asks for: the resource lookup through the
         /// application, the dialog's name scope (#btnEditMode) and type names ($parent[UserControl]).
         /// </summary>
         private sealed class TileServices : IServiceProvider, IAvaloniaXamlIlParentStackProvider, IXamlTypeResolver
@@ -252,13 +252,13 @@ namespace MakersApp
             }
         }
 
-        private partial class XamlClosure_6
+        private partial class CatalogTileTemplate
         {
             /// <summary>Items panel of a tile's tag list.</summary>
-            public static object Build_7(IServiceProvider serviceProvider) => new WrapPanel { Orientation = Orientation.Horizontal };
+            public static object BuildTagPanel(IServiceProvider serviceProvider) => new WrapPanel { Orientation = Orientation.Horizontal };
 
             /// <summary>One tag chip.</summary>
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildTag(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock { FontSize = 10, Foreground = Brushes.White };
                 text.Bind(TextBlock.TextProperty, new ReflectionBindingExtension("").ProvideValue(serviceProvider));
