@@ -285,7 +285,6 @@ namespace MakersApp
         FormViewModel.SoftReset();
         FormViewModel.FinalPreset = item;
 
-        var lblTitle = this.FindControl<TextBlock>("lblTitle");
         var toggleEdit = this.FindControl<Avalonia.Controls.Primitives.ToggleButton>("btnEditMode");
 
         FormViewModel.IsWizardVisible = false;
@@ -293,7 +292,7 @@ namespace MakersApp
         FormViewModel.DialogTitle = item.Name ?? "";
         if (toggleEdit != null) toggleEdit.IsChecked = false;
 
-        // --- ROUTING FIX: Ziel-Kategorie aus dem Preset nutzen ---
+        // Ziel-Kategorie aus dem Preset nutzen
         FormViewModel.SelectedCategory = item.TargetCategory;
         // Fluid templates split by unit: a mass unit (g, kg, oz, lbs) selects index 4, anything
         // else index 3; categories outside the four keep whatever index was already set.
@@ -305,12 +304,6 @@ namespace MakersApp
 
         var txtName = this.FindControl<TextBox>("txtName");
         var txtUnit = this.FindControl<TextBox>("txtUnit");
-        var txtDim1 = this.FindControl<TextBox>("txtStockDim1");
-        var txtDim2 = this.FindControl<TextBox>("txtStockDim2");
-        var txtUse1 = this.FindControl<TextBox>("txtUsageDim1");
-        var txtUse2 = this.FindControl<TextBox>("txtUsageDim2");
-        var sUse1 = this.FindControl<Slider>("sliUsageDim1");
-        var sUse2 = this.FindControl<Slider>("sliUsageDim2");
 
         var lblCurr = this.FindControl<TextBlock>("lblCurrencySymbol");
         if (lblCurr != null) lblCurr.Text = System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencySymbol;
@@ -382,7 +375,7 @@ namespace MakersApp
                 // sizes stay as they were.
                 var globalMat = DataService.CurrentWorkshop?.MaterialInventory.FirstOrDefault(m => m.Name == item.Name);
                  
-                // --- FIX: Hole den echten gespeicherten Preis (Package) aus der Registry! ---
+                // Hole den echten gespeicherten Preis (Package) aus der Registry!
                 if (globalMat != null)
                 {
                     FormViewModel.InputPrice = globalMat.PackagePrice.ToString("0.00");
@@ -403,7 +396,7 @@ namespace MakersApp
                         // Die Lagergröße ist die Packung des Werkstattmaterials
                         FormViewModel.StockDim1 = FormViewModel.UsageDim1; FormViewModel.StockDim2 = FormViewModel.UsageDim2;
                         
-                        // --- FIX: Slider-Limits beim Preset-Match aktualisieren! ---
+                        // Slider-Limits beim Preset-Match aktualisieren!
                         FormViewModel.Dim1Maximum = Math.Max(w, 1);
                         FormViewModel.UsageDim1SliderValue = w;
                         FormViewModel.Dim2Maximum = Math.Max(h, 1);
@@ -415,7 +408,7 @@ namespace MakersApp
                         FormViewModel.UsageDim1 = val.ToString("0");
                         FormViewModel.StockDim1 = FormViewModel.UsageDim1;
                         
-                        // --- FIX: Slider-Limits beim Preset-Match aktualisieren! ---
+                        // Slider-Limits beim Preset-Match aktualisieren!
                         FormViewModel.Dim1Maximum = Math.Max(val, 1);
                         FormViewModel.UsageDim1SliderValue = val;
                     }
@@ -635,7 +628,7 @@ namespace MakersApp
                  // again through the view model.
                  if (checkedVal) 
                  { 
-                     // --- FIX: Beim Anklicken erzwingen wir zwingend eine neue, untergeordnete Platte 
+                     // Beim Anklicken erzwingen wir zwingend eine neue, untergeordnete Platte 
                      if (txtCount != null) txtCount.Text = "1"; 
                  } 
                  else 
@@ -655,11 +648,11 @@ namespace MakersApp
             if (_isUpdatingVisualizer) return;
             _isUpdatingVisualizer = true;
             try {
-                var bp = FormViewModel.BuildVisualizerParams();
+                var visualizerParams = FormViewModel.BuildVisualizerParams();
                 
                 var visualizer = this.FindControl<MakersApp.Dialog.MaterialVisualizerControl>("Visualizer");
                 if (visualizer != null) {
-                     visualizer.Update(bp);
+                     visualizer.Update(visualizerParams);
                 }
             } finally {
                 _isUpdatingVisualizer = false;

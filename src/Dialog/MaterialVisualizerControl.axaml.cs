@@ -117,7 +117,7 @@ public partial class MaterialVisualizerControl : UserControl
         if (p.HasSourceStock && p.Category == MaterialCategory.Plate)
         {
             // Determine pieces per stock item counting rotation!
-            int maxStackWidthInside = 1;
+            int piecesPerStock = 1;
 
             if (p.Category == MaterialCategory.Plate)
             {
@@ -132,11 +132,11 @@ public partial class MaterialVisualizerControl : UserControl
                 {
                     // Rotated fits more pieces
                     (usageW, usageH) = (usageH, usageW);
-                    maxStackWidthInside = rotatedCount;
+                    piecesPerStock = rotatedCount;
                 }
                 else
                 {
-                    maxStackWidthInside = normalCount;
+                    piecesPerStock = normalCount;
                 }
             }
 
@@ -147,10 +147,10 @@ public partial class MaterialVisualizerControl : UserControl
 
             // A count of zero means the piece fits neither way. It is forced to 1 so that the
             // division when counting stacks below never divides by zero.
-            if (maxStackWidthInside <= 0) maxStackWidthInside = 1;
+            if (piecesPerStock <= 0) piecesPerStock = 1;
 
             // Cap the requested quantity at the capacity of the available stock
-            int potentialMaxPieces = p.SourceQty * maxStackWidthInside;
+            int potentialMaxPieces = p.SourceQty * piecesPerStock;
             int piecesNeeded = p.UsageQty; 
             // The demand is capped only when the stock capacity is positive. With SourceQty 0 the
             // capacity is 0, so the full UsageQty is kept and shown.
@@ -160,7 +160,7 @@ public partial class MaterialVisualizerControl : UserControl
             }
 
             // How many sticks do we actually need?
-            int sticksNeeded = (int)Math.Ceiling((double)piecesNeeded / maxStackWidthInside);
+            int sticksNeeded = (int)Math.Ceiling((double)piecesNeeded / piecesPerStock);
             if (sticksNeeded <= 0) sticksNeeded = 1;
 
             // Never draw more than three stacked outlines. The badge carries the real count, so
@@ -251,10 +251,10 @@ public partial class MaterialVisualizerControl : UserControl
 
                     int piecesDrawn = 0;
                     
-                    // The base stick can hold at most 'maxStackWidthInside'. 
+                    // The base stick can hold at most 'piecesPerStock'. 
                     // We only draw pieces on the first stick. 
                     // If more than one stick is needed, stick 1 is drawn full.
-                    int capacityToDrawOnFirstStick = sticksNeeded > 1 ? maxStackWidthInside : piecesNeeded;
+                    int capacityToDrawOnFirstStick = sticksNeeded > 1 ? piecesPerStock : piecesNeeded;
                     
                     for (int r = 0; r < maxRows; r++)
                     {
@@ -408,7 +408,7 @@ public partial class MaterialVisualizerControl : UserControl
 
             int itemsNeeded = (int)Math.Ceiling((double)piecesNeeded / piecesPerStock);
             if (itemsNeeded <= 0) itemsNeeded = 1;
-            int cap = Math.Min((int)itemsNeeded, 3);
+            int cap = Math.Min(itemsNeeded, 3);
 
             // Math.Max with 1.0 guards against a zero stock length. The bar always renders about
             // 350 px wide.

@@ -1,7 +1,3 @@
-using Avalonia.Media;
-using Material.Icons;
-using System.Text.Json;
-
 namespace MakersApp.Dialog
 {
     /// <summary>
