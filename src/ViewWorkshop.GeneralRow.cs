@@ -12,12 +12,12 @@ namespace MakersApp
 {
     public partial class ViewWorkshop : UserControl
     {
-        private partial class XamlClosure_19
+        private partial class GeneralRowTemplate
         {
             /// <summary>
             /// Builds one investment row: an edit button holding icon, name, date and cost, and a delete button.
             /// </summary>
-            public static object Build_12(IServiceProvider serviceProvider)
+            public static object Build(IServiceProvider serviceProvider)
             {
                 var context = CreateContext(serviceProvider);
                 var root = context.RootObject;

@@ -200,7 +200,7 @@ public partial class ViewWorkshop : UserControl
         ShowOverlay(dialog);
     }
 
-    // Tabellenzeilen: das Markup von WorkshopMaterialRows.axaml (Lager), WorkshopInvestmentRows.axaml (Werkzeuge), XamlClosure_19 (Fixkosten)
+    // Tabellenzeilen: das Markup von WorkshopMaterialRows.axaml (Lager), WorkshopInvestmentRows.axaml (Werkzeuge), GeneralRowTemplate (Fixkosten)
     private Control CreateMaterialRow() => (_materialRows ??= new WorkshopMaterialRows(this)).RowTemplate.Build(null)!;
 
     private Control CreateToolRow() => (_investmentRows ??= new WorkshopInvestmentRows(this)).RowTemplate.Build(null)!;
@@ -209,7 +209,7 @@ public partial class ViewWorkshop : UserControl
     {
         var services = new ServiceContainer();
         services.AddService(typeof(ViewWorkshop), this);
-        return (Control)XamlClosure_19.Build_12(services);
+        return (Control)GeneralRowTemplate.Build(services);
     }
 
     // Vorlage für eine Maschinenzeile: Bearbeiten-Button mit Symbol, Name, Kaufdatum und Anschaffungskosten, daneben Löschen-Button
