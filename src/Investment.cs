@@ -19,7 +19,7 @@ public class Investment : ObservableObject
     private string _category = "Allgemein";
     public string Category { get => _category; set { _category = value; OnPropertyChanged(); } }
 
-    // NEU (v2.0): Steuerliche Zuordnung für die EÜR
+    // Steuerliche Zuordnung für die EÜR
     public TaxCategory TaxCategory { get; set; } = TaxCategory.Expense_Operating;
 
     private string _receiptNumber = "";

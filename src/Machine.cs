@@ -42,8 +42,8 @@ public class Machine : ObservableObject
     public decimal CalculateCost(int minutes)
     {
         if (minutes <= 0) return 0;
-        decimal hours = ((decimal)minutes / 60m);
-        return Math.Round(((decimal)PowerWatts / 1000m) * hours * ElectricityPrice, 4);
+        decimal hours = minutes / 60m;
+        return Math.Round(PowerWatts / 1000m * hours * ElectricityPrice, 4);
     }
     
     public ObservableCollection<string> SupportedIcons { get; set; } = new();

@@ -39,20 +39,20 @@ namespace MakersApp
 			if (sender is Button btn && btn.DataContext is Machine m)
 			{
 				var overlay = this.FindControl<DialogConfirm>("OverlayConfirm");
-				var middleGrid = this.FindControl<Grid>("OverlayContainer");
-				if (overlay != null && middleGrid != null)
+				var overlayContainer = this.FindControl<Grid>("OverlayContainer");
+				if (overlay != null && overlayContainer != null)
 				{
 					overlay.IsVisible = true;
-					middleGrid.IsVisible = true;
+					overlayContainer.IsVisible = true;
 
-					string t = this.GetResString("Str_Global_DeleteQuestion", "Löschen?");
+					string title = this.GetResString("Str_Global_DeleteQuestion", "Löschen?");
 					string msg = string.Format(this.GetResString("Str_Workshop_DelMacConfirm", "Möchtest du die Maschine '{0}' wirklich löschen?"), m.Name);
 					string yes = this.GetResString("Str_Global_Delete", "Löschen");
 					string no = this.GetResString("Str_Global_Cancel", "Abbrechen");
 
 					// Execution resumes here only after the user answers; the overlay stays
 					// visible for the whole wait.
-					bool confirm = await overlay.ShowAsync(t, msg, yes, no, "🗑️", true);
+					bool confirm = await overlay.ShowAsync(title, msg, yes, no, "🗑️", true);
 
 					if (confirm)
 					{
@@ -78,18 +78,18 @@ namespace MakersApp
 			if (sender is Button btn && btn.DataContext is GlobalMaterial mat)
 			{
 				var overlay = this.FindControl<DialogConfirm>("OverlayConfirm");
-				var middleGrid = this.FindControl<Grid>("OverlayContainer");
-				if (overlay != null && middleGrid != null)
+				var overlayContainer = this.FindControl<Grid>("OverlayContainer");
+				if (overlay != null && overlayContainer != null)
 				{
 					overlay.IsVisible = true;
-					middleGrid.IsVisible = true;
+					overlayContainer.IsVisible = true;
 
-					string t = this.GetResString("Str_Global_DeleteQuestion", "Löschen?");
+					string title = this.GetResString("Str_Global_DeleteQuestion", "Löschen?");
 					string msg = string.Format(this.GetResString("Str_Workshop_DelMatConfirm", "Möchtest du '{0}' wirklich aus dem Lager löschen?"), mat.Name);
 					string yes = this.GetResString("Str_Global_Delete", "Löschen");
 					string no = this.GetResString("Str_Global_Cancel", "Abbrechen");
 
-					bool confirm = await overlay.ShowAsync(t, msg, yes, no, "🗑️", true);
+					bool confirm = await overlay.ShowAsync(title, msg, yes, no, "🗑️", true);
 
 					if (confirm)
 					{
@@ -114,13 +114,13 @@ namespace MakersApp
 			if (sender is Button btn && btn.DataContext is Investment inv)
 			{
 				var overlay = this.FindControl<DialogConfirm>("OverlayConfirm");
-				var middleGrid = this.FindControl<Grid>("OverlayContainer");
+				var overlayContainer = this.FindControl<Grid>("OverlayContainer");
 				var mainContent = this.FindControl<Grid>("MainContent");
 
-				if (overlay != null && middleGrid != null && mainContent != null)
+				if (overlay != null && overlayContainer != null && mainContent != null)
 				{
 					overlay.IsVisible = true;
-					middleGrid.IsVisible = true;
+					overlayContainer.IsVisible = true;
 					// The main content is dimmed and disabled during this dialog, unlike the
 					// machine and material deletes, which only show the overlay.
 					mainContent.Opacity = 0.4;
@@ -131,12 +131,12 @@ namespace MakersApp
 					// an item not in Tools is taken from GeneralInvestments.
 					bool isTool = DataService.CurrentWorkshop.Tools.Contains(inv);
 
-					string t = this.GetResString("Str_Global_DeleteQuestion", "Löschen?");
+					string title = this.GetResString("Str_Global_DeleteQuestion", "Löschen?");
 					string msg = string.Format(this.GetResString("Str_Global_DeleteConfirm", "Möchtest du '{0}' wirklich löschen?"), inv.Name);
 					string yes = this.GetResString("Str_Global_Delete", "Löschen");
 					string no = this.GetResString("Str_Global_Cancel", "Abbrechen");
 
-					bool confirm = await overlay.ShowAsync(t, msg, yes, no, "🗑️", true);
+					bool confirm = await overlay.ShowAsync(title, msg, yes, no, "🗑️", true);
 
 					if (confirm)
 					{

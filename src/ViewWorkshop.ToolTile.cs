@@ -15,7 +15,7 @@ public partial class ViewWorkshop : UserControl
         tile.Classes.Add("GoldenTile");
         // Bindings below have no explicit source, so they resolve against the DataContext the tile
         // inherits, expected to be the investment.
-        tile.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(BtnEditInvestment_Click), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        tile.AddHandler(Button.ClickEvent, BtnEditInvestment_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         var grid = new Grid();
         tile.Content = grid;
@@ -77,7 +77,7 @@ public partial class ViewWorkshop : UserControl
         deleteButton.Content = "🗑\uFE0F";
         // Avalonia's Click routes as a bubbling event, so a delete click also reaches the tile's
         // edit handler unless BtnDeleteInvestment_Click marks it handled.
-        deleteButton.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(BtnDeleteInvestment_Click), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        deleteButton.AddHandler(Button.ClickEvent, BtnDeleteInvestment_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         deleteButton.HorizontalAlignment = HorizontalAlignment.Right;
         deleteButton.VerticalAlignment = VerticalAlignment.Top;
         deleteButton.Margin = new Thickness(0, 10, 10, 0);

@@ -13,10 +13,10 @@ public class WorkshopData : ObservableObject
     public ObservableCollection<GlobalMaterial> MaterialInventory { get; set; } = new();
     public ObservableCollection<Investment> Tools { get; set; } = new();
     
-    // NEU (v3.0): Allgemeine Werkstattinvestitionen
+    // Allgemeine Werkstattinvestitionen
     public ObservableCollection<Investment> GeneralInvestments { get; set; } = new();
     
-    // NEU (v2.0): Profile für Makler/Plattform Gebühren
+    // Profile für Makler/Plattform Gebühren
     public ObservableCollection<FeeProfile> FeeProfiles { get; set; } = new();
 }
 
@@ -34,7 +34,7 @@ public class MaterialPurchase : ObservableObject
     private decimal _totalCost = 0m;
     public decimal TotalCost { get => _totalCost; set { _totalCost = value; OnPropertyChanged(); } }
     
-    // NEU: Wie viel (z.B. 5) dieser Einheiten (z.B. m) wurden damit gekauft?
+    // Wie viel (z.B. 5) dieser Einheiten (z.B. m) wurden damit gekauft?
     private decimal _amountAdded = 1m;
     public decimal AmountAdded { get => _amountAdded; set { _amountAdded = value; OnPropertyChanged(); } }
 

@@ -30,7 +30,7 @@ namespace MakersApp.ViewModels
         public ObservableCollection<string> SelectedIcons { get; } = new();
         public ObservableCollection<string> SelectedLinkedMachines { get; } = new();
 
-        // ✅ MODALBOX STATES & PROPERTIES
+        // MODALBOX STATES & PROPERTIES
         [ObservableProperty] private bool _isNewActivityOverlayVisible;
         [ObservableProperty] private string _newActivityIcon = "✨";
         [ObservableProperty] private string _newActivityName = "";
@@ -146,7 +146,7 @@ namespace MakersApp.ViewModels
             int power = (int)UnitSystem.ParseMath(PowerText ?? "0");
             decimal price = UnitSystem.ParseMath(PriceText ?? "0");
             decimal cost = UnitSystem.ParseMath(AcquisitionCostText ?? "0");
-            DateTime date = (DateTime)(BuyDate ?? DateTime.Now);
+            DateTime date = BuyDate ?? DateTime.Now;
 
             // An edit changes the passed machine in place, so OnUpdate listeners receive that same
             // instance.
