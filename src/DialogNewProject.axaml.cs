@@ -1,11 +1,5 @@
 using System;
-using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Controls.ApplicationLifetimes;
 using MakersApp.ViewModels;
 using Avalonia.Threading;
 

@@ -1,15 +1,9 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Xml.Serialization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Threading;
 
 namespace MakersApp
 {

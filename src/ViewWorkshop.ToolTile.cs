@@ -1,5 +1,4 @@
 namespace MakersApp;
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;

@@ -1,19 +1,15 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Threading;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using System.ComponentModel.Design;
 using System.Linq;
-using MakersApp.ViewModels;
 
 namespace MakersApp;
 
