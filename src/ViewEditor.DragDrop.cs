@@ -38,7 +38,7 @@ public partial class ViewEditor : UserControl
         if (!point.Properties.IsLeftButtonPressed) return;
 
         // en kapselten datentyp vom button link als string rauslassen
-        createLinkModification(sender, out linkedItemLink);
+        GetDragLink(sender, out linkedItemLink);
 
         // An empty link ends the press here, so no drag starts and the dragged item is left as it
         // was.
@@ -58,7 +58,7 @@ public partial class ViewEditor : UserControl
     internal void Item_DragOver(object? sender, DragEventArgs e)
     {
         e.DragEffects = DragDropEffects.Move;
-        createLinkModification((e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault(), out linkedItemLink);
+        GetDragLink((e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault(), out linkedItemLink);
 
         // A missing link, or one equal to the dragged item, refuses the drop, so a tile cannot be
         // dropped onto itself.
@@ -71,7 +71,7 @@ public partial class ViewEditor : UserControl
         // named LinkGroupColor is recoloured.
         var targetLink = (e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault();
 
-        createFormColoring(out Color highLight, e);
+        GetHighlightColor(out Color highLight, e);
         foreach (var child in targetLink?.GetLogicalDescendants().OfType<Rectangle>() ?? [])
         {
             if (child.Name == "LinkGroupColor")
@@ -89,7 +89,7 @@ public partial class ViewEditor : UserControl
             if (child.Name == "LinkGroupColor")
             child.Fill = new SolidColorBrush(unhighLight);
         }
-        switchMaterialCount(targetLink, null); // hol mal die highlight wiederum weg
+        RestoreLinkGroupColor(targetLink, null); // hol mal die highlight wiederum weg
     }
 
 
@@ -99,7 +99,7 @@ public partial class ViewEditor : UserControl
         {
             var targetLink = (e.Source as Control)?.GetLogicalAncestors().OfType<Button>().FirstOrDefault();
             if (targetLink == null) return;
-            createLinkModification(targetLink, out linkedItemLink);
+            GetDragLink(targetLink, out linkedItemLink);
             if (string.IsNullOrEmpty(linkedItemLink)) return;
 
 
@@ -112,8 +112,8 @@ public partial class ViewEditor : UserControl
 
             var targetLinkGroup = LinkMgr.GetLinkById(linkedItemLink?[36..] ?? string.Empty);
 
-            var tempList = new DisplayMatProjList();
-            foreach (var item in LinkMgr.ProjMatList)
+            var tempList = new ReorderList();
+            foreach (var item in LinkMgr.DraggedKindList)
                 tempList.Add(item);
 
             // The dragged group is removed first, so the target index is taken from the list
@@ -126,12 +126,12 @@ public partial class ViewEditor : UserControl
                 : tempList.Count;
 
             // Dropped onto itself, the group goes back to its old place.
-            tempList.Insert(targetIndex != -1 ? targetIndex : LinkMgr.ProjMatList.IndexOf(draggedLinkGroup), draggedLinkGroup);
+            tempList.Insert(targetIndex != -1 ? targetIndex : LinkMgr.DraggedKindList.IndexOf(draggedLinkGroup), draggedLinkGroup);
 
             // The shared list is cleared and refilled from the reordered copy.
-            LinkMgr.ProjMatList.Clear();
+            LinkMgr.DraggedKindList.Clear();
             foreach (var item in tempList)
-                LinkMgr.ProjMatList.Add(item);
+                LinkMgr.DraggedKindList.Add(item);
 
             UpdateUI();
 
@@ -140,10 +140,10 @@ public partial class ViewEditor : UserControl
 
             if (sender != null)
             {
-                wipeOldFormColoring();
+                RestoreAllLinkGroupColors();
             }
 
-            StateMgr.SaveStateBeforeChange(_snapShotTaken, hasChanged);
+            StateMgr.SaveIfChanged(_snapShotTaken, hasChanged);
 
             draggedItem = null;
             e.DragEffects = DragDropEffects.None;
@@ -162,29 +162,29 @@ public partial class ViewEditor : UserControl
     private StateManager StateMgr => _stateMgr ??= new StateManager(this);
 
     /// <summary>Geordnete Kopie einer Liste beim Umsortieren.</summary>
-    private sealed class DisplayMatProjList : List<object> { }
+    private sealed class ReorderList : List<object> { }
 
     /// <summary>
     /// Link = Varianten-Id (36 Zeichen) + Art ("M" Material, "W" Arbeitsschritt) + Index in der
-    /// Liste. ProjMatList ist die Liste der Art des gezogenen Eintrags.
+    /// Liste. DraggedKindList ist die Liste der Art des gezogenen Eintrags.
     /// </summary>
     private sealed class LinkManager(ViewEditor editor)
     {
-        public System.Collections.IList ProjMatList => editor.draggedItem?.Length > 36 && editor.draggedItem[36] == 'W'
+        public System.Collections.IList DraggedKindList => editor.draggedItem?.Length > 36 && editor.draggedItem[36] == 'W'
             ? editor._activeVariant.WorkSteps : editor._activeVariant.Materials;
 
         public object? GetLinkById(string id)
         {
             if (id.Length < 2 || !int.TryParse(id[1..], out int index)) return null;
             var list = id[0] == 'W' ? (System.Collections.IList)editor._activeVariant.WorkSteps : editor._activeVariant.Materials;
-            return list == ProjMatList && index >= 0 && index < list.Count ? list[index] : null;
+            return list == DraggedKindList && index >= 0 && index < list.Count ? list[index] : null;
         }
     }
 
     /// <summary>Speichert das Projekt, sobald eine Änderung (z. B. eine neue Reihenfolge) vorliegt.</summary>
     private sealed class StateManager(ViewEditor editor)
     {
-        public void SaveStateBeforeChange(bool? snapShotTaken, bool hasChanged)
+        public void SaveIfChanged(bool? snapShotTaken, bool hasChanged)
         {
             if (hasChanged) editor.SaveData();
         }
@@ -192,10 +192,10 @@ public partial class ViewEditor : UserControl
 
     internal static ViewEditor? Owner(object? sender) => (sender as Visual)?.FindAncestorOfType<ViewEditor>();
 
-    private void createLinkModification(object? sender, out string? link)
+    private void GetDragLink(object? itemControl, out string? link)
     {
         link = null;
-        var item = (sender as Control)?.DataContext;
+        var item = (itemControl as Control)?.DataContext;
         int index = item is WorkStep ws ? _activeVariant.WorkSteps.IndexOf(ws) : item is MaterialPosition mp ? _activeVariant.Materials.IndexOf(mp) : -1;
         if (index < 0) return;
         string kind = item is WorkStep ? "W" : "M";
@@ -226,7 +226,7 @@ public partial class ViewEditor : UserControl
         _pendingDragPress = null;
         try { await DragDrop.DoDragDropAsync(press, _pendingDragTransfer, _pendingDragEffects); }
         // Item_Drop arbeitet über die Dispatcher-Warteschlange; erst danach wird aufgeräumt
-        finally { _isDragging = false; Dispatcher.UIThread.Post(() => { draggedItem = null; wipeOldFormColoring(); }, DispatcherPriority.Background); }
+        finally { _isDragging = false; Dispatcher.UIThread.Post(() => { draggedItem = null; RestoreAllLinkGroupColors(); }, DispatcherPriority.Background); }
     }
 
     /// <summary>Ziehgriffe (Button.IconDrag) in Vorlagen und Zeilen: Button behandelt das Drücken selbst.</summary>
@@ -236,13 +236,13 @@ public partial class ViewEditor : UserControl
         if (handle != null && handle.Classes.Contains("IconDrag")) Item_PointerPressed(handle, e);
     }
 
-    private void createFormColoring(out Color highLight, DragEventArgs e)
+    private void GetHighlightColor(out Color highLight, DragEventArgs e)
     {
         highLight = Application.Current?.Resources.TryGetValue("BrushPrimary", out var res) == true && res is ISolidColorBrush brush ? brush.Color : Colors.Gold;
     }
 
     /// <summary>Nimmt die Hervorhebung vom Ziel: der Streifen zeigt wieder die Farbe seiner Gruppe.</summary>
-    private void switchMaterialCount(Button? target, object? highlight)
+    private void RestoreLinkGroupColor(Button? target, object? highlight)
     {
         foreach (var child in target?.GetLogicalDescendants().OfType<Rectangle>() ?? [])
         {
@@ -250,10 +250,10 @@ public partial class ViewEditor : UserControl
         }
     }
 
-    private void wipeOldFormColoring()
+    private void RestoreAllLinkGroupColors()
     {
         foreach (var button in this.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("ProjectTile")))
-            switchMaterialCount(button, null);
+            RestoreLinkGroupColor(button, null);
     }
 
     private void UpdateUI()

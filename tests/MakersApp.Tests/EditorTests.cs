@@ -362,7 +362,7 @@ public class EditorTests
         void Drop(WorkStep dragged, WorkStep onto)
         {
             var link = new object[] { ButtonWith(view, "ProjectTile", dragged), null! };
-            typeof(ViewEditor).GetMethod("createLinkModification", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, link);
+            typeof(ViewEditor).GetMethod("GetDragLink", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, link);
             typeof(ViewEditor).GetField("draggedItem", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(view, link[1]);
             var target = ButtonWith(view, "ProjectTile", onto).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == onto.Description);
             target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, new DataTransfer(), target, new Point(5, 5), KeyModifiers.None));
