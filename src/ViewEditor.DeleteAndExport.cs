@@ -1,20 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
-using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using System;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Animation;
-using Avalonia.Media.Imaging;
-using System.IO;
-using Avalonia;
-using System.Collections.Generic;
 
 namespace MakersApp
 {

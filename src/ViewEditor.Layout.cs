@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
-using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -10,7 +9,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Animation;
 using System;
 using System.Linq;
-using MakersApp.ViewModels;
 
 namespace MakersApp;
 

@@ -1,12 +1,5 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Input;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.LogicalTree;
-using Avalonia.Platform.Storage;
-using MakersApp.ViewModels;
 using System;
 using System.Linq;
 

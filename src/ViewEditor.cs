@@ -5,14 +5,9 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
-using MakersApp.ViewModels;
-using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia;
 using Avalonia.Threading;
-using Avalonia.Layout;
-using System.Collections.ObjectModel;
 
 namespace MakersApp
 {
