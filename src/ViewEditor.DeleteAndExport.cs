@@ -72,8 +72,8 @@ namespace MakersApp
                                 // throws and the full per-unit deduction is refunded. Example: a
                                 // deduction of 2.0 with yield 4 gives back 0.5 per piece, so 6
                                 // pieces sold return 3.0 to stock.
-                                decimal yieldVal = (rMat.Yield > 0) ? (decimal)rMat.Yield : 1.0m;
-                                decimal grossQtyPerPiece = (decimal)rMat.GetGlobalStockDeduction(linkedGlob) / yieldVal;
+                                decimal yieldVal = (rMat.Yield > 0) ? rMat.Yield : 1.0m;
+                                decimal grossQtyPerPiece = rMat.GetGlobalStockDeduction(linkedGlob) / yieldVal;
                                 // The refund is added to InStock with no upper bound. Deleting a
                                 // sale twice is not possible because it is removed right after
                                 // this loop.

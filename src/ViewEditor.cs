@@ -542,7 +542,7 @@ namespace MakersApp
                     if (OverlayMachineSelection != null)
                     {
                         OverlayWorkStep.IsVisible = false;
-                        OverlayMachineSelection.Setup(0, data.Item2, data.Item1);
+                        OverlayMachineSelection.Setup(0, data.StepIcon, data.CurrentMachines);
                         OverlayMachineSelection.IsVisible = true;
                     }
                 };

@@ -144,7 +144,7 @@ namespace MakersApp.ViewModels
             // decides which picks count as new.
             var oldMachines = new HashSet<string>(SelectedMachines);
             var newResolvedMachines = new HashSet<string>();
-            var ws = DataService.CurrentWorkshop;
+            var workshop = DataService.CurrentWorkshop;
 
             foreach (var macName in selected)
             {
@@ -156,9 +156,9 @@ namespace MakersApp.ViewModels
                 // drops duplicates.
                 if (!oldMachines.Contains(macName))
                 {
-                    if (ws != null)
+                    if (workshop != null)
                     {
-                        var mac = ws.MachinePool.FirstOrDefault(m => m.Name == macName);
+                        var mac = workshop.MachinePool.FirstOrDefault(m => m.Name == macName);
                         if (mac?.LinkedMachineNames != null)
                         {
                             foreach (var linked in mac.LinkedMachineNames)
