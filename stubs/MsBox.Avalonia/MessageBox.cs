@@ -66,7 +66,7 @@ namespace MsBox.Avalonia
         public static Base.IMsBox<string> GetMessageBoxCustom(MessageBoxCustomParams p)
         {
             var defs = p.ButtonDefinitions?.ToList() ?? new List<ButtonDefinition>();
-            // Closing the window without a click answers with the cancel button's name, as the original does.
+            // Closing the window without a click answers with the cancel button's name, as the package does.
             var cancel = defs.FirstOrDefault(d => d.IsCancel)?.Name;
             return new MessageBoxWindow<string>(p.ContentTitle, p.ContentMessage, p.Icon, p.WindowStartupLocation,
                 defs.Select(d => (d.Name, d.Name)).ToList(), cancel);
